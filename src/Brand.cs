@@ -154,7 +154,7 @@ namespace DeepSeekAgent
         }
 
         // первое непустое значение по набору возможных имён ключа одного смысла
-        static string First(JObject obj, params string[] keys)
+        internal static string First(JObject obj, params string[] keys)
         {
             // A key that is present but null or blank falls through to the next alias. Non-string
             // tokens such as the number 14 are returned as their text, "14".

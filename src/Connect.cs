@@ -86,6 +86,7 @@ namespace DeepSeekAgent
                 else if (raw.IndexOf("PowerPoint", StringComparison.OrdinalIgnoreCase) >= 0) _hostName = "PowerPoint";
 
                 _connectMode = ConnectMode;
+                Globals.Instances.Connect(_hostName, Application);
 
                 Log.Write("OnConnection host=" + _hostName + " raw='" + raw + "' mode=" + ConnectMode);
             }

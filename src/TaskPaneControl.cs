@@ -16,7 +16,7 @@ namespace DeepSeekAgent
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     [Guid("C7E2D913-8A64-4B02-BF35-6D91A0E7C522")]
-    [ProgId("RenvaZa.TaskPaneControl")]
+    [ProgId("TriWord.TaskPaneControl")]
     public class TaskPaneControl : UserControl
     {
         private WebView2 _webView;
@@ -224,7 +224,7 @@ namespace DeepSeekAgent
                     // Once launched, the installer takes over and nothing more is posted.
                     PostToUi(new JObject { ["type"] = "update_state", ["state"] = "launching" });
                     var res = Updater.Launch(path);
-                    if (res == LaunchResult.Launched)
+                    if (res == LaunchResult.Started)
                         return;
                     // When launch fails or needs elevation, the page receives the file path, the
                     // folder and a silent-install command line for a manual install.

@@ -7,6 +7,21 @@ namespace DeepSeekAgent.Tools
 {
     public static partial class BrandTools
     {
+        /// <summary>Инструменты Word, которые наполняют новый документ: перед ними пустой документ начинается с бланка.</summary>
+        static readonly HashSet<string> CreatingTools = new HashSet<string> { "insert_text", "insert_table" };
+
+        /// <summary>Первое непустое значение из нескольких имён ключа одного смысла.</summary>
+        static string Str(JObject obj, params string[] keys) { return Brand.First(obj, keys); }
+
+        /// <summary>Число из первого непустого ключа (точка или запятая); иначе fallback.</summary>
+        static double Num(JObject obj, double fallback, params string[] keys)
+        {
+            string s = Brand.First(obj, keys);
+            double v;
+            return s != null && double.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out v) ? v : fallback;
+        }
+
         /// <summary>Автобланк: пустой документ создаётся уже в фирменном бланке.
         /// Бланк ставится строго на новые ПУСТЫЕ документы, только в Word и только
         /// при создании документа.</summary>

@@ -8,7 +8,6 @@ using System.Collections.Concurrent;
 using System.Windows;  // PresentationCore for WPF rendering
 using System.Windows.Controls;
 using WpfMedia = System.Windows.Media;
-using DeepSeekAgent.Skills;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,5 +1,4 @@
 using System;
-using TriWord.Word;
 
 namespace DeepSeekAgent.Tools
 {

@@ -20,7 +20,7 @@ namespace DeepSeekAgent.Tools
     /// <summary>
     /// 跨应用协作工具集:Word / Excel / PPT 内容导出与导入
     /// </summary>
-    public static class CrossAppTools
+    public static partial class CrossAppTools
     {
         // ==================== 1. Excel → 导出 ====================
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using DeepSeekAgent.Core;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -338,7 +338,7 @@ namespace DeepSeekAgent.Tools
         }
 
         // Excel COM хранит цвет как BGR.
-        private static int HexToBgr(string hex)
+        internal static int HexToBgr(string hex)
         {
             hex = hex.TrimStart('#');
             int r = Convert.ToInt32(hex.Substring(0, 2), 16);
