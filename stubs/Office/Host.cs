@@ -88,7 +88,7 @@ namespace OfficeHost
     public class CustomTaskPane
     {
         readonly Panel _panel = new Panel { Dock = DockStyle.Right, Width = 440 };
-        bool _gone;
+        bool _gone, _visible = true;
         public object ContentControl { get; }
         public event Action VisibleChanged;
 
@@ -114,8 +114,8 @@ namespace OfficeHost
 
         public bool Visible
         {
-            get { Alive(); return _panel.Visible; }
-            set { Alive(); _panel.Visible = value; VisibleChanged?.Invoke(); }
+            get { Alive(); return _visible; }
+            set { Alive(); _panel.Visible = _visible = value; VisibleChanged?.Invoke(); }
         }
 
         public int Width { get { Alive(); return _panel.Width; } set { Alive(); _panel.Width = value; } }

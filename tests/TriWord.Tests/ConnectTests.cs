@@ -1,0 +1,61 @@
+using System.Linq;
+using System.Threading;
+using OfficeHost;
+using Xunit;
+
+namespace TriWord.Tests
+{
+    /// <summary>Connect driven by the Office stand-in as Office drives it.</summary>
+    [Collection("office")]
+    public class ConnectTests
+    {
+        readonly Session _s;
+        public ConnectTests(Session s) { _s = s; }
+
+        [Theory]
+        [InlineData("Word"), InlineData("Excel"), InlineData("PowerPoint")]
+        public void StartOpensThePaneBesideTheDocument(string app)
+        {
+            var host = _s.Start(app);
+            var pane = host.Factory.Panes.Single();
+            Assert.IsType<DeepSeekAgent.TaskPaneControl>(pane.ContentControl);
+            Assert.True(_s.OnUi(() => pane.Visible && host.Pressed));
+            var page = new Bridge(host);
+            page.Post(new Newtonsoft.Json.Linq.JObject { ["type"] = "ready" });
+            Assert.Equal(app, (string)page.WaitFor("host")["name"]);
+        }
+
+        [Fact]
+        public void RibbonButtonHidesAndShowsThePane()
+        {
+            var host = _s.Start("Word");
+            var pane = host.Factory.Panes.Single();
+            _s.OnUi(() => host.Toggle(false));
+            Assert.False(_s.OnUi(() => pane.Visible || host.Pressed));
+            _s.OnUi(() => host.Toggle(true));
+            Assert.True(_s.OnUi(() => pane.Visible && host.Pressed));
+        }
+
+        [Fact]
+        public void ClosedPaneComesBackWhileWanted_SecondWindowGetsItsOwn_ShutdownDeletesAll()
+        {
+            var host = _s.Start("Word");
+            _s.OnUi(() => host.Factory.Panes[0].Close());
+            Thread.Sleep(1600);
+            Assert.Equal(2, host.Factory.Panes.Count);
+            Assert.True(_s.OnUi(() => host.Factory.Panes[1].Visible));
+            _s.OnUi(() => host.App.NewContent());
+            Thread.Sleep(1600);
+            Assert.Equal(3, host.Factory.Panes.Count);
+            _s.OnUi(host.Shutdown);
+            Assert.All(host.Factory.Panes, p => Assert.ThrowsAny<System.Exception>(() => _s.OnUi(() => p.Visible)));
+        }
+
+        [Fact]
+        public void AfterStartupOpensThePaneInCtpFactoryAvailable()
+        {
+            var host = _s.Start("Word", afterStartup: true);
+            Assert.Single(host.Factory.Panes);
+        }
+    }
+}

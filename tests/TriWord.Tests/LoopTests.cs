@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DeepSeekAgent;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace TriWord.Tests
+{
+    /// <summary>The branches the chat loop rests on: the round limit and a stalled stream.</summary>
+    [Collection("office")]
+    public class LoopTests
+    {
+        readonly Session _s;
+        public LoopTests(Session s) { _s = s; }
+
+        [Fact]
+        public void RoundLimitAndStalledStreamOfferContinue()
+        {
+            var host = _s.Start("Word");
+            var page = new Bridge(host);
+            Config.PatchUser("maxToolRounds", "1");
+            try
+            {
+                page.Post(new JObject { ["type"] = "user_message", ["text"] = "/get_document_outline {}" });
+                Assert.Contains("(1)", (string)page.WaitFor("needs_continue")["message"]);
+                page.WaitFor(m => (string)m["type"] == "state" && !(bool)m["busy"]);
+            }
+            finally { Config.PatchUser("maxToolRounds", "60"); }
+
+            int idle = DeepSeekClient.IdleTimeoutSeconds;
+            DeepSeekClient.IdleTimeoutSeconds = 1;
+            _s.Portal.ChunkDelayMs = 2500;
+            try
+            {
+                page.Post(new JObject { ["type"] = "user_message", ["text"] = "ответь" });
+                Assert.Contains("Продолжить", (string)page.WaitFor("needs_continue", 30)["message"]);
+            }
+            finally { DeepSeekClient.IdleTimeoutSeconds = idle; _s.Portal.ChunkDelayMs = 30; }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System.Linq;
+using System.IO;
+using DeepSeekAgent.Tools;
+using Newtonsoft.Json.Linq;
+using OfficeHost;
+using Xunit;
+
+namespace TriWord.Tests
+{
+    /// <summary>The Word tools through ToolRegistry.ForHost, as the add-in joins them, on the Word stand-in.</summary>
+    [Collection("office")]
+    public class WordToolTests
+    {
+        readonly Session _s;
+        public WordToolTests(Session s) { _s = s; }
+
+        static JObject Run(ToolRegistry reg, string tool, object args) { return JObject.Parse(reg.Execute(tool, JObject.FromObject(args).ToString())); }
+
+        [Fact]
+        public void InsertReplaceTableStyleAndOutline()
+        {
+            var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            var reg = ToolRegistry.ForHost("Word", app);
+            Run(reg, "insert_text", new { text = "Отчёт", style = "h1" });
+            Run(reg, "insert_text", new { text = "Текст отчёта" });
+            Run(reg, "insert_text", new { text = "Начало\n", location = "start" });
+            Run(reg, "insert_text", new { text = "После первого\n", location = "after_paragraph", paragraph_index = 1 });
+            Assert.True((bool)Run(reg, "replace_text", new { find = "отчёта", replace = "доклада" })["result"]["found"]);
+            Assert.False((bool)Run(reg, "replace_text", new { find = "нет такого", replace = "x" })["result"]["found"]);
+            Run(reg, "insert_table", new { data = new[] { new[] { "А", "Б" }, new[] { "1", "2" } } });
+            Assert.NotNull(Run(reg, "apply_style", new { paragraph_index = 99, style = "h2" })["error"]);
+            var outline = (JArray)Run(reg, "get_document_outline", new { })["result"]["paragraphs"];
+            Assert.Equal(new[] { "Начало", "После первого", "Отчёт", "Текст доклада" }, outline.ToObject<JObject[]>().Select(p => (string)p["text"]));
+            Assert.Equal("Заголовок 1", (string)outline[2]["style"]);
+            Assert.Contains("| А | Б |", app.ActiveDocument.Describe());
+        }
+
+        [Fact]
+        public void HtmlExportAndImport()
+        {
+            var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            var connect = new DeepSeekAgent.Connect();
+            System.Array custom = new object[0];
+            connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            var reg = ToolRegistry.ForHost("Word", app);
+            Run(reg, "word_import_table", new { html = "<table><tr><td>Выручка</td><td>100</td></tr></table>" });
+            Assert.Contains("Выручка 100", app.ActiveDocument.Describe());
+            string file = Path.Combine(Session.Root, "doc.html");
+            Run(reg, "word_export", new { file_path = file });
+            Assert.Contains("Выручка 100", File.ReadAllText(file));
+        }
+    }
+}
