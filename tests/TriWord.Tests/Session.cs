@@ -25,6 +25,7 @@ namespace TriWord.Tests
         public readonly string ApiRoot;
         public const string AdminToken = "admin-secret";
         Control _ui;
+        readonly string _machineConfig;
 
         public Session()
         {
@@ -35,6 +36,7 @@ namespace TriWord.Tests
             Portal = new Portal.Server(port, PortalData, AdminToken);
             Portal.Start();
             Directory.CreateDirectory(Path.GetDirectoryName(DeepSeekAgent.Config.MachineConfigPath));
+            if (File.Exists(DeepSeekAgent.Config.MachineConfigPath)) _machineConfig = File.ReadAllText(DeepSeekAgent.Config.MachineConfigPath);
             File.WriteAllText(DeepSeekAgent.Config.MachineConfigPath, new JObject { ["proxyUrl"] = ApiRoot + "/v1" }.ToString());
             var ready = new ManualResetEventSlim();
             var t = new Thread(() => { _ui = new Control(); _ui.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
@@ -67,7 +69,12 @@ namespace TriWord.Tests
             });
         }
 
-        public void Dispose() { Portal.Stop(); }
+        public void Dispose()
+        {
+            Portal.Stop();
+            if (_machineConfig != null) File.WriteAllText(DeepSeekAgent.Config.MachineConfigPath, _machineConfig);
+            else File.Delete(DeepSeekAgent.Config.MachineConfigPath);
+        }
     }
 
     [CollectionDefinition("office")]
