@@ -19,6 +19,7 @@ namespace TriWord.Tests
             var host = _s.Start("Word");
             var page = new Bridge(host);
             // At start the refused registration is kept and announced.
+            page.WaitFor("subscription_state");
             Assert.Equal(409, (int)Licensing.LastRegisterFailure["status"]);
             page.Post(new JObject { ["type"] = "set_token", ["token"] = "short" });
             Assert.Equal("Токен слишком короткий.", (string)page.WaitFor("error")["message"]);

@@ -49,6 +49,13 @@ namespace TriWord.Tests
             Assert.Equal(100, last);
             Assert.Equal(setup, File.ReadAllBytes(path));
             Assert.True(Updater.Compare("2.12.0", "2.9.0") > 0);
+
+            // The page: the banner on ready, the install with its progress.
+            var page = new Bridge(_s.Start("Word"));
+            page.Post(new JObject { ["type"] = "ready" });
+            Assert.Equal("99.0", (string)page.WaitFor("update_available")["version"]);
+            page.Post(new JObject { ["type"] = "update_install" });
+            page.WaitFor(m => (string)m["type"] == "update_state" && (string)m["state"] == "launching");
         }
 
         [Fact]
