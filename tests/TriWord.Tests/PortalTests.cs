@@ -77,6 +77,13 @@ namespace TriWord.Tests
             File.WriteAllText(Path.Combine(Brand.CacheDir, "rules.txt"), "правило");
             Assert.Contains("rules.txt", JObject.Parse(reg.Execute("publish_brand", "{}"))["result"]["published"].ToString());
             Assert.Equal("правило", File.ReadAllText(Path.Combine(kit, "rules.txt")));
+
+            // Another organisation name on the server: local unpublished changes keep theirs.
+            File.WriteAllText(Path.Combine(kit, "brand.json"), new JObject { ["organization"] = "ООО Лютик" }.ToString());
+            Brand.MarkLocalChanges();
+            Assert.Equal("ООО Ромашка", (string)JObject.Parse(reg.Execute("refresh_brand", "{}"))["result"]["organization"]);
+            Brand.ClearLocalChanges();
+            Assert.Equal("ООО Лютик", (string)JObject.Parse(reg.Execute("refresh_brand", "{}"))["result"]["organization"]);
         }
     }
 }
