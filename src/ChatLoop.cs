@@ -21,11 +21,10 @@ namespace DeepSeekAgent
             {
                 for (int round = 0; round < cfg.MaxToolRounds; round++)
                 {
-                    streamed.Clear(); thought.Clear();
                     AssistantMessage reply = await _client.ChatAsync(cfg, _messages, _tools.Definitions,
                         d => { streamed.Append(d); PostDelta(d); },
                         r => { thought.Append(r); PostReasoning(r); }, ct).ConfigureAwait(false);
-                    streamed.Clear(); thought.Clear();
+                    streamed.Clear(); thought.Clear();   // уже в reply: при Стопе дальше добавлять нечего
                     LogUsage(round);
 
                     var assistant = new JObject { ["role"] = "assistant", ["content"] = reply.Content ?? "" };

@@ -34,8 +34,9 @@ namespace OfficeHost
             app.Visible = true;
             host.Start();
             var context = new ApplicationContext();
-            foreach (var w in app.Windows) { w.FormClosed += (s, e) => { if (app.Windows.Count == 0) { host.Shutdown(); context.ExitThread(); } }; w.Show(); }
-            OfficeApp.WindowOpened += w => w.FormClosed += (s, e) => { if (app.Windows.Count == 0) { host.Shutdown(); context.ExitThread(); } };
+            FormClosedEventHandler closed = (s, e) => { if (app.Windows.Count == 0) { host.Shutdown(); context.ExitThread(); } };
+            foreach (var w in app.Windows) { w.FormClosed += closed; w.Show(); }
+            OfficeApp.WindowOpened += w => w.FormClosed += closed;
             Running = true;
             Application.Run(context);
             return 0;
