@@ -49,16 +49,13 @@ namespace OfficeHost
             return item != null;
         }
 
-        /// <summary>Applies an Item method (or indexer) of target to args.</summary>
+        /// <summary>Applies the Item method of target to args.</summary>
         public static object Index(object target, object[] args)
         {
             if (args.Length == 0) return target;
             var item = target?.GetType().GetMethod("Item", Flags);
-            if (item != null) return Call(target, new[] { item }, args);
-            var idx = target?.GetType().GetProperties().FirstOrDefault(x => x.GetIndexParameters().Length == args.Length);
-            if (idx == null) throw new MissingMemberException(target?.GetType().Name, "Item");
-            var ps = idx.GetIndexParameters();
-            return idx.GetValue(target, args.Select((a, i) => ConvertTo(a, ps[i].ParameterType)).ToArray());
+            if (item == null) throw new MissingMemberException(target?.GetType().Name, "Item");
+            return Call(target, new[] { item }, args);
         }
 
         public static object Call(object target, MethodInfo[] candidates, object[] args)

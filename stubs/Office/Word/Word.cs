@@ -203,24 +203,19 @@ namespace OfficeHost.Word
     {
         public int InsideLineStyle { get; set; }
         public int OutsideLineStyle { get; set; }
-        public bool Enable { get; set; }
     }
 
     public class Table : ComObject
     {
         public readonly Story[][] Cells;
-        public int Position;
-        public Table(int rows, int cols, int position)
+        public Table(int rows, int cols)
         {
-            Position = position;
             Cells = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => new Story()).ToArray()).ToArray();
         }
         public Cell Cell(int Row, int Column) { return new Cell(Cells[Row - 1][Column - 1]); }
         public ComList<Row> Rows { get { var l = new ComList<Row>(); for (int r = 1; r <= Cells.Length; r++) l.List.Add(new Row(this, r)); return l; } }
-        public int ColumnCount { get { return Cells.Length == 0 ? 0 : Cells[0].Length; } }
         public Borders Borders { get; } = new Borders();
         public void AutoFitBehavior(int Behavior) { }
-        public double Width { get; set; } = 400;
     }
 
     public class Tables : ComList<Table>
@@ -229,7 +224,7 @@ namespace OfficeHost.Word
         public Tables(Document doc) { _doc = doc; }
         public Table Add(object Range, int NumRows, int NumColumns)
         {
-            var t = new Table(NumRows, NumColumns, ((Range)Range).Start);
+            var t = new Table(NumRows, NumColumns);
             List.Add(t);
             _doc.Touch();
             return t;
