@@ -72,6 +72,10 @@ namespace OfficeHost
             Controls.Add(Ribbon);
             CreateControl();
             _view.Text = app.Describe(content);
+            // Slide and cell texts change without an event: the view follows once a second.
+            var timer = new Timer { Interval = 1000, Enabled = true };
+            timer.Tick += (s, e) => { try { Refresh(app.Describe(content)); } catch (InvalidOperationException) { } };
+            FormClosed += (s, e) => timer.Dispose();
         }
 
         public int Hwnd { get { return (int)Handle; } }
@@ -79,7 +83,8 @@ namespace OfficeHost
 
         public void Refresh(string text)
         {
-            if (IsHandleCreated && InvokeRequired) { BeginInvoke((Action)(() => _view.Text = text)); return; }
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke((Action)(() => Refresh(text))); return; }
+            if (_view.Text == text) return;
             _view.Text = text;
         }
     }
