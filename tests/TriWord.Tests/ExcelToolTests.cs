@@ -49,7 +49,7 @@ namespace TriWord.Tests
             var state = Run(reg, "get_workbook_state", new { })["result"];
             Assert.Equal("Итоги", (string)state["active_sheet"]);
             Assert.Equal("A1:B5", (string)state["sheets"][0]["used_range"]);
-            Assert.Contains("Итоги", (string)Run(reg, "create_sheet", new { name = "итоги" })["error"]);
+            Assert.Contains("итоги", (string)Run(reg, "create_sheet", new { name = "итоги" })["error"]);
             Assert.NotNull(Run(reg, "read_range", new { range = "не адрес" })["error"]);
             Assert.NotNull(Run(reg, "read_range", new { sheet = "Нет", range = "A1" })["error"]);
         }

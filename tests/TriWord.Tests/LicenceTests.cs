@@ -18,7 +18,9 @@ namespace TriWord.Tests
         {
             var host = _s.Start("Word");
             var page = new Bridge(host);
-            // At start the refused registration is kept and announced.
+            // The refused registration at start is kept; the state posted before the page was ready
+            // may be dropped (TaskPaneControl.PostToUi), so the page asks again.
+            page.Post(new JObject { ["type"] = "recheck" });
             page.WaitFor("subscription_state");
             Assert.Equal(409, (int)Licensing.LastRegisterFailure["status"]);
             page.Post(new JObject { ["type"] = "set_token", ["token"] = "short" });

@@ -324,6 +324,26 @@ namespace OfficeHost.Word
         }
     }
 
+    /// <summary>The insertion point, at the end of the active document: typed text takes the selection's font.</summary>
+    public class Selection : ComObject
+    {
+        readonly Document _doc;
+        public Selection(Document doc) { _doc = doc; }
+        public Font Font { get; } = new Font(null, 0, 0);
+        public ParagraphFormat ParagraphFormat { get; } = new ParagraphFormat();
+        int Pos { get { return _doc.Body.Text.Length - 1; } }
+        public Range Range { get { return new Range(_doc.Body, Pos, Pos); } }
+        public void EndKey(object Unit = null, object Extend = null) { }
+        public void TypeParagraph() { TypeText("\r"); }
+        public void TypeText(string Text)
+        {
+            int at = Pos;
+            _doc.Body.Replace(at, at, Text);
+            var typed = new Range(_doc.Body, at, at + Text.Length).Font;
+            typed.Name = Font.Name; typed.Size = Font.Size; typed.Bold = Font.Bold; typed.Color = Font.Color;
+        }
+    }
+
     public class Documents : ComList<Document>
     {
         readonly Application _app;
@@ -340,6 +360,8 @@ namespace OfficeHost.Word
         public override string Name { get { return "Microsoft Word"; } }
         public Documents Documents { get; }
         public Document ActiveDocument { get { return (Document)ActiveContent; } }
+        public Selection Selection { get { return _selections.TryGetValue(ActiveDocument, out var s) ? s : _selections[ActiveDocument] = new Selection(ActiveDocument); } }
+        readonly Dictionary<Document, Selection> _selections = new Dictionary<Document, Selection>();
         public Application() { Documents = new Documents(this); }
 
         public Document NewDocument(string name)
