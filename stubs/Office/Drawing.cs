@@ -180,6 +180,12 @@ namespace OfficeHost
         public Table Table { get; set; }
         public int HasTable { get { return Table != null ? -1 : 0; } }
         public string ImagePath { get; set; }
+        public class Wrap : ComObject { public int Type { get; set; } public int AllowOverlap { get; set; } }
+        public Wrap WrapFormat { get; } = new Wrap();
+        public int RelativeHorizontalPosition { get; set; }
+        public int RelativeVerticalPosition { get; set; }
+        public int LockAspectRatio { get; set; } = -1;
+        public Shape Clone() { return (Shape)MemberwiseClone(); }
         public PlaceholderFormat Placeholder;
         public PlaceholderFormat PlaceholderFormat { get { return Placeholder ?? throw new InvalidOperationException("Фигура не является заполнителем."); } }
         /// <summary>The list the shape stands in: its order is the z-order.</summary>

@@ -20,8 +20,13 @@ namespace TriWord.Tests
             var page = new Bridge(host);
             // The refused registration at start is kept; the state posted before the page was ready
             // may be dropped (TaskPaneControl.PostToUi), so the page asks again.
-            page.Post(new JObject { ["type"] = "recheck" });
-            page.WaitFor("subscription_state");
+            JObject state = null;
+            for (int i = 0; i < 10 && state == null; i++)
+            {
+                page.Post(new JObject { ["type"] = "recheck" });
+                try { state = page.WaitFor("subscription_state", 2); } catch (System.TimeoutException) { }
+            }
+            Assert.NotNull(state);
             Assert.Equal(409, (int)Licensing.LastRegisterFailure["status"]);
             page.Post(new JObject { ["type"] = "set_token", ["token"] = "short" });
             Assert.Equal("Токен слишком короткий.", (string)page.WaitFor("error")["message"]);

@@ -391,7 +391,7 @@ namespace OfficeHost.Excel
         {
             var o = new JObject
             {
-                ["normal"] = JObject.FromObject(Normal.Font, new Newtonsoft.Json.JsonSerializer()),
+                ["normal"] = new JArray(Normal.Font.Name, Normal.Font.Size),
                 ["sheets"] = new JArray(Worksheets.List.Select(ws => new JObject
                 {
                     ["name"] = ws.Name,
@@ -406,7 +406,7 @@ namespace OfficeHost.Excel
         internal void Load(string path)
         {
             var o = JObject.Parse(File.ReadAllText(path));
-            Normal.Font.Name = (string)o["normal"]["Name"]; Normal.Font.Size = (double)o["normal"]["Size"];
+            Normal.Font.Name = (string)o["normal"][0]; Normal.Font.Size = (double)o["normal"][1];
             Worksheets.List.Clear();
             foreach (JObject s in o["sheets"])
             {

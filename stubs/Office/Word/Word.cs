@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Newtonsoft.Json.Linq;
 
 namespace OfficeHost.Word
 {
@@ -21,10 +22,15 @@ namespace OfficeHost.Word
     {
         public string Text = "\r";
         public List<ParaFormat> Formats = new List<ParaFormat> { new ParaFormat() };
+        /// <summary>Floating shapes anchored in the story, and inline pictures at their offsets.</summary>
+        public readonly ComList<Shape> Shapes = new ComList<Shape>();
+        public readonly List<InlineShape> Inline = new List<InlineShape>();
         public event Action Changed;
 
         public void Replace(int start, int end, string text)
         {
+            Inline.RemoveAll(p => p.Pos >= start && p.Pos < end);
+            foreach (var p in Inline.Where(p => p.Pos >= end)) p.Pos += text.Length - (end - start);
             var fmt = Formats[Math.Min(start, Formats.Count - 1)];
             Text = Text.Substring(0, start) + text + Text.Substring(end);
             Formats.RemoveRange(start, end - start);
@@ -140,7 +146,38 @@ namespace OfficeHost.Word
         public string Text
         {
             get { return Story.Text.Substring(Start, Math.Min(End, Story.Text.Length) - Start); }
-            set { int end = Math.Min(End, Story.Text.Length); Story.Replace(Start, end, value ?? ""); End = Start + (value ?? "").Length; }
+            set
+            {
+                // Replacing a whole story also removes the shapes anchored in it.
+                int end = Math.Min(End, Story.Text.Length);
+                if (Start == 0 && end == Story.Text.Length) Story.Shapes.List.Clear();
+                Story.Replace(Start, end, value ?? ""); End = Start + (value ?? "").Length;
+            }
+        }
+
+        /// <summary>Set on an inline picture's range: Copy then puts the image on the clipboard.</summary>
+        public InlineShape Picture;
+        public InlineShapes InlineShapes { get { var l = new InlineShapes(Story, Start); l.List.AddRange(Story.Inline.Where(p => p.Pos >= Start && p.Pos <= End)); return l; } }
+        public ComList<object> Fields { get; } = new ComList<object>();
+
+        /// <summary>The stand-in's clipboard: text with its formats and pictures; a whole story also takes its shapes.</summary>
+        static Story _clip;
+        public void Copy()
+        {
+            _clip = new Story { Text = Text, Formats = Story.Formats.Skip(Start).Take(End - Start).Select(f => f.Clone()).ToList() };
+            if (Picture != null) { _clip.Inline.Add(Picture.CopyTo(_clip, 0)); new Shape(13, "", 0, 0, 0, 0) { ImagePath = Picture.ImagePath }.Copy(); }
+            _clip.Inline.AddRange(Story.Inline.Where(p => p.Pos >= Start && p.Pos < End).Select(p => p.CopyTo(_clip, p.Pos - Start)));
+            if (Start == 0 && End >= Story.Text.Length) _clip.Shapes.List.AddRange(Story.Shapes.List);
+        }
+        public void Paste()
+        {
+            if (_clip == null) return;
+            int start = Start, end = Math.Min(End, Story.Text.Length);
+            Story.Replace(start, end, _clip.Text);
+            for (int i = 0; i < _clip.Formats.Count && start + i < Story.Formats.Count; i++) Story.Formats[start + i] = _clip.Formats[i].Clone();
+            Story.Inline.AddRange(_clip.Inline.Select(p => p.CopyTo(Story, p.Pos + start)));
+            foreach (var sh in _clip.Shapes.List) { var c = sh.Clone(); c.Owner = Story.Shapes.List; Story.Shapes.List.Add(c); }
+            End = start + _clip.Text.Length;
         }
 
         public void InsertAfter(string text) { Story.Replace(End, End, text ?? ""); End += (text ?? "").Length; }
@@ -162,6 +199,43 @@ namespace OfficeHost.Word
         public Find Find { get { return new Find(this); } }
         public ComList<Paragraph> Paragraphs
         { get { var l = new ComList<Paragraph>(); l.List.AddRange(Story.Paragraphs().Where(p => p.End > Start && p.Start < Math.Max(End, Start + 1)).Select(p => new Paragraph(p))); return l; } }
+    }
+
+    /// <summary>A picture in the text at offset Pos of its story.</summary>
+    public class InlineShape : ComObject
+    {
+        public Story Story;
+        public int Pos;
+        public string ImagePath;
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public int Type { get { return 3; } }
+        public Range Range { get { return new Range(Story, Pos, Pos) { Picture = this }; } }
+        public InlineShape CopyTo(Story story, int pos) { var c = (InlineShape)MemberwiseClone(); c.Story = story; c.Pos = pos; return c; }
+        public void Delete() { Story.Inline.Remove(this); }
+
+        /// <summary>The picture leaves the text and floats in the story's shapes.</summary>
+        public Shape ConvertToShape()
+        {
+            Delete();
+            var s = new Shape(13, "Рисунок " + (Story.Shapes.Count + 1), 0, 0, Width, Height) { ImagePath = ImagePath, Owner = Story.Shapes.List };
+            Story.Shapes.List.Add(s);
+            return s;
+        }
+    }
+
+    public class InlineShapes : ComList<InlineShape>
+    {
+        readonly Story _story; readonly int _at;
+        public InlineShapes(Story story, int at) { _story = story; _at = at; }
+        public InlineShape AddPicture(string FileName, object LinkToFile = null, object SaveWithDocument = null, object Range = null)
+        {
+            var pic = Shape.Picture(FileName, 0, 0, -1, -1);
+            var r = Range as Range;
+            var p = new InlineShape { Story = r?.Story ?? _story, Pos = r?.Start ?? _at, ImagePath = FileName, Width = pic.Width, Height = pic.Height };
+            p.Story.Inline.Add(p);
+            return p;
+        }
     }
 
     public class Paragraph : ComObject
@@ -231,7 +305,15 @@ namespace OfficeHost.Word
         }
     }
 
-    public class Variable : ComObject { public string Name { get; set; } public string Value { get; set; } }
+    public class PageNumbers : ComList<object> { public object Add(object PageNumberAlignment = null, object FirstPage = null) { List.Add(PageNumberAlignment); return PageNumberAlignment; } }
+
+    public class Variable : ComObject
+    {
+        internal Variables Owner;
+        public string Name { get; set; }
+        public string Value { get; set; }
+        public void Delete() { Owner.List.Remove(this); }
+    }
 
     public class Variables : ComList<Variable>
     {
@@ -244,7 +326,7 @@ namespace OfficeHost.Word
         public Variable Add(string Name, object Value = null)
         {
             if (List.Any(v => v.Name == Name)) throw new COMException("Имя переменной уже существует.");
-            var v = new Variable { Name = Name, Value = Value?.ToString() };
+            var v = new Variable { Name = Name, Value = Value?.ToString(), Owner = this };
             List.Add(v);
             return v;
         }
@@ -254,7 +336,8 @@ namespace OfficeHost.Word
     {
         public readonly Story Story = new Story();
         public Range Range { get { return new Range(Story, 0, Story.Text.Length); } }
-        public ComList<object> Shapes { get; } = new ComList<object>();
+        public ComList<Shape> Shapes { get { return Story.Shapes; } }
+        public PageNumbers PageNumbers { get; } = new PageNumbers();
         public bool Exists { get; set; } = true;
     }
 
@@ -269,8 +352,8 @@ namespace OfficeHost.Word
         public double HeaderDistance { get; set; } = 35.4;
         public double FooterDistance { get; set; } = 35.4;
         public int Orientation { get; set; }
-        public bool DifferentFirstPageHeaderFooter { get; set; }
-        public bool OddAndEvenPagesHeaderFooter { get; set; }
+        public int DifferentFirstPageHeaderFooter { get; set; }
+        public int OddAndEvenPagesHeaderFooter { get; set; }
     }
 
     public class Section : ComObject
@@ -291,8 +374,9 @@ namespace OfficeHost.Word
         public string Path { get; set; } = "";
         public string FullName { get { return Path.Length == 0 ? Name : System.IO.Path.Combine(Path, Name); } }
         public Tables Tables { get; }
-        public ComList<object> InlineShapes { get; } = new ComList<object>();
-        public ComList<object> Shapes { get; } = new ComList<object>();
+        public InlineShapes InlineShapes { get { return Content.InlineShapes; } }
+        public ComList<Shape> Shapes { get { return Body.Shapes; } }
+        public object AttachedTemplate { get; set; } = "Normal.dotm";
         public Variables Variables { get; } = new Variables();
         public PageSetup PageSetup { get; } = new PageSetup();
         public ComList<Section> Sections { get; } = new ComList<Section>();
@@ -313,6 +397,64 @@ namespace OfficeHost.Word
         public void Activate() { App.Activate(this); }
         public void Close(object SaveChanges = null) { App.Close(this); }
         public void UpdateStyles() { }
+        public int ComputeStatistics(int Statistic) { return Statistic == 2 ? 1 + Body.Text.Length / 1800 : Body.Paragraphs().Count; }
+
+        IEnumerable<Story> Parts { get { var sec = Sections.List[0]; return Enumerable.Range(1, 3).SelectMany(i => new[] { sec.Headers(i).Story, sec.Footers(i).Story }); } }
+
+        static JObject Save(Story st)
+        {
+            return new JObject
+            {
+                ["text"] = st.Text, ["formats"] = JArray.FromObject(st.Formats),
+                ["inline"] = new JArray(st.Inline.Select(p => new JArray(p.Pos, p.ImagePath, p.Width, p.Height))),
+                ["shapes"] = new JArray(st.Shapes.List.Select(x => new JArray(x.Name, x.ImagePath, x.Left, x.Top, x.Width, x.Height)))
+            };
+        }
+
+        static void Load(Story st, JToken o)
+        {
+            st.Text = (string)o["text"];
+            st.Formats = o["formats"].ToObject<List<ParaFormat>>();
+            foreach (var p in o["inline"]) st.Inline.Add(new InlineShape { Story = st, Pos = (int)p[0], ImagePath = (string)p[1], Width = (double)p[2], Height = (double)p[3] });
+            foreach (var x in o["shapes"]) st.Shapes.List.Add(new Shape(13, (string)x[0], (double)x[2], (double)x[3], (double)x[4], (double)x[5]) { ImagePath = (string)x[1], Owner = st.Shapes.List });
+        }
+
+        /// <summary>SaveAs2: 8 writes HTML with the pictures in a folder beside it; any other format the stand-in's own file.</summary>
+        public void SaveAs2(string FileName, object FileFormat = null)
+        {
+            if (Convert.ToInt32(FileFormat ?? 16) == 8)
+            {
+                string dir = System.IO.Path.ChangeExtension(FileName, null) + ".files";
+                System.IO.Directory.CreateDirectory(dir);
+                var html = new System.Text.StringBuilder("<html><body>");
+                int n = 0;
+                foreach (var p in Body.Paragraphs()) html.Append("<p>").Append(System.Net.WebUtility.HtmlEncode(p.Text.TrimEnd('\r'))).Append("</p>");
+                foreach (var pic in Body.Inline.Select(x => x.ImagePath).Concat(Body.Shapes.List.Select(x => x.ImagePath)).Where(x => x != null))
+                {
+                    string name = "image" + (++n) + System.IO.Path.GetExtension(pic);
+                    System.IO.File.Copy(pic, System.IO.Path.Combine(dir, name), true);
+                    html.Append("<img src=\"").Append(System.IO.Path.GetFileName(dir)).Append('/').Append(name).Append("\">");
+                }
+                System.IO.File.WriteAllText(FileName, html.Append("</body></html>").ToString());
+                return;
+            }
+            var o = new JObject
+            {
+                ["body"] = Save(Body), ["parts"] = new JArray(Parts.Select(Save)),
+                ["page"] = new JObject(typeof(PageSetup).GetProperties().Select(p => new JProperty(p.Name, p.GetValue(PageSetup)))), ["variables"] = new JArray(Variables.List.Select(v => new JArray(v.Name, v.Value)))
+            };
+            System.IO.File.WriteAllText(FileName, o.ToString());
+            if (Convert.ToInt32(FileFormat ?? 16) != 14) { Name = System.IO.Path.GetFileName(FileName); Path = System.IO.Path.GetDirectoryName(FileName); }
+        }
+
+        internal void Load(string file)
+        {
+            var o = JObject.Parse(System.IO.File.ReadAllText(file));
+            Load(Body, o["body"]);
+            foreach (var x in Parts.Zip(o["parts"], (st, j) => new { st, j })) Load(x.st, x.j);
+            foreach (var p in typeof(PageSetup).GetProperties()) p.SetValue(PageSetup, o["page"][p.Name].ToObject(p.PropertyType));
+            foreach (var v in o["variables"]) Variables.Add((string)v[0], (string)v[1]);
+        }
 
         /// <summary>What the host window shows: paragraphs and tables as plain text.</summary>
         public string Describe()
@@ -348,9 +490,13 @@ namespace OfficeHost.Word
     {
         readonly Application _app;
         public Documents(Application app) { _app = app; }
+        /// <summary>Add(path) opens a file the stand-in saved as a new document; Visible false keeps it out of the windows.</summary>
         public Document Add(object Template = null, object NewTemplate = null, object DocumentType = null, object Visible = null)
         {
-            return _app.NewDocument("Документ" + (List.Count + 1));
+            bool shown = Visible == null || (bool)ComObject.ConvertTo(Visible, typeof(bool));
+            var doc = new Document(_app, "Документ" + (List.Count + 1));
+            if (Template is string path) doc.Load(path);
+            return _app.Open(doc, shown);
         }
     }
 
@@ -364,17 +510,16 @@ namespace OfficeHost.Word
         readonly Dictionary<Document, Selection> _selections = new Dictionary<Document, Selection>();
         public Application() { Documents = new Documents(this); }
 
-        public Document NewDocument(string name)
+        internal Document Open(Document doc, bool shown = true)
         {
-            var doc = new Document(this, name);
             Documents.List.Add(doc);
             doc.Changed += () => OnContentChanged(doc);
-            OpenWindow(doc, name);
+            if (shown) OpenWindow(doc, doc.Name);
             return doc;
         }
         internal void Close(Document doc) { Documents.List.Remove(doc); CloseWindowOf(doc); }
         public double CentimetersToPoints(double cm) { return cm * 28.3464567; }
-        public override object NewContent() { return NewDocument("Документ" + (Documents.Count + 1)); }
+        public override object NewContent() { return Documents.Add(); }
         public override string Describe(object content) { return ((Document)content).Describe(); }
     }
 }

@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using DeepSeekAgent;
+using DeepSeekAgent.Tools;
+using Newtonsoft.Json.Linq;
+using OfficeHost;
+using Xunit;
+
+namespace TriWord.Tests
+{
+    /// <summary>The brand kit in the Word stand-in: profile, templates, the letterhead hooks, logo tools.</summary>
+    [Collection("office")]
+    public class BrandKitTests : IDisposable
+    {
+        readonly Session _s;
+        OfficeHost.Word.Application _app;
+        ToolRegistry _reg;
+
+        public BrandKitTests(Session s)
+        {
+            _s = s;
+            Directory.CreateDirectory(Brand.CacheDir);
+            using (var bmp = new System.Drawing.Bitmap(200, 100)) bmp.Save(Path.Combine(Brand.CacheDir, "logo.png"));
+            _app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            _reg = ToolRegistry.ForHost("Word", _app);
+        }
+
+        /// <summary>Other tests start without a kit.</summary>
+        public void Dispose()
+        {
+            File.Delete(Path.Combine(Brand.CacheDir, "brand.json"));
+            Brand.ClearLocalChanges();
+            Brand.InvalidateCache();
+        }
+
+        /// <summary>Tools run on the UI thread, as the pane runs them.</summary>
+        JObject Run(string tool, object args) { return JObject.Parse(_s.OnUi(() => _reg.Execute(tool, JObject.FromObject(args).ToString()))); }
+
+        OfficeHost.Word.HeaderFooter Header { get { return _app.ActiveDocument.Sections.Item(1).Headers(1); } }
+
+        /// <summary>A profile, then one Word template made from a document with a letterhead picture in its header.</summary>
+        void MakeKit()
+        {
+            var saved = Run("save_brand_profile", new { profile = new { organization = "Ромашка", fonts = new { heading = "Georgia", body = "Verdana" }, logo = "logo.png" } })["result"];
+            Assert.NotNull(saved["letterhead_error"]);
+            Assert.Equal("Ромашка", (string)Run("get_brand_profile", new { })["result"]["organization"]);
+            string logo = Brand.LogoPath.Replace("\\", "/");
+            Run("run_office_code", new { code = "var r = app.ActiveDocument.Sections(1).Headers(1).Range;\nvar s = r.InlineShapes.AddPicture(\"" + logo + "\", false, true, r).ConvertToShape();\ns.Name = \"TriWordLetterhead\";\napp.ActiveDocument.PageSetup.TopMargin = 90;" });
+            Assert.EndsWith(".dotx", (string)Run("save_as_template", new { file_name = "letter", template_name = "Письмо" })["result"]["saved_to"]);
+            Assert.Equal("Письмо", (string)Run("list_templates", new { })["result"]["templates"][0]["name"]);
+        }
+
+        void NewDocument() { _s.OnUi(() => _app.Documents.Add()); }
+
+        [Fact]
+        public void LetterheadComesBackAndCanBeRemoved()
+        {
+            MakeKit();
+            NewDocument();
+            Assert.Equal("Письмо", (string)Run("insert_text", new { text = "Письмо партнёру" })["auto_letterhead"]["applied"]);
+            Assert.Equal("TriWordLetterhead", Header.Shapes.Item(1).Name);
+            Assert.Equal(90, _app.ActiveDocument.PageSetup.TopMargin);
+
+            var restored = Run("run_office_code", new { code = "var h = app.ActiveDocument.Sections(1).Headers(1);\nh.Shapes(1).Delete();\napp.ActiveDocument.PageSetup.TopMargin = 20;" });
+            Assert.NotNull(restored["letterhead_restored"]["margins_note"]);
+            Assert.Equal(1, Header.Shapes.Count);
+            Assert.Equal(90, _app.ActiveDocument.PageSetup.TopMargin);
+            // Margins within one point of the letterhead's are left alone.
+            Assert.Null(Run("run_office_code", new { code = "app.ActiveDocument.PageSetup.TopMargin = 89.5;" })["letterhead_restored"]);
+
+            Assert.Equal(1, (int)Run("remove_letterhead", new { })["result"]["removed_shapes"]);
+            Assert.Null(Run("insert_text", new { text = "Без бланка\n" })["letterhead_restored"]);
+            Assert.Equal(0, Header.Shapes.Count);
+        }
+
+        [Fact]
+        public void AutoLetterheadOnlyInBlankDocumentsWithOneTemplate()
+        {
+            MakeKit();
+            Assert.Null(Run("insert_text", new { text = "Не пустой" })["auto_letterhead"]);
+            NewDocument();
+            _app.ActiveDocument.Variables.Add("TriWordNoLetterhead", "1");
+            Assert.Null(Run("insert_text", new { text = "Отказ" })["auto_letterhead"]);
+            Run("save_as_template", new { file_name = "second", template_name = "Второй" });
+            NewDocument();
+            Assert.Null(Run("insert_text", new { text = "Два бланка" })["auto_letterhead"]);
+        }
+
+        [Fact]
+        public void TemplateLogoStyleAndExtraction()
+        {
+            MakeKit();
+            var doc = _app.ActiveDocument;
+            Assert.Contains("новом окне", (string)Run("new_from_template", new { template_name = "Письмо" })["result"]["applied_to"]);
+            Assert.NotSame(doc, _app.ActiveDocument);
+            Assert.Equal(1, Header.Shapes.Count);
+            Run("insert_logo", new { width = 60 });
+            Assert.Contains("стили заголовков и текста", Run("apply_brand", new { })["result"]["applied"].ToString());
+            Assert.Equal(1, (int)Run("analyze_document_style", new { })["result"]["images_in_body"]);
+            var logo = Run("extract_logo", new { prefer = "body", save_as = "logo-copy.png" })["result"];
+            Assert.Equal(200, (int)logo["width_px"]);
+            Assert.True(File.Exists((string)logo["saved_to"]));
+        }
+    }
+}
