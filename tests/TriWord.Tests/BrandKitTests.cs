@@ -21,8 +21,14 @@ namespace TriWord.Tests
             _s = s;
             Directory.CreateDirectory(Brand.CacheDir);
             using (var bmp = new System.Drawing.Bitmap(200, 100)) bmp.Save(Path.Combine(Brand.CacheDir, "logo.png"));
-            _app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
-            _reg = ToolRegistry.ForHost("Word", _app);
+            _app = (OfficeHost.Word.Application)Open("Word");
+        }
+
+        OfficeApp Open(string host)
+        {
+            var app = _s.OnUi(() => { var a = Program.CreateApp(host); a.NewContent(); return a; });
+            _reg = ToolRegistry.ForHost(host, app);
+            return app;
         }
 
         /// <summary>Other tests start without a kit.</summary>
@@ -100,6 +106,45 @@ namespace TriWord.Tests
             var logo = Run("extract_logo", new { prefer = "body", save_as = "logo-copy.png" })["result"];
             Assert.Equal(200, (int)logo["width_px"]);
             Assert.True(File.Exists((string)logo["saved_to"]));
+        }
+
+        [Fact]
+        public void ExcelBrandAndTemplate()
+        {
+            var app = (OfficeHost.Excel.Application)Open("Excel");
+            Run("save_brand_profile", new { profile = new { organization = "Ромашка", fonts = new { heading = "Georgia", body = "Verdana", bodySize = 10 }, logo = "logo.png" } });
+            Run("insert_logo", new { width = 100 });
+            Assert.Equal(50, app.ActiveSheet.Shapes.Item(1).Height);
+            Run("apply_brand", new { });
+            Assert.Equal("Verdana", (string)Run("analyze_document_style", new { })["result"]["normal_style"]["font"]);
+            Run("write_range", new { start_cell = "A1", values = new[] { new[] { "Бланк отчёта" } } });
+            Assert.EndsWith(".xltx", (string)Run("save_as_template", new { file_name = "report", template_name = "Отчёт" })["result"]["saved_to"]);
+            var first = app.ActiveWorkbook;
+            Run("new_from_template", new { template_name = "Отчёт" });
+            Assert.NotSame(first, app.ActiveWorkbook);
+            Assert.Equal("Бланк отчёта", app.ActiveSheet.Range("A1").Value2);
+            Assert.Equal(10, app.ActiveWorkbook.Normal.Font.Size);
+        }
+
+        [Fact]
+        public void PowerPointBrandAndTemplate()
+        {
+            var app = (OfficeHost.PowerPoint.Application)Open("PowerPoint");
+            Run("save_brand_profile", new { profile = new { organization = "Ромашка", colors = new { primary = "#112233", text = "#222222" }, fonts = new { heading = "Georgia", body = "Verdana" }, logo = "logo.png" } });
+            Run("add_slide", new { title = "Обзор", bullets = new[] { "Пункт" } });
+            Run("insert_logo", new { slide_index = 1 });
+            Assert.Contains(app.ActivePresentation.Slides.Item(1).Shapes.List, s => s.Type == 13);
+            Run("apply_brand", new { });
+            Run("apply_brand", new { });
+            var master = app.ActivePresentation.SlideMaster;
+            Assert.Equal(0x332211, master.Theme.ThemeColorScheme.Colors(5).RGB);
+            Assert.Single(master.Shapes.List, s => s.Name == "DeepSeekBrandLogo");
+            Assert.Equal("Georgia", app.ActivePresentation.Slides.Item(1).Shapes.Title.TextFrame.TextRange.Font.Name);
+            Assert.Equal("Verdana", (string)Run("analyze_document_style", new { })["result"]["theme_fonts"]["minor"]);
+            Assert.EndsWith(".potx", (string)Run("save_as_template", new { file_name = "deck", template_name = "Доклад" })["result"]["saved_to"]);
+            Run("new_from_template", new { template_name = "Доклад" });
+            Assert.Equal("Georgia", app.ActivePresentation.SlideMaster.Theme.ThemeFontScheme.MajorFont.Item(1).Name);
+            Assert.Single(app.ActivePresentation.SlideMaster.Shapes.List, s => s.Name == "DeepSeekBrandLogo");
         }
     }
 }

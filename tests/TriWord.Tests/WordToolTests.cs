@@ -36,6 +36,29 @@ namespace TriWord.Tests
         }
 
         [Fact]
+        public void LayoutRulesCodeAndDownload()
+        {
+            var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            var reg = ToolRegistry.ForHost("Word", app);
+            app.ActiveDocument.PageSetup.LeftMargin = 20;
+            Assert.Contains("[margins]", Run(reg, "insert_text", new { text = "Служебная записка" })["layout_warnings"].ToString());
+            Assert.Contains("[margins]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
+            Run(reg, "set_format_rules", new { disable = new[] { "margins" } });
+            Assert.DoesNotContain("[margins]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
+            Run(reg, "set_format_rules", new { restore = new[] { "all" } });
+            Assert.Contains("[margins]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
+
+            var code = Run(reg, "run_office_code", new { code = "var d = app.ActiveDocument;\nd.Content.InsertAfter(\"Добавлено\");\nreturn d.Paragraphs.Count.ToString();" });
+            Assert.Equal("2", (string)code["result"]["output"]);
+            Assert.Contains("строка 2", (string)Run(reg, "run_office_code", new { code = "var d = 1;\nd.Nope();" })["error"]);
+
+            Directory.CreateDirectory(Path.Combine(_s.PortalData, "update"));
+            File.WriteAllText(Path.Combine(_s.PortalData, "update", "pic.txt"), "картинка");
+            string path = (string)Run(reg, "download_file", new { url = _s.ApiRoot + "/update/pic.txt" })["result"]["path"];
+            Assert.Equal("картинка", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void HtmlExportAndImport()
         {
             var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
