@@ -26,7 +26,7 @@ namespace TriWord.Tests
 
         OfficeApp Open(string host)
         {
-            var app = _s.OnUi(() => { var a = Program.CreateApp(host); a.NewContent(); return a; });
+            var app = _s.NewApp<OfficeApp>(host);
             _reg = ToolRegistry.ForHost(host, app);
             return app;
         }

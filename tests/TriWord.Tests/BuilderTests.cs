@@ -18,7 +18,7 @@ namespace TriWord.Tests
         /// <summary>Runs the builder from the given host and returns what the new window shows.</summary>
         object Build(string fromHost, string tool, string argName, object json)
         {
-            var app = _s.OnUi(() => { var a = Program.CreateApp(fromHost); a.NewContent(); return a; });
+            var app = _s.NewApp<OfficeApp>(fromHost);
             var opened = new List<HostWindow>();
             Action<HostWindow> seen = opened.Add;
             OfficeApp.WindowOpened += seen;

@@ -14,14 +14,13 @@ namespace TriWord.Tests
         readonly Session _s;
         public ExcelToolTests(Session s) { _s = s; }
 
-        static JObject Run(ToolRegistry reg, string tool, object args) { return JObject.Parse(reg.Execute(tool, JObject.FromObject(args).ToString())); }
+        static JObject Run(ToolRegistry reg, string tool, object args) { return Session.Run(reg, tool, args); }
 
-        OfficeHost.Excel.Application NewExcel() { return _s.OnUi(() => { var a = (OfficeHost.Excel.Application)Program.CreateApp("Excel"); a.NewContent(); return a; }); }
 
         [Fact]
         public void WriteReadFormatSortTableChart()
         {
-            var app = NewExcel();
+            var app = _s.NewApp<OfficeHost.Excel.Application>("Excel");
             var reg = ToolRegistry.ForHost("Excel", app);
             var rows = new object[] { new object[] { "Товар", "Сумма" }, new object[] { "Б", 30 }, new object[] { "А" }, new object[] { "В", 20.5 }, new object[] { "Итого", "=SUM(B2:B4)" } };
             Assert.Equal("A1:B5", (string)Run(reg, "write_range", new { start_cell = "A1", values = rows })["result"]["written_range"]);
@@ -57,7 +56,7 @@ namespace TriWord.Tests
         [Fact]
         public void LayoutCheckAndWarnings()
         {
-            var app = NewExcel();
+            var app = _s.NewApp<OfficeHost.Excel.Application>("Excel");
             var reg = ToolRegistry.ForHost("Excel", app);
             var wide = Enumerable.Range(0, 14).Select(i => (object)("Длинный заголовок " + i)).ToArray();
             var warned = Run(reg, "write_range", new { start_cell = "A1", values = new[] { wide, wide } });
@@ -71,7 +70,7 @@ namespace TriWord.Tests
         [Fact]
         public void ExportsTheSheetAsHtml()
         {
-            var app = NewExcel();
+            var app = _s.NewApp<OfficeHost.Excel.Application>("Excel");
             DeepSeekAgent.Globals.Instances.Connect("Excel", app);
             var reg = ToolRegistry.ForHost("Excel", app);
             Run(reg, "write_range", new { start_cell = "A1", values = new[] { new object[] { "Месяц", "Выручка" }, new object[] { "Январь", 120 } } });

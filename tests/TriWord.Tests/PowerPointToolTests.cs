@@ -14,14 +14,13 @@ namespace TriWord.Tests
         readonly Session _s;
         public PowerPointToolTests(Session s) { _s = s; }
 
-        static JObject Run(ToolRegistry reg, string tool, object args) { return JObject.Parse(reg.Execute(tool, JObject.FromObject(args).ToString())); }
+        static JObject Run(ToolRegistry reg, string tool, object args) { return Session.Run(reg, tool, args); }
 
-        OfficeHost.PowerPoint.Application NewPowerPoint() { return _s.OnUi(() => { var a = (OfficeHost.PowerPoint.Application)Program.CreateApp("PowerPoint"); a.NewContent(); return a; }); }
 
         [Fact]
         public void SlidesTextTablesNotesAndOutline()
         {
-            var app = NewPowerPoint();
+            var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
             var reg = ToolRegistry.ForHost("PowerPoint", app);
             Assert.Equal(1, (int)Run(reg, "add_slide", new { title = "План", bullets = new[] { "Первый", "Второй" } })["result"]["slide_index"]);
             Run(reg, "add_slide", new { title = "Пустой", layout = "title_only", bullets = new[] { "В рамке" } });
@@ -44,7 +43,7 @@ namespace TriWord.Tests
         [Fact]
         public void LayoutCheckFindsEachFault()
         {
-            var app = NewPowerPoint();
+            var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
             var reg = ToolRegistry.ForHost("PowerPoint", app);
             Run(reg, "add_slide", new { title = "Заголовок", bullets = Enumerable.Repeat("Очень длинная строка текста, которая занимает место", 40).ToArray() });
             var shapes = app.ActivePresentation.Slides.Item(1).Shapes;
@@ -62,7 +61,7 @@ namespace TriWord.Tests
         [Fact]
         public void ExportsSlideTextsAndChartData()
         {
-            var app = NewPowerPoint();
+            var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
             DeepSeekAgent.Globals.Instances.Connect("PowerPoint", app);
             var reg = ToolRegistry.ForHost("PowerPoint", app);
             Run(reg, "add_slide", new { title = "Выручка", bullets = new[] { "Рост по кварталам" } });

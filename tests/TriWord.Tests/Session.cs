@@ -54,6 +54,12 @@ namespace TriWord.Tests
         }
 
         public T OnUi<T>(Func<T> f) { return (T)_ui.Invoke(f); }
+
+        /// <summary>A stand-in application with one document, without the add-in.</summary>
+        public T NewApp<T>(string appName) where T : OfficeApp { return OnUi(() => { var a = Program.CreateApp(appName); a.NewContent(); return (T)a; }); }
+
+        /// <summary>A tool through the registry as the add-in joins it; the answer parsed.</summary>
+        public static JObject Run(DeepSeekAgent.Tools.ToolRegistry reg, string tool, object args) { return JObject.Parse(reg.Execute(tool, JObject.FromObject(args).ToString())); }
         public void OnUi(Action a) { _ui.Invoke(a); }
 
         /// <summary>Office's part for one application: the add-in connected, its pane open.</summary>

@@ -14,12 +14,12 @@ namespace TriWord.Tests
         readonly Session _s;
         public WordToolTests(Session s) { _s = s; }
 
-        static JObject Run(ToolRegistry reg, string tool, object args) { return JObject.Parse(reg.Execute(tool, JObject.FromObject(args).ToString())); }
+        static JObject Run(ToolRegistry reg, string tool, object args) { return Session.Run(reg, tool, args); }
 
         [Fact]
         public void InsertReplaceTableStyleAndOutline()
         {
-            var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            var app = _s.NewApp<OfficeHost.Word.Application>("Word");
             var reg = ToolRegistry.ForHost("Word", app);
             Run(reg, "insert_text", new { text = "Отчёт", style = "h1" });
             Run(reg, "insert_text", new { text = "Текст отчёта" });
@@ -38,7 +38,7 @@ namespace TriWord.Tests
         [Fact]
         public void LayoutRulesCodeAndDownload()
         {
-            var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            var app = _s.NewApp<OfficeHost.Word.Application>("Word");
             var reg = ToolRegistry.ForHost("Word", app);
             app.ActiveDocument.PageSetup.LeftMargin = 20;
             Assert.Contains("[margins]", Run(reg, "insert_text", new { text = "Служебная записка" })["layout_warnings"].ToString());
@@ -61,7 +61,7 @@ namespace TriWord.Tests
         [Fact]
         public void HtmlExportAndImport()
         {
-            var app = _s.OnUi(() => { var a = (OfficeHost.Word.Application)Program.CreateApp("Word"); a.NewContent(); return a; });
+            var app = _s.NewApp<OfficeHost.Word.Application>("Word");
             var connect = new DeepSeekAgent.Connect();
             System.Array custom = new object[0];
             connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
