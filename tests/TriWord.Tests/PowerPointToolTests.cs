@@ -59,6 +59,23 @@ namespace TriWord.Tests
         }
 
         [Fact]
+        public void LayoutCheckThresholds()
+        {
+            var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
+            var reg = ToolRegistry.ForHost("PowerPoint", app);
+            Run(reg, "add_slide", new { title = "Почти середина", layout = "title_only" });
+            var shapes = app.ActivePresentation.Slides.Item(1).Shapes;
+            shapes.Title.Top = 180;
+            shapes.AddShape(1, 760, 400, 200.5, 40);
+            var small = shapes.AddTextbox(1, 600, 300, 200, 40);
+            small.TextFrame.TextRange.Text = "Мелко";
+            small.TextFrame.TextRange.Font.Size = 12;
+            var near = shapes.AddTextbox(1, 395, 300, 220, 40);
+            near.TextFrame.TextRange.Text = "Рядом";
+            Assert.Empty(Run(reg, "check_layout", new { })["result"]["problems"]);
+        }
+
+        [Fact]
         public void ExportsSlideTextsAndChartData()
         {
             var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
