@@ -48,8 +48,13 @@ namespace TriWord.Tests
             Run(reg, "set_format_rules", new { restore = new[] { "all" } });
             Assert.Contains("[margins]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
 
-            var code = Run(reg, "run_office_code", new { code = "var d = app.ActiveDocument;\nd.Content.InsertAfter(\"Добавлено\");\nreturn d.Paragraphs.Count.ToString();" });
+            Run(reg, "insert_text", new { text = new string('т', 80) });
+            Assert.Contains("[align]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
+            var code = Run(reg, "run_office_code", new { code = "var d = app.ActiveDocument;\nforeach (var p in d.Paragraphs) { p.Alignment = 3; p.FirstLineIndent = 35.43; }\nreturn d.Paragraphs.Count.ToString();" });
             Assert.Equal("2", (string)code["result"]["output"]);
+            var problems = Run(reg, "check_layout", new { })["result"]["problems"].ToString();
+            Assert.DoesNotContain("[align]", problems);
+            Assert.DoesNotContain("[indent]", problems);
             Assert.Contains("строка 2", (string)Run(reg, "run_office_code", new { code = "var d = 1;\nd.Nope();" })["error"]);
 
             Directory.CreateDirectory(Path.Combine(_s.PortalData, "update"));

@@ -15,6 +15,8 @@ namespace OfficeHost.Word
         public string FontName = "Times New Roman";
         public double FontSize = 12;
         public bool Bold;
+        public int Alignment, LineSpacingRule;
+        public double FirstLineIndent, SpaceAfter, LineSpacing = 12;
         public ParaFormat Clone() { return (ParaFormat)MemberwiseClone(); }
     }
 
@@ -95,12 +97,18 @@ namespace OfficeHost.Word
         public int Color { get; set; }
     }
 
+    /// <summary>The paragraph format of the paragraphs a range touches, kept at their marks.</summary>
     public class ParagraphFormat : ComObject
     {
-        public int Alignment { get; set; }
-        public double FirstLineIndent { get; set; }
-        public double SpaceAfter { get; set; }
-        public double LineSpacing { get; set; } = 12;
+        readonly Story _story; readonly int _start, _end;
+        readonly ParaFormat _own = new ParaFormat();
+        public ParagraphFormat(Story story, int start, int end) { _story = story; _start = start; _end = end; }
+        IEnumerable<ParaFormat> Targets { get { return _story == null ? new[] { _own } : _story.MarksIn(_start, _end); } }
+        public int Alignment { get { return Targets.First().Alignment; } set { foreach (var f in Targets) f.Alignment = value; } }
+        public double FirstLineIndent { get { return Targets.First().FirstLineIndent; } set { foreach (var f in Targets) f.FirstLineIndent = value; } }
+        public double SpaceAfter { get { return Targets.First().SpaceAfter; } set { foreach (var f in Targets) f.SpaceAfter = value; } }
+        public double LineSpacing { get { return Targets.First().LineSpacing; } set { foreach (var f in Targets) f.LineSpacing = value; } }
+        public int LineSpacingRule { get { return Targets.First().LineSpacingRule; } set { foreach (var f in Targets) f.LineSpacingRule = value; } }
     }
 
     public class Find : ComObject
@@ -195,7 +203,7 @@ namespace OfficeHost.Word
         }
 
         public Font Font { get { return new Font(Story, Start, End); } }
-        public ParagraphFormat ParagraphFormat { get; } = new ParagraphFormat();
+        public ParagraphFormat ParagraphFormat { get { return new ParagraphFormat(Story, Start, End); } }
         public Find Find { get { return new Find(this); } }
         public ComList<Paragraph> Paragraphs
         { get { var l = new ComList<Paragraph>(); l.List.AddRange(Story.Paragraphs().Where(p => p.End > Start && p.Start < Math.Max(End, Start + 1)).Select(p => new Paragraph(p))); return l; } }
@@ -243,6 +251,10 @@ namespace OfficeHost.Word
         public Range Range { get; }
         public Paragraph(Range range) { Range = range; }
         public object Style { get { return Range.Style; } set { Range.Style = value; } }
+        public int Alignment { get { return Range.ParagraphFormat.Alignment; } set { Range.ParagraphFormat.Alignment = value; } }
+        public double FirstLineIndent { get { return Range.ParagraphFormat.FirstLineIndent; } set { Range.ParagraphFormat.FirstLineIndent = value; } }
+        public int LineSpacingRule { get { return Range.ParagraphFormat.LineSpacingRule; } set { Range.ParagraphFormat.LineSpacingRule = value; } }
+        public double LineSpacing { get { return Range.ParagraphFormat.LineSpacing; } set { Range.ParagraphFormat.LineSpacing = value; } }
     }
 
     public class Cell : ComObject
@@ -472,7 +484,7 @@ namespace OfficeHost.Word
         readonly Document _doc;
         public Selection(Document doc) { _doc = doc; }
         public Font Font { get; } = new Font(null, 0, 0);
-        public ParagraphFormat ParagraphFormat { get; } = new ParagraphFormat();
+        public ParagraphFormat ParagraphFormat { get; } = new ParagraphFormat(null, 0, 0);
         int Pos { get { return _doc.Body.Text.Length - 1; } }
         public Range Range { get { return new Range(_doc.Body, Pos, Pos); } }
         public void EndKey(object Unit = null, object Extend = null) { }
@@ -483,6 +495,7 @@ namespace OfficeHost.Word
             _doc.Body.Replace(at, at, Text);
             var typed = new Range(_doc.Body, at, at + Text.Length).Font;
             typed.Name = Font.Name; typed.Size = Font.Size; typed.Bold = Font.Bold; typed.Color = Font.Color;
+            new Range(_doc.Body, at, at + Text.Length).ParagraphFormat.SpaceAfter = ParagraphFormat.SpaceAfter;
         }
     }
 
