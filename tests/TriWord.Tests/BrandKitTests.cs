@@ -101,8 +101,12 @@ namespace TriWord.Tests
             Assert.NotSame(doc, _app.ActiveDocument);
             Assert.Equal(1, Header.Shapes.Count);
             Run("insert_logo", new { width = 60 });
+            Run("insert_text", new { text = "Текст письма" });
             Assert.Contains("стили заголовков и текста", Run("apply_brand", new { })["result"]["applied"].ToString());
-            Assert.Equal(1, (int)Run("analyze_document_style", new { })["result"]["images_in_body"]);
+            var style = Run("analyze_document_style", new { })["result"];
+            Assert.Equal(1, (int)style["images_in_body"]);
+            Assert.Equal("Verdana", (string)style["styles"]["normal"]["font"]);
+            Assert.Equal("Verdana", _app.ActiveDocument.Paragraphs.List.Find(p => p.Range.Text.StartsWith("Текст")).Range.Font.Name);
             var logo = Run("extract_logo", new { prefer = "body", save_as = "logo-copy.png" })["result"];
             Assert.Equal(200, (int)logo["width_px"]);
             Assert.True(File.Exists((string)logo["saved_to"]));

@@ -64,7 +64,7 @@ namespace TriWord.Tests
             });
             var paragraphs = doc.Body.Paragraphs().Select(p => p.Text.TrimEnd('\r')).ToList();
             Assert.Equal(new[] { "Отчёт", "Вступление.", "•\tодин", "•\tдва" }, paragraphs.Take(4));
-            Assert.True(doc.Range(0, 5).Font.Bold);
+            Assert.Equal(-1, doc.Range(0, 5).Font.Bold);
             Assert.Contains("| Имя | Итог |", doc.Describe());
         }
 

@@ -15,7 +15,7 @@ namespace OfficeHost.Word
         public string FontName = "Times New Roman";
         public double FontSize = 12;
         public bool Bold;
-        public int Alignment, LineSpacingRule;
+        public int Color, Alignment, LineSpacingRule;
         public double FirstLineIndent, SpaceAfter, LineSpacing = 12;
         public ParaFormat Clone() { return (ParaFormat)MemberwiseClone(); }
     }
@@ -66,7 +66,9 @@ namespace OfficeHost.Word
     {
         public string NameLocal { get; set; }
         public Font Font { get; }
-        public Style(string name) { NameLocal = name; Font = new Font(null, 0, 0); }
+        public ParagraphFormat ParagraphFormat { get; }
+        /// <summary>With the body, the style's font and paragraph format reach every paragraph of that style.</summary>
+        public Style(string name, Story body = null) { NameLocal = name; Font = new Font(body, 0, 0, name); ParagraphFormat = new ParagraphFormat(body, 0, 0, name); }
 
         public static string BuiltInName(object id)
         {
@@ -85,30 +87,42 @@ namespace OfficeHost.Word
         }
     }
 
-    public class Font : ComObject
+    /// <summary>Formats kept at paragraph marks: of the paragraphs a range touches, or of one style (with the style's own).</summary>
+    public abstract class MarkFormat : ComObject
     {
-        readonly Story _story; readonly int _start, _end;
-        ParaFormat _own = new ParaFormat();
-        public Font(Story story, int start, int end) { _story = story; _start = start; _end = end; }
-        IEnumerable<ParaFormat> Targets { get { return _story == null ? new[] { _own } : _story.MarksIn(_start, _end); } }
-        public string Name { get { return Targets.First().FontName; } set { foreach (var f in Targets) f.FontName = value; } }
-        public double Size { get { return Targets.First().FontSize; } set { foreach (var f in Targets) f.FontSize = value; } }
-        public bool Bold { get { return Targets.First().Bold; } set { foreach (var f in Targets) f.Bold = value; } }
-        public int Color { get; set; }
+        readonly Story _story; readonly int _start, _end; readonly string _style;
+        readonly ParaFormat _own = new ParaFormat();
+        protected MarkFormat(Story story, int start, int end, string style) { _story = story; _start = start; _end = end; _style = style; }
+        IEnumerable<ParaFormat> Targets
+        {
+            get
+            {
+                if (_story == null) return new[] { _own };
+                if (_style != null) return new[] { _own }.Concat(_story.Paragraphs().Select(p => _story.Formats[p.End - 1]).Where(f => Equals(f.Style, _style)));
+                return _story.MarksIn(_start, _end);
+            }
+        }
+        protected T Get<T>(Func<ParaFormat, T> read) { return read(Targets.First()); }
+        protected void Set(Action<ParaFormat> write) { foreach (var f in Targets.ToList()) write(f); }
     }
 
-    /// <summary>The paragraph format of the paragraphs a range touches, kept at their marks.</summary>
-    public class ParagraphFormat : ComObject
+    public class Font : MarkFormat
     {
-        readonly Story _story; readonly int _start, _end;
-        readonly ParaFormat _own = new ParaFormat();
-        public ParagraphFormat(Story story, int start, int end) { _story = story; _start = start; _end = end; }
-        IEnumerable<ParaFormat> Targets { get { return _story == null ? new[] { _own } : _story.MarksIn(_start, _end); } }
-        public int Alignment { get { return Targets.First().Alignment; } set { foreach (var f in Targets) f.Alignment = value; } }
-        public double FirstLineIndent { get { return Targets.First().FirstLineIndent; } set { foreach (var f in Targets) f.FirstLineIndent = value; } }
-        public double SpaceAfter { get { return Targets.First().SpaceAfter; } set { foreach (var f in Targets) f.SpaceAfter = value; } }
-        public double LineSpacing { get { return Targets.First().LineSpacing; } set { foreach (var f in Targets) f.LineSpacing = value; } }
-        public int LineSpacingRule { get { return Targets.First().LineSpacingRule; } set { foreach (var f in Targets) f.LineSpacingRule = value; } }
+        public Font(Story story, int start, int end, string style = null) : base(story, start, end, style) { }
+        public string Name { get { return Get(f => f.FontName); } set { Set(f => f.FontName = value); } }
+        public double Size { get { return Get(f => f.FontSize); } set { Set(f => f.FontSize = value); } }
+        public int Bold { get { return Get(f => f.Bold) ? -1 : 0; } set { Set(f => f.Bold = value != 0); } }
+        public int Color { get { return Get(f => f.Color); } set { Set(f => f.Color = value); } }
+    }
+
+    public class ParagraphFormat : MarkFormat
+    {
+        public ParagraphFormat(Story story, int start, int end, string style = null) : base(story, start, end, style) { }
+        public int Alignment { get { return Get(f => f.Alignment); } set { Set(f => f.Alignment = value); } }
+        public double FirstLineIndent { get { return Get(f => f.FirstLineIndent); } set { Set(f => f.FirstLineIndent = value); } }
+        public double SpaceAfter { get { return Get(f => f.SpaceAfter); } set { Set(f => f.SpaceAfter = value); } }
+        public double LineSpacing { get { return Get(f => f.LineSpacing); } set { Set(f => f.LineSpacing = value); } }
+        public int LineSpacingRule { get { return Get(f => f.LineSpacingRule); } set { Set(f => f.LineSpacingRule = value); } }
     }
 
     public class Find : ComObject
@@ -282,7 +296,7 @@ namespace OfficeHost.Word
     {
         readonly Story[] _cells;
         public RowFont(Story[] cells) { _cells = cells; }
-        public bool Bold { get { return _cells[0].Formats[0].Bold; } set { foreach (var c in _cells) foreach (var f in c.Formats) f.Bold = value; } }
+        public int Bold { get { return _cells[0].Formats[0].Bold ? -1 : 0; } set { foreach (var c in _cells) foreach (var f in c.Formats) f.Bold = value != 0; } }
     }
 
     public class Borders : ComObject
@@ -405,7 +419,12 @@ namespace OfficeHost.Word
         public Range Range(int Start = 0, int End = -1) { return new Range(Body, Start, End < 0 ? Body.Text.Length : End); }
         public Range Content { get { return Range(0, Body.Text.Length); } }
         public ComList<Paragraph> Paragraphs { get { return Content.Paragraphs; } }
-        public Style Styles(object id) { return new Style(Word.Style.BuiltInName(id)); }
+        readonly Dictionary<string, Style> _styles = new Dictionary<string, Style>();
+        public Style Styles(object id)
+        {
+            string name = Word.Style.BuiltInName(id);
+            return _styles.TryGetValue(name, out var s) ? s : _styles[name] = new Style(name, Body);
+        }
         public void Activate() { App.Activate(this); }
         public void Close(object SaveChanges = null) { App.Close(this); }
         public void UpdateStyles() { }
