@@ -90,6 +90,10 @@ namespace TriWord.Tests
             Run("save_as_template", new { file_name = "second", template_name = "Второй" });
             NewDocument();
             Assert.Null(Run("insert_text", new { text = "Два бланка" })["auto_letterhead"]);
+            // Chosen by hand, a template goes into the blank document in place.
+            NewDocument();
+            Assert.Contains("текущий пустой", (string)Run("new_from_template", new { template_name = "Письмо" })["result"]["applied_to"]);
+            Assert.Equal(1, Header.Shapes.Count);
         }
 
         [Fact]
