@@ -50,11 +50,15 @@ namespace OfficeHost
             if (w != null) Program.OnUi(w.Close);
         }
 
-        protected void OnContentChanged(object content)
+        /// <summary>A document, workbook or presentation joins its list, in a window of its own when shown.</summary>
+        protected T Open<T>(ComList<T> list, T content, string caption, bool shown = true)
         {
-            var w = Windows.FirstOrDefault(x => x.Content == content);
-            if (w != null) w.Refresh(Describe(content));
+            list.List.Add(content);
+            if (shown) OpenWindow(content, caption);
+            return content;
         }
+
+        protected void Close<T>(ComList<T> list, T content) { list.List.Remove(content); CloseWindowOf(content); }
     }
 
     /// <summary>A document window: the ribbon row, a read-only view of the content, the task panes.</summary>
@@ -72,7 +76,7 @@ namespace OfficeHost
             Controls.Add(Ribbon);
             CreateControl();
             _view.Text = app.Describe(content);
-            // Slide and cell texts change without an event: the view follows once a second.
+            // The model has no change events: the view follows the content once a second.
             var timer = new Timer { Interval = 1000, Enabled = true };
             timer.Tick += (s, e) => { try { Refresh(app.Describe(content)); } catch (InvalidOperationException) { } };
             FormClosed += (s, e) => timer.Dispose();

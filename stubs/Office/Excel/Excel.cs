@@ -132,7 +132,7 @@ namespace OfficeHost.Excel
                 return Sheet.Grid.Keys.Where(k => k.Item1 >= R1 && k.Item1 <= R2 && k.Item2 >= C1 && k.Item2 <= C2).ToList();
             return from r in Enumerable.Range(R1, R2 - R1 + 1) from c in Enumerable.Range(C1, C2 - C1 + 1) select (r, c);
         }
-        internal void Set(Action<Cell> change) { foreach (var k in Each()) change(Sheet.Make(k.r, k.c)); Sheet.Book.Touch(); }
+        internal void Set(Action<Cell> change) { foreach (var k in Each()) change(Sheet.Make(k.r, k.c)); }
         Cell First { get { return Sheet.At(R1, C1) ?? new Cell(); } }
 
         public string Address(object RowAbsolute = null, object ColumnAbsolute = null)
@@ -196,7 +196,6 @@ namespace OfficeHost.Excel
                     int i = r - R1 + r0, j = c - C1 + c0;
                     Put(Sheet.Make(r, c), i <= arr.GetUpperBound(0) && j <= arr.GetUpperBound(1) ? arr.GetValue(i, j) : "#Н/Д");
                 }
-            Sheet.Book.Touch();
         }
 
         static void Put(Cell cell, object v)
@@ -252,7 +251,6 @@ namespace OfficeHost.Excel
             for (int i = 0; i < filled.Count; i++)
                 for (int c = C1; c <= C2; c++)
                     if (filled[i][c - C1] == null) Sheet.Grid.Remove((first + i, c)); else Sheet.Grid[(first + i, c)] = filled[i][c - C1];
-            Sheet.Book.Touch();
         }
 
         /// <summary>Numbers before text, text without case.</summary>
@@ -361,7 +359,6 @@ namespace OfficeHost.Excel
             var ws = new Worksheet(_book, "Лист" + n);
             List.Insert(Math.Max(0, at), ws);
             _book.ActiveSheet = ws;
-            _book.Touch();
             return ws;
         }
     }
@@ -373,7 +370,6 @@ namespace OfficeHost.Excel
         public string Name { get; set; }
         public Sheets Worksheets { get; }
         public Worksheet ActiveSheet { get; set; }
-        public event Action Changed;
         public Workbook(Application app, string name)
         {
             _app = app; Name = name; Worksheets = new Sheets(this);
@@ -383,7 +379,6 @@ namespace OfficeHost.Excel
         public NamedStyle Normal { get { return _styles["Normal"]; } }
         public double NormalFontSize { get { return Normal.Font.Size; } }
         public NamedStyle Styles(string name) { return _styles.TryGetValue(name, out var s) ? s : throw new COMException("Нет стиля «" + name + "»."); }
-        public void Touch() { Changed?.Invoke(); }
         public void Close(object SaveChanges = null) { _app?.Close(this); }
 
         /// <summary>The stand-in's own file: sheets, cells and column widths as JSON.</summary>
@@ -444,14 +439,8 @@ namespace OfficeHost.Excel
         public string StandardFont { get; set; } = "Calibri";
         public Application() { Workbooks = new Workbooks(this); }
 
-        internal Workbook Open(Workbook wb)
-        {
-            Workbooks.List.Add(wb);
-            wb.Changed += () => OnContentChanged(wb);
-            OpenWindow(wb, wb.Name);
-            return wb;
-        }
-        internal void Close(Workbook wb) { Workbooks.List.Remove(wb); CloseWindowOf(wb); }
+        internal Workbook Open(Workbook wb) { return Open(Workbooks, wb, wb.Name); }
+        internal void Close(Workbook wb) { Close(Workbooks, wb); }
         public override object NewContent() { return Workbooks.Add(); }
         public override string Describe(object content) { return ((Workbook)content).Describe(); }
     }

@@ -68,7 +68,7 @@ namespace OfficeHost.PowerPoint
         }
         public int SlideIndex { get { return _pres.Slides.List.IndexOf(this) + 1; } }
         public void Select() { }
-        public void Delete() { _pres.Slides.List.Remove(this); _pres.Touch(); }
+        public void Delete() { _pres.Slides.List.Remove(this); }
     }
 
     public class Slides : ComList<Slide>
@@ -86,7 +86,6 @@ namespace OfficeHost.PowerPoint
             if (Index < 1 || Index > List.Count + 1) throw new COMException("Slides.Add: индекс " + Index + " вне диапазона.");
             var s = new Slide(_pres, Layout);
             List.Insert(Index - 1, s);
-            _pres.Touch();
             return s;
         }
     }
@@ -177,10 +176,8 @@ namespace OfficeHost.PowerPoint
         public Slides Slides { get; }
         public SlideSize PageSetup { get; } = new SlideSize();
         public Master SlideMaster { get; private set; } = new Master();
-        public event Action Changed;
         public Presentation(Application app, string name) { _app = app; Name = name; Slides = new Slides(this); }
 
-        public void Touch() { Changed?.Invoke(); }
         public void Close() { _app.Close(this); }
 
         /// <summary>Takes the master (theme, fonts, master shapes) of a presentation file the stand-in saved.</summary>
@@ -190,7 +187,6 @@ namespace OfficeHost.PowerPoint
             from.Load(FileName);
             SlideMaster = from.SlideMaster;
             foreach (var s in Slides.List) SlideMaster.Style(s.Shapes);
-            Touch();
         }
 
         static JObject Save(Shape s)
@@ -290,14 +286,8 @@ namespace OfficeHost.PowerPoint
         public Presentation ActivePresentation { get { return (Presentation)ActiveContent; } }
         public Application() { Presentations = new Presentations(this); }
 
-        internal Presentation Open(Presentation p)
-        {
-            Presentations.List.Add(p);
-            p.Changed += () => OnContentChanged(p);
-            OpenWindow(p, p.Name);
-            return p;
-        }
-        internal void Close(Presentation p) { Presentations.List.Remove(p); CloseWindowOf(p); }
+        internal Presentation Open(Presentation p) { return Open(Presentations, p, p.Name); }
+        internal void Close(Presentation p) { Close(Presentations, p); }
         public override object NewContent() { return Presentations.Add(); }
         public override string Describe(object content) { return ((Presentation)content).Describe(); }
     }

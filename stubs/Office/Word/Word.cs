@@ -27,7 +27,6 @@ namespace OfficeHost.Word
         /// <summary>Floating shapes anchored in the story, and inline pictures at their offsets.</summary>
         public readonly ComList<Shape> Shapes = new ComList<Shape>();
         public readonly List<InlineShape> Inline = new List<InlineShape>();
-        public event Action Changed;
 
         public void Replace(int start, int end, string text)
         {
@@ -38,7 +37,6 @@ namespace OfficeHost.Word
             Formats.RemoveRange(start, end - start);
             Formats.InsertRange(start, text.Select(c => c == '\r' ? fmt.Clone() : fmt));
             if (Text.Length == 0 || !Text.EndsWith("\r")) { Text += "\r"; Formats.Add(fmt.Clone()); }
-            Changed?.Invoke();
         }
 
         /// <summary>Paragraph ranges: each ends after its mark.</summary>
@@ -320,13 +318,10 @@ namespace OfficeHost.Word
 
     public class Tables : ComList<Table>
     {
-        readonly Document _doc;
-        public Tables(Document doc) { _doc = doc; }
         public Table Add(object Range, int NumRows, int NumColumns)
         {
             var t = new Table(NumRows, NumColumns);
             List.Add(t);
-            _doc.Touch();
             return t;
         }
     }
@@ -399,23 +394,20 @@ namespace OfficeHost.Word
         public string Name { get; set; }
         public string Path { get; set; } = "";
         public string FullName { get { return Path.Length == 0 ? Name : System.IO.Path.Combine(Path, Name); } }
-        public Tables Tables { get; }
+        public Tables Tables { get; } = new Tables();
         public InlineShapes InlineShapes { get { return Content.InlineShapes; } }
         public ComList<Shape> Shapes { get { return Body.Shapes; } }
         public object AttachedTemplate { get; set; } = "Normal.dotm";
         public Variables Variables { get; } = new Variables();
         public PageSetup PageSetup { get; } = new PageSetup();
         public ComList<Section> Sections { get; } = new ComList<Section>();
-        public event Action Changed;
 
         public Document(Application app, string name)
         {
-            App = app; Name = name; Tables = new Tables(this);
+            App = app; Name = name;
             Sections.List.Add(new Section(PageSetup));
-            Body.Changed += Touch;
         }
 
-        public void Touch() { Changed?.Invoke(); }
         public Range Range(int Start = 0, int End = -1) { return new Range(Body, Start, End < 0 ? Body.Text.Length : End); }
         public Range Content { get { return Range(0, Body.Text.Length); } }
         public ComList<Paragraph> Paragraphs { get { return Content.Paragraphs; } }
@@ -542,14 +534,8 @@ namespace OfficeHost.Word
         readonly Dictionary<Document, Selection> _selections = new Dictionary<Document, Selection>();
         public Application() { Documents = new Documents(this); }
 
-        internal Document Open(Document doc, bool shown = true)
-        {
-            Documents.List.Add(doc);
-            doc.Changed += () => OnContentChanged(doc);
-            if (shown) OpenWindow(doc, doc.Name);
-            return doc;
-        }
-        internal void Close(Document doc) { Documents.List.Remove(doc); CloseWindowOf(doc); }
+        internal Document Open(Document doc, bool shown = true) { return Open(Documents, doc, doc.Name, shown); }
+        internal void Close(Document doc) { Close(Documents, doc); }
         public double CentimetersToPoints(double cm) { return cm * 28.3464567; }
         public override object NewContent() { return Documents.Add(); }
         public override string Describe(object content) { return ((Document)content).Describe(); }
