@@ -50,7 +50,7 @@ namespace OfficeHost
         {
             get
             {
-                double perLine = Math.Max(1, (_shape.BoxWidth - 14.4) / (Font.Size * 0.5));
+                double perLine = Math.Max(1, (_shape.Width - 14.4) / (Font.Size * 0.5));
                 return Text.Split('\r', '\n', '\v').Sum(p => _shape.TextFrame.WordWrap == 0 ? 1 : Math.Max(1, (int)Math.Ceiling(p.Length / perLine)));
             }
         }
@@ -61,7 +61,7 @@ namespace OfficeHost
             get
             {
                 double longest = Text.Split('\r', '\n', '\v').Max(p => p.Length) * Font.Size * 0.5;
-                return _shape.TextFrame.WordWrap == 0 ? longest : Math.Min(longest, _shape.BoxWidth - 14.4);
+                return _shape.TextFrame.WordWrap == 0 ? longest : Math.Min(longest, _shape.Width - 14.4);
             }
         }
         public double BoundHeight { get { return Text.Length == 0 ? 0 : Lines * Font.Size * 1.2; } }
@@ -155,6 +155,21 @@ namespace OfficeHost
         public object Values { get; set; }
     }
 
+    /// <summary>Shapes of a sheet, slide, master, layout or Word story: the list order is the z-order.</summary>
+    public class ShapeList : ComList<Shape>
+    {
+        internal Shape Add(Shape s) { s.Owner = List; List.Add(s); return s; }
+        public Shape AddPicture(string FileName, object LinkToFile, object SaveWithDocument, object Left, object Top, object Width = null, object Height = null)
+        {
+            return Add(Shape.Picture(FileName, Left, Top, Width, Height));
+        }
+        /// <summary>PowerPoint's charts bring their own data workbook; Excel's take a range of the sheet.</summary>
+        protected Shape AddChart(object type, object left, object top, object width, object height, bool ownData)
+        {
+            return Add(new Shape(3, "Диаграмма " + (List.Count + 1), left, top, width, height) { Chart = new Chart(Convert.ToInt32(type ?? 51), ownData) });
+        }
+    }
+
     /// <summary>A shape. Type: 1 autoshape, 3 chart, 13 picture, 14 placeholder, 17 text box, 19 table.</summary>
     public class Shape : ComObject, PP.Shape
     {
@@ -164,7 +179,6 @@ namespace OfficeHost
         public double Top { get; set; }
         double _height;
         public double Width { get; set; }
-        public double BoxWidth { get { return Width; } }
         /// <summary>A text box that follows its text is as high as the text.</summary>
         public double Height
         {
@@ -178,7 +192,6 @@ namespace OfficeHost
         public Chart Chart { get; set; }
         public int HasChart { get { return Chart != null ? -1 : 0; } }
         public Table Table { get; set; }
-        public int HasTable { get { return Table != null ? -1 : 0; } }
         public string ImagePath { get; set; }
         public class Wrap : ComObject { public int Type { get; set; } public int AllowOverlap { get; set; } }
         public Wrap WrapFormat { get; } = new Wrap();
@@ -225,8 +238,9 @@ namespace OfficeHost
         public void Copy()
         {
             if (ImagePath == null) throw new InvalidOperationException("Копируется только рисунок.");
-            using (var img = Image.FromFile(ImagePath)) System.Windows.Forms.Clipboard.SetImage(new Bitmap(img));
+            CopyImage(ImagePath);
         }
+        public static void CopyImage(string path) { using (var img = Image.FromFile(path)) System.Windows.Forms.Clipboard.SetImage(new Bitmap(img)); }
 
         MsoTriState PP.Shape.HasTextFrame { get { return (MsoTriState)HasTextFrame; } }
         PP.TextFrame PP.Shape.TextFrame { get { return TextFrame; } }

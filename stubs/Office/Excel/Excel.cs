@@ -20,10 +20,8 @@ namespace OfficeHost.Excel
         public bool Bold, Italic;
         public double? Size;
         public string FontName;
-        public int Color, Border, HAlign = 1;
-        public int? Fill;
+        public int Color, Border = -4142, HAlign = 1, Fill = 16777215;
         public string NumberFormat = "General";
-        public bool Wrap;
     }
 
     public class Worksheet : ComObject, Microsoft.Office.Interop.Excel.Worksheet
@@ -133,7 +131,8 @@ namespace OfficeHost.Excel
             return from r in Enumerable.Range(R1, R2 - R1 + 1) from c in Enumerable.Range(C1, C2 - C1 + 1) select (r, c);
         }
         internal void Set(Action<Cell> change) { foreach (var k in Each()) change(Sheet.Make(k.r, k.c)); }
-        Cell First { get { return Sheet.At(R1, C1) ?? new Cell(); } }
+        /// <summary>The top-left cell, or an empty one: what Excel reads for the whole range.</summary>
+        internal Cell First { get { return Sheet.At(R1, C1) ?? new Cell(); } }
 
         public string Address(object RowAbsolute = null, object ColumnAbsolute = null)
         {
@@ -218,8 +217,6 @@ namespace OfficeHost.Excel
         public Borders Borders { get { return new Borders(this); } }
         public string NumberFormat { get { return First.NumberFormat; } set { Set(c => c.NumberFormat = value); } }
         public int HorizontalAlignment { get { return First.HAlign; } set { Set(c => c.HAlign = value); } }
-        public bool WrapText { get { return First.Wrap; } set { Set(c => c.Wrap = value); } }
-        public bool MergeCells { get { return false; } }
 
         /// <summary>Columns.AutoFit: each column as wide as its longest shown value.</summary>
         public void AutoFit()
@@ -274,24 +271,24 @@ namespace OfficeHost.Excel
             get { var sizes = Cells.Select(c => c.Size ?? _r.Sheet.Book.NormalFontSize).Distinct().ToList(); return sizes.Count == 1 ? (object)sizes[0] : null; }
             set { _r.Set(c => c.Size = Convert.ToDouble(value)); }
         }
-        public bool Bold { get { return Cells.First().Bold; } set { _r.Set(c => c.Bold = value); } }
-        public bool Italic { get { return Cells.First().Italic; } set { _r.Set(c => c.Italic = value); } }
-        public int Color { get { return Cells.First().Color; } set { _r.Set(c => c.Color = value); } }
-        public string Name { get { return Cells.First().FontName ?? _r.Sheet.Book.Normal.Font.Name; } set { _r.Set(c => c.FontName = value); } }
+        public bool Bold { get { return _r.First.Bold; } set { _r.Set(c => c.Bold = value); } }
+        public bool Italic { get { return _r.First.Italic; } set { _r.Set(c => c.Italic = value); } }
+        public int Color { get { return _r.First.Color; } set { _r.Set(c => c.Color = value); } }
+        public string Name { get { return _r.First.FontName ?? _r.Sheet.Book.Normal.Font.Name; } set { _r.Set(c => c.FontName = value); } }
     }
 
     public class Interior : ComObject
     {
         readonly Range _r;
         public Interior(Range r) { _r = r; }
-        public int Color { get { return _r.Sheet.At(_r.R1, _r.C1)?.Fill ?? 16777215; } set { _r.Set(c => c.Fill = value); } }
+        public int Color { get { return _r.First.Fill; } set { _r.Set(c => c.Fill = value); } }
     }
 
     public class Borders : ComObject
     {
         readonly Range _r;
         public Borders(Range r) { _r = r; }
-        public int LineStyle { get { return _r.Sheet.At(_r.R1, _r.C1)?.Border ?? -4142; } set { _r.Set(c => c.Border = value); } }
+        public int LineStyle { get { return _r.First.Border; } set { _r.Set(c => c.Border = value); } }
         public int Weight { get; set; } = 2;
     }
 
@@ -315,21 +312,11 @@ namespace OfficeHost.Excel
     }
 
     /// <summary>Shapes of a sheet: charts and pictures.</summary>
-    public class Shapes : ComList<Shape>
+    public class Shapes : ShapeList
     {
         public Shape AddChart2(object Style = null, object XlChartType = null, object Left = null, object Top = null, object Width = null, object Height = null)
         {
-            var s = new Shape(3, "Диаграмма " + (List.Count + 1), Left, Top, Width, Height) { Chart = new Chart(Convert.ToInt32(XlChartType ?? 51)), Owner = List };
-            List.Add(s);
-            return s;
-        }
-
-        public Shape AddPicture(string Filename, object LinkToFile, object SaveWithDocument, object Left, object Top, object Width = null, object Height = null)
-        {
-            var s = Shape.Picture(Filename, Left, Top, Width, Height);
-            s.Owner = List;
-            List.Add(s);
-            return s;
+            return AddChart(XlChartType, Left, Top, Width, Height, false);
         }
     }
 

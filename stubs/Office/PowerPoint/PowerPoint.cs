@@ -11,9 +11,11 @@ using Newtonsoft.Json.Linq;
 
 namespace OfficeHost.PowerPoint
 {
-    public class Shapes : ComList<Shape>
+    public class Shapes : ShapeList
     {
-        Shape Add(Shape s) { s.Owner = List; List.Add(s); return s; }
+        /// <summary>A title placeholder: the slide title (1) or the centred title of a title slide (3).</summary>
+        public static bool IsTitle(Shape s) { return s.Placeholder != null && (s.Placeholder.Type == 1 || s.Placeholder.Type == 3); }
+
         public Shape Placeholder(int type, double l, double t, double w, double h)
         {
             string name = type == 1 || type == 3 ? "Заголовок " : type == 4 ? "Подзаголовок " : "Объект ";
@@ -21,8 +23,8 @@ namespace OfficeHost.PowerPoint
         }
 
         public ComList<Shape> Placeholders { get { var l = new ComList<Shape>(); l.List.AddRange(List.Where(s => s.Placeholder != null)); return l; } }
-        public Shape Title { get { return List.FirstOrDefault(s => s.Placeholder != null && (s.Placeholder.Type == 1 || s.Placeholder.Type == 3)) ?? throw new COMException("На слайде нет заголовка."); } }
-        public int HasTitle { get { return List.Any(s => s.Placeholder != null && (s.Placeholder.Type == 1 || s.Placeholder.Type == 3)) ? -1 : 0; } }
+        public Shape Title { get { return List.FirstOrDefault(IsTitle) ?? throw new COMException("На слайде нет заголовка."); } }
+        public int HasTitle { get { return List.Any(IsTitle) ? -1 : 0; } }
 
         public Shape AddTextbox(int Orientation, double Left, double Top, double Width, double Height)
         {
@@ -41,13 +43,9 @@ namespace OfficeHost.PowerPoint
         {
             return Add(new Shape(19, "Таблица " + (List.Count + 1), Left, Top, Width, Height) { Table = new Table(NumRows, NumColumns) });
         }
-        public Shape AddPicture(string FileName, object LinkToFile, object SaveWithDocument, object Left, object Top, object Width = null, object Height = null)
-        {
-            return Add(Shape.Picture(FileName, Left, Top, Width, Height));
-        }
         public Shape AddChart2(object Style = null, object Type = null, object Left = null, object Top = null, object Width = null, object Height = null)
         {
-            return Add(new Shape(3, "Диаграмма " + (List.Count + 1), Left, Top, Width, Height) { Chart = new Chart(Convert.ToInt32(Type ?? 51), true) });
+            return AddChart(Type, Left, Top, Width, Height, true);
         }
     }
 
@@ -155,7 +153,7 @@ namespace OfficeHost.PowerPoint
         {
             foreach (var s in shapes.List.Where(x => x.Placeholder != null))
             {
-                var from = Shapes.List.FirstOrDefault(m => m.Placeholder != null && (m.Placeholder.Type <= 1 || m.Placeholder.Type == 3) == (s.Placeholder.Type <= 1 || s.Placeholder.Type == 3));
+                var from = Shapes.List.FirstOrDefault(m => m.Placeholder != null && Shapes.IsTitle(m) == Shapes.IsTitle(s));
                 if (from == null) continue;
                 s.TextFrame.TextRange.Font.Name = from.TextFrame.TextRange.Font.Name;
                 s.TextFrame.TextRange.Font.Color.RGB = from.TextFrame.TextRange.Font.Color.RGB;
@@ -207,7 +205,7 @@ namespace OfficeHost.PowerPoint
             foreach (JObject o in list)
             {
                 var b = o["box"];
-                var s = new Shape((int)o["type"], (string)o["name"], (double)b[0], (double)b[1], (double)b[2], (double)b[3]) { ImagePath = (string)o["image"], Owner = shapes.List };
+                var s = shapes.Add(new Shape((int)o["type"], (string)o["name"], (double)b[0], (double)b[1], (double)b[2], (double)b[3]) { ImagePath = (string)o["image"] });
                 if (o["ph"].Type != JTokenType.Null) s.Placeholder = new PlaceholderFormat { Type = (int)o["ph"] };
                 s.TextFrame.TextRange.Text = (string)o["text"];
                 var f = s.TextFrame.TextRange.Font;
@@ -219,7 +217,6 @@ namespace OfficeHost.PowerPoint
                     s.Table = new Table(rows.Count, ((JArray)rows[0]).Count);
                     for (int r = 0; r < rows.Count; r++) for (int c = 0; c < ((JArray)rows[r]).Count; c++) s.Table.Cells[r][c].Shape.TextFrame.TextRange.Text = (string)rows[r][c];
                 }
-                shapes.List.Add(s);
             }
         }
 

@@ -25,7 +25,7 @@ namespace OfficeHost.Word
         public string Text = "\r";
         public List<ParaFormat> Formats = new List<ParaFormat> { new ParaFormat() };
         /// <summary>Floating shapes anchored in the story, and inline pictures at their offsets.</summary>
-        public readonly ComList<Shape> Shapes = new ComList<Shape>();
+        public readonly ShapeList Shapes = new ShapeList();
         public readonly List<InlineShape> Inline = new List<InlineShape>();
 
         public void Replace(int start, int end, string text)
@@ -185,7 +185,7 @@ namespace OfficeHost.Word
         public void Copy()
         {
             _clip = new Story { Text = Text, Formats = Story.Formats.Skip(Start).Take(End - Start).Select(f => f.Clone()).ToList() };
-            if (Picture != null) { _clip.Inline.Add(Picture.CopyTo(_clip, 0)); new Shape(13, "", 0, 0, 0, 0) { ImagePath = Picture.ImagePath }.Copy(); }
+            if (Picture != null) { _clip.Inline.Add(Picture.CopyTo(_clip, 0)); Shape.CopyImage(Picture.ImagePath); }
             _clip.Inline.AddRange(Story.Inline.Where(p => p.Pos >= Start && p.Pos < End).Select(p => p.CopyTo(_clip, p.Pos - Start)));
             if (Start == 0 && End >= Story.Text.Length) _clip.Shapes.List.AddRange(Story.Shapes.List);
         }
@@ -196,7 +196,7 @@ namespace OfficeHost.Word
             Story.Replace(start, end, _clip.Text);
             for (int i = 0; i < _clip.Formats.Count && start + i < Story.Formats.Count; i++) Story.Formats[start + i] = _clip.Formats[i].Clone();
             Story.Inline.AddRange(_clip.Inline.Select(p => p.CopyTo(Story, p.Pos + start)));
-            foreach (var sh in _clip.Shapes.List) { var c = sh.Clone(); c.Owner = Story.Shapes.List; Story.Shapes.List.Add(c); }
+            foreach (var sh in _clip.Shapes.List) Story.Shapes.Add(sh.Clone());
             End = start + _clip.Text.Length;
         }
 
@@ -238,9 +238,7 @@ namespace OfficeHost.Word
         public Shape ConvertToShape()
         {
             Delete();
-            var s = new Shape(13, "Рисунок " + (Story.Shapes.Count + 1), 0, 0, Width, Height) { ImagePath = ImagePath, Owner = Story.Shapes.List };
-            Story.Shapes.List.Add(s);
-            return s;
+            return Story.Shapes.Add(new Shape(13, "Рисунок " + (Story.Shapes.Count + 1), 0, 0, Width, Height) { ImagePath = ImagePath });
         }
     }
 
@@ -357,7 +355,7 @@ namespace OfficeHost.Word
     {
         public readonly Story Story = new Story();
         public Range Range { get { return new Range(Story, 0, Story.Text.Length); } }
-        public ComList<Shape> Shapes { get { return Story.Shapes; } }
+        public ShapeList Shapes { get { return Story.Shapes; } }
         public PageNumbers PageNumbers { get; } = new PageNumbers();
         public bool Exists { get; set; } = true;
     }
@@ -396,7 +394,7 @@ namespace OfficeHost.Word
         public string FullName { get { return Path.Length == 0 ? Name : System.IO.Path.Combine(Path, Name); } }
         public Tables Tables { get; } = new Tables();
         public InlineShapes InlineShapes { get { return Content.InlineShapes; } }
-        public ComList<Shape> Shapes { get { return Body.Shapes; } }
+        public ShapeList Shapes { get { return Body.Shapes; } }
         public object AttachedTemplate { get; set; } = "Normal.dotm";
         public Variables Variables { get; } = new Variables();
         public PageSetup PageSetup { get; } = new PageSetup();
@@ -439,7 +437,7 @@ namespace OfficeHost.Word
             st.Text = (string)o["text"];
             st.Formats = o["formats"].ToObject<List<ParaFormat>>();
             foreach (var p in o["inline"]) st.Inline.Add(new InlineShape { Story = st, Pos = (int)p[0], ImagePath = (string)p[1], Width = (double)p[2], Height = (double)p[3] });
-            foreach (var x in o["shapes"]) st.Shapes.List.Add(new Shape(13, (string)x[0], (double)x[2], (double)x[3], (double)x[4], (double)x[5]) { ImagePath = (string)x[1], Owner = st.Shapes.List });
+            foreach (var x in o["shapes"]) st.Shapes.Add(new Shape(13, (string)x[0], (double)x[2], (double)x[3], (double)x[4], (double)x[5]) { ImagePath = (string)x[1] });
         }
 
         /// <summary>SaveAs2: 8 writes HTML with the pictures in a folder beside it; any other format the stand-in's own file.</summary>
