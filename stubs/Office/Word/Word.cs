@@ -170,10 +170,12 @@ namespace OfficeHost.Word
             {
                 // Replacing a whole story also removes the shapes anchored in it.
                 int end = Math.Min(End, Story.Text.Length);
-                if (Start == 0 && end == Story.Text.Length) Story.Shapes.List.Clear();
+                if (WholeStory) Story.Shapes.List.Clear();
                 Story.Replace(Start, end, value ?? ""); End = Start + (value ?? "").Length;
             }
         }
+
+        bool WholeStory { get { return Start == 0 && End >= Story.Text.Length; } }
 
         /// <summary>Set on an inline picture's range: Copy then puts the image on the clipboard.</summary>
         public InlineShape Picture;
@@ -187,7 +189,7 @@ namespace OfficeHost.Word
             _clip = new Story { Text = Text, Formats = Story.Formats.Skip(Start).Take(End - Start).Select(f => f.Clone()).ToList() };
             if (Picture != null) { _clip.Inline.Add(Picture.CopyTo(_clip, 0)); Shape.CopyImage(Picture.ImagePath); }
             _clip.Inline.AddRange(Story.Inline.Where(p => p.Pos >= Start && p.Pos < End).Select(p => p.CopyTo(_clip, p.Pos - Start)));
-            if (Start == 0 && End >= Story.Text.Length) _clip.Shapes.List.AddRange(Story.Shapes.List);
+            if (WholeStory) _clip.Shapes.List.AddRange(Story.Shapes.List);
         }
         public void Paste()
         {
