@@ -30,7 +30,7 @@ namespace OfficeHost
         public void Activate() { ActiveWindow?.Activate(); }
         internal void Activate(object content) { var w = Windows.FirstOrDefault(x => x.Content == content); if (w != null) ActiveWindow = w; }
 
-        protected void OpenWindow(object content, string caption)
+        void OpenWindow(object content, string caption)
         {
             Program.OnUi(() =>
             {
@@ -44,7 +44,7 @@ namespace OfficeHost
             });
         }
 
-        protected void CloseWindowOf(object content)
+        void CloseWindowOf(object content)
         {
             var w = Windows.FirstOrDefault(x => x.Content == content);
             if (w != null) Program.OnUi(w.Close);
@@ -76,21 +76,20 @@ namespace OfficeHost
             Controls.Add(Ribbon);
             CreateControl();
             _view.Text = app.Describe(content);
-            // The model has no change events: the view follows the content once a second.
+            // The model has no change events: the view follows the content once a second. A tool
+            // may be changing the content on another thread meanwhile; a failed read waits for the
+            // next tick.
             var timer = new Timer { Interval = 1000, Enabled = true };
-            timer.Tick += (s, e) => { try { Refresh(app.Describe(content)); } catch (InvalidOperationException) { } };
+            timer.Tick += (s, e) =>
+            {
+                try { string text = app.Describe(content); if (_view.Text != text) _view.Text = text; }
+                catch (Exception) { }
+            };
             FormClosed += (s, e) => timer.Dispose();
         }
 
         public int Hwnd { get { return (int)Handle; } }
         public string Caption { get { return Text; } }
-
-        public void Refresh(string text)
-        {
-            if (IsHandleCreated && InvokeRequired) { BeginInvoke((Action)(() => Refresh(text))); return; }
-            if (_view.Text == text) return;
-            _view.Text = text;
-        }
     }
 
     /// <summary>A task pane docked in a window: Visible, Width, ContentControl, Delete().</summary>
