@@ -15,7 +15,8 @@ namespace OfficeHost
 {
     public static class Program
     {
-        static Control _ui;
+        /// <summary>The host's UI thread, where every window is made (set by Main, or by a test host).</summary>
+        public static Control Ui;
         public static bool Running;
 
         [STAThread]
@@ -25,8 +26,8 @@ namespace OfficeHost
             string dll = args.Where(a => !a.StartsWith("--")).Skip(1).FirstOrDefault()
                 ?? Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "TriWord.dll");
             Application.EnableVisualStyles();
-            _ui = new Control();
-            _ui.CreateControl();
+            Ui = new Control();
+            Ui.CreateControl();
             PatchComActivation();
             OfficeApp app = CreateApp(appName);
             var host = new AddInHost(app, Assembly.LoadFrom(Path.GetFullPath(dll)), args.Contains("--after-startup"));
@@ -55,7 +56,7 @@ namespace OfficeHost
         /// <summary>Runs on the host's UI thread when there is one (the add-in's builders run off it).</summary>
         public static void OnUi(Action action)
         {
-            if (_ui != null && _ui.InvokeRequired) _ui.Invoke(action); else action();
+            if (Ui != null && Ui.InvokeRequired) Ui.Invoke(action); else action();
         }
 
         public static Type FindByProgId(string progId)

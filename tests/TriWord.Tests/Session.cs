@@ -43,6 +43,7 @@ namespace TriWord.Tests
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
             ready.Wait();
+            Program.Ui = _ui;
             Program.PatchComActivation();
         }
 
