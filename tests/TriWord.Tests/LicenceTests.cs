@@ -18,15 +18,11 @@ namespace TriWord.Tests
         {
             var host = _s.Start("Word");
             var page = new Bridge(host);
-            // The refused registration at start is kept; the state posted before the page was ready
-            // may be dropped (TaskPaneControl.PostToUi), so the page asks again.
-            JObject state = null;
-            for (int i = 0; i < 10 && state == null; i++)
-            {
-                page.Post(new JObject { ["type"] = "recheck" });
-                try { state = page.WaitFor("subscription_state", 2); } catch (System.TimeoutException) { }
-            }
-            Assert.NotNull(state);
+            // The refused registration at start is kept. Its screen may be posted before the page is
+            // ready and then dropped (TaskPaneControl.PostToUi), and "recheck" asks nothing without a
+            // token, so the kept failure is read, not the screen.
+            for (int i = 0; i < 200 && Licensing.LastRegisterFailure == null; i++) System.Threading.Thread.Sleep(100);
+            Assert.NotNull(Licensing.LastRegisterFailure);
             Assert.Equal(409, (int)Licensing.LastRegisterFailure["status"]);
             page.Post(new JObject { ["type"] = "set_token", ["token"] = "short" });
             Assert.Equal("Токен слишком короткий.", (string)page.WaitFor("error")["message"]);
