@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using DeepSeekAgent;
 using Newtonsoft.Json.Linq;
 using Xunit;
