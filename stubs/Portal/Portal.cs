@@ -1,6 +1,7 @@
 // Stand-in for the product's server (licence server, model proxy, updates, brand kit), on 127.0.0.1.
-// The licence server always refuses; the model computes its answer from the request; updates and the
-// brand kit are files under --data DIR. Usage: mono Portal.exe --port N --data DIR [--admin-token T]
+// The licence server always refuses. The model is served only to a licensed device, so it refuses too
+// (402 expired) unless a test's own code sets ServeModel; then it computes its answer from the request.
+// Updates and the brand kit are files under --data DIR. Usage: mono Portal.exe --port N --data DIR [--admin-token T]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +23,8 @@ namespace Portal
         readonly string _data;
         readonly string _adminToken;
         public int ChunkDelayMs = 30;
+        /// <summary>Lets the model answer; only a test's own code sets it (tests begin behind the licence check).</summary>
+        public bool ServeModel;
 
         public Server(int port, string dataDir, string adminToken)
         {
@@ -73,6 +76,7 @@ namespace Portal
                 else if (path == "/register") Json(resp, 409, new JObject { ["reason"] = "trial_used" });
                 else if (path == "/activate") Json(resp, 404, new JObject { ["reason"] = "bad_code" });
                 else if (path == "/devices/unbind") Json(resp, 403, new JObject { ["reason"] = "blocked" });
+                else if (path.EndsWith("/chat/completions") && req.HttpMethod == "POST" && !ServeModel) Json(resp, 402, new JObject { ["reason"] = "expired" });
                 else if (path.EndsWith("/chat/completions") && req.HttpMethod == "POST") Chat(req, resp);
                 else if (path == "/brand/manifest.json") Json(resp, 200, BrandManifest());
                 else if (path.StartsWith("/brand/")) ServeFile(resp, Path.Combine(_data, "brand"), path.Substring(7));

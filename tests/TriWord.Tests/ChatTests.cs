@@ -9,12 +9,13 @@ using Xunit;
 
 namespace TriWord.Tests
 {
-    /// <summary>The chat loop through the pane, as Connect joins it, against the Portal stand-in.</summary>
+    /// <summary>The chat loop through the pane, as Connect joins it, against the Portal stand-in behind the licence check.</summary>
     [Collection("office")]
-    public class ChatTests
+    public class ChatTests : IDisposable
     {
         readonly Session _s;
-        public ChatTests(Session s) { _s = s; }
+        public ChatTests(Session s) { _s = s; _s.Portal.ServeModel = true; }
+        public void Dispose() { _s.Portal.ServeModel = false; }
 
         static JObject Msg(string type, string key = null, string value = null)
         {

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using DeepSeekAgent;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,8 +33,28 @@ namespace TriWord.Tests
             Assert.Equal("Код не найден.", (string)page.WaitFor("error")["message"]);
             page.Post(new JObject { ["type"] = "unbind_device", ["id"] = "other" });
             page.WaitFor("subscription_state");
+            Assert.Contains("Отвязка устройства other: HTTP 403", System.IO.File.ReadAllText(Log.LogPath));
             page.Post(new JObject { ["type"] = "legal_accept" });
             Assert.False((bool)page.WaitFor("config")["legalConsentRequired"]);
+        }
+
+        [Fact]
+        public void ChatWithoutLicenceGetsTheExpiredScreen_EachTime()
+        {
+            var host = _s.Start("Word");
+            var page = new Bridge(host);
+            page.Post(new JObject { ["type"] = "ready" });
+            for (int i = 0; i < 2; i++)
+            {
+                var seen = new List<JObject>();
+                page.Post(new JObject { ["type"] = "user_message", ["text"] = "Привет " + i });
+                page.WaitFor(m => (string)m["type"] == "state" && !(bool)m["busy"], 20, seen);
+                Assert.Contains(seen, m => (string)m["type"] == "subscription_state" && (string)m["state"] == "expired");
+                Assert.DoesNotContain(seen, m => (string)m["type"] == "error");
+            }
+            var chat = typeof(TaskPaneControl).GetField("_chat", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Factory.Panes.Last().ContentControl);
+            var history = (JArray)typeof(ChatController).GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chat);
+            Assert.Equal(new[] { "Привет 0", "Привет 1" }, history.Where(m => (string)m["role"] == "user").Select(m => (string)m["content"]));
         }
     }
 }

@@ -7,12 +7,13 @@ using Xunit;
 
 namespace TriWord.Tests
 {
-    /// <summary>The branches the chat loop rests on: the round limit and a stalled stream.</summary>
+    /// <summary>The branches the chat loop rests on: the round limit and a stalled stream (behind the licence check).</summary>
     [Collection("office")]
-    public class LoopTests
+    public class LoopTests : System.IDisposable
     {
         readonly Session _s;
-        public LoopTests(Session s) { _s = s; }
+        public LoopTests(Session s) { _s = s; _s.Portal.ServeModel = true; }
+        public void Dispose() { _s.Portal.ServeModel = false; }
 
         [Fact]
         public void RoundLimitAndStalledStreamOfferContinue()
