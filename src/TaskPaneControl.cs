@@ -196,7 +196,7 @@ namespace DeepSeekAgent
                 return;
             }
             // Скачивание идёт в фоне: чат под него не блокируется, можно работать дальше.
-            System.Threading.Tasks.Task.Run(async delegate
+            System.Threading.Tasks.Task.Run(delegate
             {
                 // Межпроцессный мьютекс: если другое окно Office уже качает —
                 // второй загрузки быть не должно.
@@ -217,10 +217,11 @@ namespace DeepSeekAgent
                     }
                     PostToUi(new JObject { ["type"] = "update_state", ["state"] = "downloading",
                         ["percent"] = 0 });
-                    string path = await Updater.DownloadAsync(info,
+                    // Waited on this thread: the mutex is released by the thread that took it.
+                    string path = Updater.DownloadAsync(info,
                         p => PostToUi(new JObject { ["type"] = "update_state", ["state"] = "downloading",
                             ["percent"] = p }), CancellationToken.None)
-                        .ConfigureAwait(false);
+                        .GetAwaiter().GetResult();
                     // Once launched, the installer takes over and nothing more is posted.
                     PostToUi(new JObject { ["type"] = "update_state", ["state"] = "launching" });
                     var res = Updater.Launch(path);

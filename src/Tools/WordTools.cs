@@ -80,6 +80,7 @@ namespace DeepSeekAgent.Tools
                     string loc = (string)a["location"] ?? "end";
 
                     dynamic range;
+                    int markBefore = 0;   // end: a leading break is the previous paragraph's mark
                     if (loc == "start") range = doc.Range(0, 0);
                     else if (loc == "after_paragraph")
                     {
@@ -102,14 +103,20 @@ namespace DeepSeekAgent.Tools
                         // newlines from the caller are trimmed first so only one break is added.
                         if (((int)(dynamic)doc.Content.End) > 1 && !((string)(dynamic)doc.Content.Text).EndsWith("\r\r"))
                             text = "\n" + text.TrimStart('\n');
+                        if (text.StartsWith("\n")) markBefore = 1;
                         range = r;
                     }
+                    // start and after_paragraph: the text ends in its own paragraph mark, so it never
+                    // joins the paragraph that follows.
+                    if ((loc == "start" || loc == "after_paragraph") && !text.EndsWith("\n")) text += "\n";
                     // Word separates paragraphs with a carriage return, so "a\nb" becomes "a\rb"
                     // and yields two paragraphs.
                     string wordText = text.Replace("\n", "\r");
-                    // InsertAfter on a collapsed range extends the range over the inserted text,
-                    // which is why the style set below lands on the new paragraphs.
+                    // InsertAfter on a collapsed range extends the range over the inserted text;
+                    // past the previous paragraph's mark, the style set below lands on the new
+                    // paragraphs only.
                     range.InsertAfter(wordText);
+                    range.Start = (int)range.Start + markBefore;
                     if (a["style"] != null)
                     {
                         try { range.Style = StyleId((string)a["style"]); } catch (Exception ex) { Log.Write("set Style: " + ex.Message); }

@@ -50,12 +50,17 @@ namespace TriWord.Tests
             Assert.Equal(setup, File.ReadAllBytes(path));
             Assert.True(Updater.Compare("2.12.0", "2.9.0") > 0);
 
-            // The page: the banner on ready, the install with its progress.
+            // The page: the banner on ready, the install with its progress (downloaded anew).
+            File.Delete(path);
             var page = new Bridge(_s.Start("Word"));
             page.Post(new JObject { ["type"] = "ready" });
             Assert.Equal("99.0", (string)page.WaitFor("update_available")["version"]);
+            bool ended(JObject m) => (string)m["type"] == "update_state" && (string)m["state"] != "downloading" && (string)m["state"] != "launching";
             page.Post(new JObject { ["type"] = "update_install" });
-            page.WaitFor(m => (string)m["type"] == "update_state" && (string)m["state"] == "launching");
+            Assert.Equal(path, (string)page.WaitFor(ended)["path"]);
+            // Pressed again after the failed launch: the same download, not "busy".
+            page.Post(new JObject { ["type"] = "update_install" });
+            Assert.Equal(path, (string)page.WaitFor(ended)["path"]);
         }
 
         [Fact]
