@@ -42,13 +42,12 @@ namespace TriWord.Tests
         /// <summary>Tools run on the UI thread, as the pane runs them.</summary>
         JObject Run(string tool, object args) { return JObject.Parse(_s.OnUi(() => _reg.Execute(tool, JObject.FromObject(args).ToString()))); }
 
-        OfficeHost.Word.HeaderFooter Header { get { return _app.ActiveDocument.Sections.Item(1).Headers(1); } }
+        OfficeHost.Word.HeaderFooter Header { get { return _app.ActiveDocument.Sections.Item(1).Headers.Item(1); } }
 
         /// <summary>A profile, then one Word template made from a document with a letterhead picture in its header.</summary>
         void MakeKit()
         {
-            var saved = Run("save_brand_profile", new { profile = new { organization = "Ромашка", fonts = new { heading = "Georgia", body = "Verdana" }, logo = "logo.png" } })["result"];
-            Assert.NotNull(saved["letterhead_error"]);
+            Run("save_brand_profile", new { profile = new { organization = "Ромашка", fonts = new { heading = "Georgia", body = "Verdana" }, logo = "logo.png" } });
             Assert.Equal("Ромашка", (string)Run("get_brand_profile", new { })["result"]["organization"]);
             string logo = Brand.LogoPath.Replace("\\", "/");
             Run("run_office_code", new { code = "var r = app.ActiveDocument.Sections(1).Headers(1).Range;\nvar s = r.InlineShapes.AddPicture(\"" + logo + "\", false, true, r).ConvertToShape();\ns.Name = \"TriWordLetterhead\";\napp.ActiveDocument.PageSetup.TopMargin = 90;" });
@@ -132,6 +131,7 @@ namespace TriWord.Tests
             Assert.NotSame(first, app.ActiveWorkbook);
             Assert.Equal("Бланк отчёта", app.ActiveSheet.Range("A1").Value2);
             Assert.Equal(10, app.ActiveWorkbook.Normal.Font.Size);
+            Assert.Equal(50, app.ActiveSheet.Shapes.Item(1).Height);
         }
 
         [Fact]

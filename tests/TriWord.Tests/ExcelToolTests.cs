@@ -30,15 +30,18 @@ namespace TriWord.Tests
             Assert.Equal("=SUM(B2:B4)", (string)read["formulas"][4][1]);
             Assert.Equal(30.0, (double)Run(reg, "read_range", new { range = "B2" })["result"]["values"][0][0]);
 
-            Run(reg, "sort_range", new { range = "A1:B4", key_column = "B", ascending = false });
+            Run(reg, "write_range", new { start_cell = "C2", values = new[] { new[] { "=B2*2" }, new[] { "=B3*2" }, new[] { "=B4*2" } } });
+            Run(reg, "sort_range", new { range = "A1:C4", key_column = "B", ascending = false });
             Assert.Equal(new[] { "Сумма", "30", "20.5", "" }, ((JArray)Run(reg, "read_range", new { range = "B1:B4" })["result"]["formulas"]).Select(r => (string)r[0]));
-            Run(reg, "sort_range", new { range = "A2:B4", key_column = "A", has_headers = false });
+            Assert.Equal(new[] { 60.0, 41.0, 0.0 }, ((JArray)Run(reg, "read_range", new { range = "C2:C4" })["result"]["values"]).Select(r => (double)r[0]));
+            Run(reg, "sort_range", new { range = "A2:C4", key_column = "A", has_headers = false });
             Assert.Equal("А Б В", string.Join(" ", ((JArray)Run(reg, "read_range", new { range = "A2:A4" })["result"]["values"]).Select(r => (string)r[0])));
 
             Run(reg, "format_range", new { range = "A1:B1", bold = true, bg_color = "#FF8000", borders = true, autofit = true });
             Assert.True(app.ActiveSheet.Range("A1").Font.Bold);
             Assert.Equal(33023, app.ActiveSheet.Range("B1").Interior.Color);
             Run(reg, "create_table", new { range = "A1:B5", table_name = "Продажи" });
+            Assert.Equal("Продажи A1:B5", (string)Run(reg, "run_office_code", new { code = "var t = app.ActiveSheet.ListObjects(1);\nreturn t.Name + \" \" + t.Range.Address(false, false);" })["result"]["output"]);
             Run(reg, "create_chart", new { data_range = "A1:B4", chart_type = "pie", title = "Доли" });
             var chart = app.ActiveSheet.Shapes.List.Single().Chart;
             Assert.Equal("Доли", chart.ChartTitle.Text);
@@ -47,7 +50,7 @@ namespace TriWord.Tests
             Run(reg, "create_sheet", new { name = "Итоги" });
             var state = Run(reg, "get_workbook_state", new { })["result"];
             Assert.Equal("Итоги", (string)state["active_sheet"]);
-            Assert.Equal("A1:B5", (string)state["sheets"][0]["used_range"]);
+            Assert.Equal("A1:C5", (string)state["sheets"][0]["used_range"]);
             Assert.Contains("итоги", (string)Run(reg, "create_sheet", new { name = "итоги" })["error"]);
             Assert.NotNull(Run(reg, "read_range", new { range = "не адрес" })["error"]);
             Assert.NotNull(Run(reg, "read_range", new { sheet = "Нет", range = "A1" })["error"]);
@@ -71,7 +74,9 @@ namespace TriWord.Tests
         public void ExportsTheSheetAsHtml()
         {
             var app = _s.NewApp<OfficeHost.Excel.Application>("Excel");
-            DeepSeekAgent.Globals.Instances.Connect("Excel", app);
+            var connect = new DeepSeekAgent.Connect();
+            System.Array custom = new object[0];
+            connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
             var reg = ToolRegistry.ForHost("Excel", app);
             Run(reg, "write_range", new { start_cell = "A1", values = new[] { new object[] { "Месяц", "Выручка" }, new object[] { "Январь", 120 } } });
             string file = Path.Combine(Session.Root, "sheet.html");

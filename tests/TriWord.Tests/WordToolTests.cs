@@ -22,16 +22,17 @@ namespace TriWord.Tests
             var app = _s.NewApp<OfficeHost.Word.Application>("Word");
             var reg = ToolRegistry.ForHost("Word", app);
             Run(reg, "insert_text", new { text = "Отчёт", style = "h1" });
-            Run(reg, "insert_text", new { text = "Текст отчёта" });
-            Run(reg, "insert_text", new { text = "Начало\n", location = "start" });
-            Run(reg, "insert_text", new { text = "После первого\n", location = "after_paragraph", paragraph_index = 1 });
+            Run(reg, "insert_text", new { text = "Текст отчёта", style = "normal" });
+            Run(reg, "insert_text", new { text = "Начало", location = "start", style = "title" });
+            Run(reg, "insert_text", new { text = "После заголовка", location = "after_paragraph", paragraph_index = 2 });
+            Run(reg, "insert_text", new { text = "Итоги", style = "h2" });
             Assert.True((bool)Run(reg, "replace_text", new { find = "отчёта", replace = "доклада" })["result"]["found"]);
             Assert.False((bool)Run(reg, "replace_text", new { find = "нет такого", replace = "x" })["result"]["found"]);
-            Run(reg, "insert_table", new { data = new[] { new[] { "А", "Б" }, new[] { "1", "2" } } });
+            Run(reg, "insert_table", new { data = new[] { new[] { "А", "Б" }, new[] { "1", "2" } }, location = "after_paragraph", paragraph_index = 1 });
             Assert.NotNull(Run(reg, "apply_style", new { paragraph_index = 99, style = "h2" })["error"]);
-            var outline = (JArray)Run(reg, "get_document_outline", new { })["result"]["paragraphs"];
-            Assert.Equal(new[] { "Начало", "После первого", "Отчёт", "Текст доклада" }, outline.ToObject<JObject[]>().Select(p => (string)p["text"]));
-            Assert.Equal("Заголовок 1", (string)outline[2]["style"]);
+            var outline = ((JArray)Run(reg, "get_document_outline", new { })["result"]["paragraphs"]).ToObject<JObject[]>();
+            Assert.Equal(new[] { "Начало", "А", "Б", "", "1", "2", "", "Отчёт", "После заголовка", "Текст доклада", "Итоги" }, outline.Select(p => (string)p["text"]));
+            Assert.Equal(new[] { "Название", "Заголовок 1", "Обычный", "Обычный", "Заголовок 2" }, outline.Where((p, i) => i == 0 || i > 6).Select(p => (string)p["style"]));
             Assert.Contains("| А | Б |", app.ActiveDocument.Describe());
         }
 
@@ -48,7 +49,10 @@ namespace TriWord.Tests
             Run(reg, "set_format_rules", new { restore = new[] { "all" } });
             Assert.Contains("[margins]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
 
-            Run(reg, "insert_text", new { text = new string('т', 80) });
+            Run(reg, "insert_text", new { text = new string('т', 2000) });
+            Assert.Contains("[page_numbers]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
+            Run(reg, "run_office_code", new { code = "app.ActiveDocument.Sections(1).Headers(1).PageNumbers.Add(1, 0);" });
+            Assert.DoesNotContain("[page_numbers]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
             Assert.Contains("[align]", Run(reg, "check_layout", new { })["result"]["problems"].ToString());
             var code = Run(reg, "run_office_code", new { code = "var d = app.ActiveDocument;\nforeach (var p in d.Paragraphs) { p.Alignment = 3; p.FirstLineIndent = 35.43; }\nreturn d.Paragraphs.Count.ToString();" });
             Assert.Equal("2", (string)code["result"]["output"]);

@@ -231,7 +231,8 @@ namespace OfficeHost.Excel
                 }));
         }
 
-        /// <summary>Sort(Key1, Order1, Key2, Type, Order2, Key3, Order3, Header): rows by Key1's column; 2 = descending, Header 1 = the first row stays.</summary>
+        /// <summary>Sort(Key1, Order1, Key2, Type, Order2, Key3, Order3, Header): rows by Key1's column; 2 = descending, Header 1 = the first row stays.
+        /// Relative row references in a moved row's formulas move with it.</summary>
         public void Sort(object Key1, object Order1 = null, object Key2 = null, object Type = null, object Order2 = null,
             object Key3 = null, object Order3 = null, object Header = null)
         {
@@ -247,7 +248,12 @@ namespace OfficeHost.Excel
             filled.AddRange(rows.Where(r => k(r) == null));
             for (int i = 0; i < filled.Count; i++)
                 for (int c = C1; c <= C2; c++)
-                    if (filled[i][c - C1] == null) Sheet.Grid.Remove((first + i, c)); else Sheet.Grid[(first + i, c)] = filled[i][c - C1];
+                {
+                    var cell = filled[i][c - C1];
+                    if (cell == null) { Sheet.Grid.Remove((first + i, c)); continue; }
+                    if (cell.Formula != null) cell.Formula = OfficeHost.Excel.Formula.ShiftRows(cell.Formula, i - rows.IndexOf(filled[i]));
+                    Sheet.Grid[(first + i, c)] = cell;
+                }
         }
 
         /// <summary>Numbers before text, text without case.</summary>
@@ -368,7 +374,7 @@ namespace OfficeHost.Excel
         public NamedStyle Styles(string name) { return _styles.TryGetValue(name, out var s) ? s : throw new COMException("Нет стиля «" + name + "»."); }
         public void Close(object SaveChanges = null) { _app?.Close(this); }
 
-        /// <summary>The stand-in's own file: sheets, cells and column widths as JSON.</summary>
+        /// <summary>The stand-in's own file: sheets, cells, column widths and pictures as JSON.</summary>
         public void SaveAs(string Filename, object FileFormat = null)
         {
             var o = new JObject
@@ -378,7 +384,8 @@ namespace OfficeHost.Excel
                 {
                     ["name"] = ws.Name,
                     ["widths"] = JObject.FromObject(ws.Widths.ToDictionary(w => w.Key.ToString(), w => w.Value)),
-                    ["cells"] = new JArray(ws.Grid.Select(g => new JObject { ["r"] = g.Key.Item1, ["c"] = g.Key.Item2, ["cell"] = JObject.FromObject(g.Value) }))
+                    ["cells"] = new JArray(ws.Grid.Select(g => new JObject { ["r"] = g.Key.Item1, ["c"] = g.Key.Item2, ["cell"] = JObject.FromObject(g.Value) })),
+                    ["pictures"] = new JArray(ws.Shapes.List.Where(x => x.ImagePath != null).Select(x => new JArray(x.Name, x.ImagePath, x.Left, x.Top, x.Width, x.Height)))
                 }))
             };
             File.WriteAllText(Filename, o.ToString());
@@ -395,6 +402,7 @@ namespace OfficeHost.Excel
                 var ws = new Worksheet(this, (string)s["name"]);
                 foreach (var w in (JObject)s["widths"]) ws.Widths[int.Parse(w.Key)] = (double)w.Value;
                 foreach (JObject c in s["cells"]) ws.Grid[((int)c["r"], (int)c["c"])] = c["cell"].ToObject<Cell>();
+                foreach (var x in s["pictures"]) ws.Shapes.Add(new Shape(13, (string)x[0], (double)x[2], (double)x[3], (double)x[4], (double)x[5]) { ImagePath = (string)x[1] });
                 Worksheets.List.Add(ws);
             }
             ActiveSheet = Worksheets.List[0];

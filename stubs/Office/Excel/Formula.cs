@@ -14,6 +14,13 @@ namespace OfficeHost.Excel
         readonly Worksheet _ws; readonly string _s; readonly int _depth; int _pos;
         Formula(Worksheet ws, string s, int depth) { _ws = ws; _s = s; _depth = depth; }
 
+        /// <summary>The formula with its relative row references (no $ before the row) moved by delta rows; text in quotes stays.</summary>
+        public static string ShiftRows(string formula, int delta)
+        {
+            return Regex.Replace(formula, @"""[^""]*""|(?<![A-Za-z0-9_.])(\$?[A-Za-z]{1,3})(\$?)(\d+)(?![\dA-Za-z_(])",
+                m => !m.Groups[1].Success || m.Groups[2].Value == "$" ? m.Value : m.Groups[1].Value + (int.Parse(m.Groups[3].Value) + delta));
+        }
+
         public static object Eval(Worksheet ws, string formula, int depth)
         {
             var f = new Formula(ws, formula, depth);

@@ -1,6 +1,7 @@
 // Part of the Office stand-in: a small in-memory Word object model with the members the add-in
-// calls. A story (body, header, footer, table cell) is text with Word's paragraph marks ("\r") and
-// a paragraph format behind every character; ranges are offsets into a story.
+// calls. A story (body, header, footer) is text with Word's paragraph marks ("\r") and a paragraph
+// format behind every character; ranges are offsets into a story. A table sits in its story: each
+// cell is a paragraph ending in the end-of-cell mark ("\r\a"), each row ends in its end-of-row mark.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,25 +28,27 @@ namespace OfficeHost.Word
         /// <summary>Floating shapes anchored in the story, and inline pictures at their offsets.</summary>
         public readonly ShapeList Shapes = new ShapeList();
         public readonly List<InlineShape> Inline = new List<InlineShape>();
+        public readonly List<Table> Tables = new List<Table>();
 
+        /// <summary>New paragraph marks take the format of the paragraph they split: the mark at or after start.</summary>
         public void Replace(int start, int end, string text)
         {
             Inline.RemoveAll(p => p.Pos >= start && p.Pos < end);
             foreach (var p in Inline.Where(p => p.Pos >= end)) p.Pos += text.Length - (end - start);
-            var fmt = Formats[Math.Min(start, Formats.Count - 1)];
+            var fmt = Formats[Text.IndexOf('\r', Math.Min(start, Text.Length - 1))];
             Text = Text.Substring(0, start) + text + Text.Substring(end);
             Formats.RemoveRange(start, end - start);
             Formats.InsertRange(start, text.Select(c => c == '\r' ? fmt.Clone() : fmt));
             if (Text.Length == 0 || !Text.EndsWith("\r")) { Text += "\r"; Formats.Add(fmt.Clone()); }
         }
 
-        /// <summary>Paragraph ranges: each ends after its mark.</summary>
+        /// <summary>Paragraph ranges: each ends after its mark (a cell's or row's with its "\a").</summary>
         public List<Range> Paragraphs()
         {
             var res = new List<Range>();
             int start = 0;
             for (int i = 0; i < Text.Length; i++)
-                if (Text[i] == '\r') { res.Add(new Range(this, start, i + 1)); start = i + 1; }
+                if (Text[i] == '\r') { int end = i + 1 < Text.Length && Text[i + 1] == '\a' ? i + 2 : i + 1; res.Add(new Range(this, start, end)); start = end; }
             return res;
         }
 
@@ -55,7 +58,7 @@ namespace OfficeHost.Word
             for (int i = Text.IndexOf('\r', Math.Min(start, Text.Length - 1)); i >= 0; i = Text.IndexOf('\r', i + 1))
             {
                 yield return Formats[i];
-                if (i >= Math.Max(end, start + 1) - 1) yield break;
+                if (i + (i + 1 < Text.Length && Text[i + 1] == '\a' ? 2 : 1) >= Math.Max(end, start + 1)) yield break;
             }
         }
     }
@@ -65,8 +68,10 @@ namespace OfficeHost.Word
         public string NameLocal { get; set; }
         public Font Font { get; }
         public ParagraphFormat ParagraphFormat { get; }
+        /// <summary>The style's own values, behind both its font and its paragraph format.</summary>
+        internal readonly ParaFormat Own = new ParaFormat();
         /// <summary>With the body, the style's font and paragraph format reach every paragraph of that style.</summary>
-        public Style(string name, Story body = null) { NameLocal = name; Font = new Font(body, 0, 0, name); ParagraphFormat = new ParagraphFormat(body, 0, 0, name); }
+        public Style(string name, Story body = null) { NameLocal = name; Font = new Font(body, 0, 0, name, Own); ParagraphFormat = new ParagraphFormat(body, 0, 0, name, Own); }
 
         public static string BuiltInName(object id)
         {
@@ -89,8 +94,8 @@ namespace OfficeHost.Word
     public abstract class MarkFormat : ComObject
     {
         readonly Story _story; readonly int _start, _end; readonly string _style;
-        readonly ParaFormat _own = new ParaFormat();
-        protected MarkFormat(Story story, int start, int end, string style) { _story = story; _start = start; _end = end; _style = style; }
+        readonly ParaFormat _own;
+        protected MarkFormat(Story story, int start, int end, string style, ParaFormat own) { _story = story; _start = start; _end = end; _style = style; _own = own ?? new ParaFormat(); }
         IEnumerable<ParaFormat> Targets
         {
             get
@@ -102,11 +107,13 @@ namespace OfficeHost.Word
         }
         protected T Get<T>(Func<ParaFormat, T> read) { return read(Targets.First()); }
         protected void Set(Action<ParaFormat> write) { foreach (var f in Targets.ToList()) write(f); }
+        /// <summary>All of another format's values but its style name.</summary>
+        internal void Take(ParaFormat from) { Set(f => { foreach (var x in typeof(ParaFormat).GetFields().Where(x => x.Name != "Style")) x.SetValue(f, x.GetValue(from)); }); }
     }
 
     public class Font : MarkFormat
     {
-        public Font(Story story, int start, int end, string style = null) : base(story, start, end, style) { }
+        public Font(Story story, int start, int end, string style = null, ParaFormat own = null) : base(story, start, end, style, own) { }
         public string Name { get { return Get(f => f.FontName); } set { Set(f => f.FontName = value); } }
         public double Size { get { return Get(f => f.FontSize); } set { Set(f => f.FontSize = value); } }
         public int Bold { get { return Get(f => f.Bold) ? -1 : 0; } set { Set(f => f.Bold = value != 0); } }
@@ -115,7 +122,7 @@ namespace OfficeHost.Word
 
     public class ParagraphFormat : MarkFormat
     {
-        public ParagraphFormat(Story story, int start, int end, string style = null) : base(story, start, end, style) { }
+        public ParagraphFormat(Story story, int start, int end, string style = null, ParaFormat own = null) : base(story, start, end, style, own) { }
         public int Alignment { get { return Get(f => f.Alignment); } set { Set(f => f.Alignment = value); } }
         public double FirstLineIndent { get { return Get(f => f.FirstLineIndent); } set { Set(f => f.FirstLineIndent = value); } }
         public double SpaceAfter { get { return Get(f => f.SpaceAfter); } set { Set(f => f.SpaceAfter = value); } }
@@ -203,7 +210,6 @@ namespace OfficeHost.Word
         }
 
         public void InsertAfter(string text) { Story.Replace(End, End, text ?? ""); End += (text ?? "").Length; }
-        public void InsertBefore(string text) { Story.Replace(Start, Start, text ?? ""); End += (text ?? "").Length; }
         public void Delete() { Text = ""; }
         public void Collapse(object Direction = null)
         {
@@ -221,6 +227,9 @@ namespace OfficeHost.Word
         public Find Find { get { return new Find(this); } }
         public ComList<Paragraph> Paragraphs
         { get { var l = new ComList<Paragraph>(); l.List.AddRange(Story.Paragraphs().Where(p => p.End > Start && p.Start < Math.Max(End, Start + 1)).Select(p => new Paragraph(p))); return l; } }
+        /// <summary>The tables the range touches, in story order.</summary>
+        public Tables Tables
+        { get { var l = new Tables(); l.List.AddRange(Story.Tables.Select(t => new { t, r = t.Range }).Where(x => x.r != null && x.r.End > Start && x.r.Start < Math.Max(End, Start + 1)).OrderBy(x => x.r.Start).Select(x => x.t)); return l; } }
     }
 
     /// <summary>A picture in the text at offset Pos of its story.</summary>
@@ -272,29 +281,13 @@ namespace OfficeHost.Word
     public class Cell : ComObject
     {
         public Range Range { get; }
-        public Cell(Story s) { Range = new Range(s, 0, s.Text.Length); }
+        public Cell(Range range) { Range = range; }
     }
 
     public class Row : ComObject
     {
-        readonly Table _t; readonly int _r;
-        public Row(Table t, int r) { _t = t; _r = r; }
-        public Range Range { get { return new RowRange(_t, _r); } }
-    }
-
-    /// <summary>A table row as one range: its font reaches every cell of the row.</summary>
-    public class RowRange : Range
-    {
-        readonly Table _t; readonly int _r;
-        public RowRange(Table t, int r) : base(t.Cells[r - 1][0], 0, 0) { _t = t; _r = r; }
-        public new RowFont Font { get { return new RowFont(_t.Cells[_r - 1]); } }
-    }
-
-    public class RowFont : ComObject
-    {
-        readonly Story[] _cells;
-        public RowFont(Story[] cells) { _cells = cells; }
-        public int Bold { get { return _cells[0].Formats[0].Bold ? -1 : 0; } set { foreach (var c in _cells) foreach (var f in c.Formats) f.Bold = value != 0; } }
+        public Range Range { get; }
+        public Row(Range range) { Range = range; }
     }
 
     public class Borders : ComObject
@@ -303,25 +296,59 @@ namespace OfficeHost.Word
         public int OutsideLineStyle { get; set; }
     }
 
+    /// <summary>A table in its story, known by the formats of its marks: rows × (columns + 1), each cell's then the row's.</summary>
     public class Table : ComObject
     {
-        public readonly Story[][] Cells;
-        public Table(int rows, int cols)
+        readonly Story _story; readonly int _cols; readonly ParaFormat[] _marks;
+        /// <summary>Inserted at a paragraph's start; inside a paragraph, that paragraph is split there first.</summary>
+        public Table(Story story, int at, int rows, int cols)
         {
-            Cells = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => new Story()).ToArray()).ToArray();
+            _story = story; _cols = cols;
+            if (at > 0 && at < story.Text.Length && story.Text[at - 1] != '\r' && story.Text[at - 1] != '\a') { story.Replace(at, at, "\r"); at++; }
+            string text = string.Concat(Enumerable.Repeat("\r\a", rows * (cols + 1)));
+            story.Replace(at, at, text);
+            _marks = Enumerable.Range(at, text.Length).Where(i => story.Text[i] == '\r').Select(i => story.Formats[i]).ToArray();
         }
-        public Cell Cell(int Row, int Column) { return new Cell(Cells[Row - 1][Column - 1]); }
-        public ComList<Row> Rows { get { var l = new ComList<Row>(); for (int r = 1; r <= Cells.Length; r++) l.List.Add(new Row(this, r)); return l; } }
+        int Mark(int n) { for (int i = 0; i < _story.Text.Length; i++) if (_story.Text[i] == '\r' && _story.Formats[i] == _marks[n]) return i; return -1; }
+        /// <summary>Where cell n's text starts: after the previous mark, or for the first cell after the paragraph before the table.</summary>
+        int CellStart(int n)
+        {
+            if (n > 0) return Mark(n - 1) + 2;
+            int m = Mark(0), before = m > 0 ? _story.Text.LastIndexOf('\r', m - 1) : -1;
+            return before < 0 ? 0 : before + (before + 1 < _story.Text.Length && _story.Text[before + 1] == '\a' ? 2 : 1);
+        }
+        /// <summary>The whole table; null once its text is gone.</summary>
+        public Range Range { get { return Mark(0) < 0 ? null : new Range(_story, CellStart(0), Mark(_marks.Length - 1) + 2); } }
+        public Cell Cell(int Row, int Column)
+        {
+            int n = (Row - 1) * (_cols + 1) + Column - 1;
+            return new Cell(new Range(_story, CellStart(n), Mark(n)));
+        }
+        public ComList<Row> Rows
+        {
+            get
+            {
+                var l = new ComList<Row>();
+                for (int n = 0; n < _marks.Length; n += _cols + 1) l.List.Add(new Row(new Range(_story, CellStart(n), Mark(n + _cols) + 2)));
+                return l;
+            }
+        }
         public Borders Borders { get; } = new Borders();
         public void AutoFitBehavior(int Behavior) { }
+        public string Describe()
+        {
+            return string.Join("\r\n", Enumerable.Range(1, _marks.Length / (_cols + 1))
+                .Select(r => "| " + string.Join(" | ", Enumerable.Range(1, _cols).Select(c => Cell(r, c).Range.Text)) + " |"));
+        }
     }
 
     public class Tables : ComList<Table>
     {
         public Table Add(object Range, int NumRows, int NumColumns)
         {
-            var t = new Table(NumRows, NumColumns);
-            List.Add(t);
+            var r = (Range)Range;
+            var t = new Table(r.Story, r.Start, NumRows, NumColumns);
+            r.Story.Tables.Add(t);
             return t;
         }
     }
@@ -370,8 +397,6 @@ namespace OfficeHost.Word
         public double RightMargin { get; set; } = 42.5;
         public double PageWidth { get; set; } = 595.3;
         public double PageHeight { get; set; } = 841.9;
-        public double HeaderDistance { get; set; } = 35.4;
-        public double FooterDistance { get; set; } = 35.4;
         public int Orientation { get; set; }
         public int DifferentFirstPageHeaderFooter { get; set; }
         public int OddAndEvenPagesHeaderFooter { get; set; }
@@ -379,10 +404,10 @@ namespace OfficeHost.Word
 
     public class Section : ComObject
     {
-        readonly HeaderFooter[] _headers = { new HeaderFooter(), new HeaderFooter(), new HeaderFooter() };
-        readonly HeaderFooter[] _footers = { new HeaderFooter(), new HeaderFooter(), new HeaderFooter() };
-        public HeaderFooter Headers(int index) { return _headers[index - 1]; }
-        public HeaderFooter Footers(int index) { return _footers[index - 1]; }
+        /// <summary>Primary, first-page and even-page: Headers(1) and foreach both work.</summary>
+        public ComList<HeaderFooter> Headers { get; } = Three();
+        public ComList<HeaderFooter> Footers { get; } = Three();
+        static ComList<HeaderFooter> Three() { var l = new ComList<HeaderFooter>(); for (int i = 0; i < 3; i++) l.List.Add(new HeaderFooter()); return l; }
         public PageSetup PageSetup { get; }
         public Section(PageSetup ps) { PageSetup = ps; }
     }
@@ -394,7 +419,7 @@ namespace OfficeHost.Word
         public string Name { get; set; }
         public string Path { get; set; } = "";
         public string FullName { get { return Path.Length == 0 ? Name : System.IO.Path.Combine(Path, Name); } }
-        public Tables Tables { get; } = new Tables();
+        public Tables Tables { get { return Content.Tables; } }
         public InlineShapes InlineShapes { get { return Content.InlineShapes; } }
         public ShapeList Shapes { get { return Body.Shapes; } }
         public object AttachedTemplate { get; set; } = "Normal.dotm";
@@ -419,10 +444,16 @@ namespace OfficeHost.Word
         }
         public void Activate() { App.Activate(this); }
         public void Close(object SaveChanges = null) { App.Close(this); }
-        public void UpdateStyles() { }
-        public int ComputeStatistics(int Statistic) { return Statistic == 2 ? 1 + Body.Text.Length / 1800 : Body.Paragraphs().Count; }
+        /// <summary>The attached template's styles (the stand-in's own file) replace the document's.</summary>
+        public void UpdateStyles()
+        {
+            if (!(AttachedTemplate is string file) || !System.IO.File.Exists(file)) return;
+            foreach (var st in (JObject)JObject.Parse(System.IO.File.ReadAllText(file))["styles"]) Styles(st.Key).Font.Take(st.Value.ToObject<ParaFormat>());
+        }
+        /// <summary>Only 2, wdStatisticPages, is asked: about 1800 characters a page.</summary>
+        public int ComputeStatistics(int Statistic) { return 1 + Body.Text.Length / 1800; }
 
-        IEnumerable<Story> Parts { get { var sec = Sections.List[0]; return Enumerable.Range(1, 3).SelectMany(i => new[] { sec.Headers(i).Story, sec.Footers(i).Story }); } }
+        IEnumerable<Story> Parts { get { var sec = Sections.List[0]; return Enumerable.Range(0, 3).SelectMany(i => new[] { sec.Headers.List[i].Story, sec.Footers.List[i].Story }); } }
 
         static JObject Save(Story st)
         {
@@ -464,7 +495,8 @@ namespace OfficeHost.Word
             var o = new JObject
             {
                 ["body"] = Save(Body), ["parts"] = new JArray(Parts.Select(Save)),
-                ["page"] = new JObject(typeof(PageSetup).GetProperties().Select(p => new JProperty(p.Name, p.GetValue(PageSetup)))), ["variables"] = new JArray(Variables.List.Select(v => new JArray(v.Name, v.Value)))
+                ["page"] = new JObject(typeof(PageSetup).GetProperties().Select(p => new JProperty(p.Name, p.GetValue(PageSetup)))), ["variables"] = new JArray(Variables.List.Select(v => new JArray(v.Name, v.Value))),
+                ["styles"] = JObject.FromObject(_styles.ToDictionary(x => x.Key, x => x.Value.Own))
             };
             System.IO.File.WriteAllText(FileName, o.ToString());
             if (Convert.ToInt32(FileFormat ?? 16) != 14) { Name = System.IO.Path.GetFileName(FileName); Path = System.IO.Path.GetDirectoryName(FileName); }
@@ -479,13 +511,12 @@ namespace OfficeHost.Word
             foreach (var v in o["variables"]) Variables.Add((string)v[0], (string)v[1]);
         }
 
-        /// <summary>What the host window shows: paragraphs and tables as plain text.</summary>
+        /// <summary>What the host window shows: paragraphs and tables, in place, as plain text.</summary>
         public string Describe()
         {
-            var lines = Body.Paragraphs().Select(p => p.Text.TrimEnd('\r')).ToList();
-            foreach (var t in Tables.List)
-                lines.Add(string.Join("\r\n", t.Cells.Select(r => "| " + string.Join(" | ", r.Select(c => c.Text.TrimEnd('\r'))) + " |")));
-            return string.Join("\r\n", lines);
+            var lines = Body.Paragraphs().Where(p => !p.Text.EndsWith("\a")).Select(p => new { p.Start, Text = p.Text.TrimEnd('\r') })
+                .Concat(Tables.List.Select(t => new { t.Range.Start, Text = t.Describe() }));
+            return string.Join("\r\n", lines.OrderBy(x => x.Start).Select(x => x.Text));
         }
     }
 
