@@ -49,23 +49,46 @@ namespace DeepSeekAgent.Tools
             var fileArg = ("file_path", "string", "Куда сохранить .html; без него откроется диалог сохранения", false);
             var nameArg = ("name", "string", "Заголовок", false);
             if (hostName == "Excel")
-                reg.Add(new ToolDef { Name = "xls_export", Description = "Экспортирует активный лист в HTML-таблицу с оформлением и открывает её.",
+                reg.Add(new ToolDef
+                {
+                    Name = "xls_export",
+                    Description = "Экспортирует активный лист в HTML-таблицу с оформлением и открывает её.",
                     Parameters = ToolRegistry.Schema(nameArg, ("description", "string", "Подпись под заголовком", false), fileArg),
-                    Handler = a => XlsExport(a).GetAwaiter().GetResult() });
+                    Handler = a => XlsExport(a).GetAwaiter().GetResult(),
+                });
             if (hostName == "PowerPoint")
             {
-                reg.Add(new ToolDef { Name = "ppt_export_text", Description = "Экспортирует тексты всех слайдов в HTML и открывает его.",
-                    Parameters = ToolRegistry.Schema(nameArg, fileArg), Handler = a => PptExportText(a).GetAwaiter().GetResult() });
-                reg.Add(new ToolDef { Name = "ppt_export_chart_data", Description = "Экспортирует данные диаграммы слайда в HTML-таблицу и открывает её.",
+                reg.Add(new ToolDef
+                {
+                    Name = "ppt_export_text",
+                    Description = "Экспортирует тексты всех слайдов в HTML и открывает его.",
+                    Parameters = ToolRegistry.Schema(nameArg, fileArg),
+                    Handler = a => PptExportText(a).GetAwaiter().GetResult(),
+                });
+                reg.Add(new ToolDef
+                {
+                    Name = "ppt_export_chart_data",
+                    Description = "Экспортирует данные диаграммы слайда в HTML-таблицу и открывает её.",
                     Parameters = ToolRegistry.Schema(nameArg, ("slide_index", "number", "Номер слайда с диаграммой (по умолчанию 1)", false), fileArg),
-                    Handler = a => PptExportChartData(a).GetAwaiter().GetResult() });
+                    Handler = a => PptExportChartData(a).GetAwaiter().GetResult(),
+                });
             }
             if (hostName == "Word")
             {
-                reg.Add(new ToolDef { Name = "word_export", Description = "Экспортирует документ в HTML и открывает его.",
-                    Parameters = ToolRegistry.Schema(fileArg), Handler = a => WordExport(a).GetAwaiter().GetResult() });
-                reg.Add(new ToolDef { Name = "word_import_table", Description = "Добавляет в конец документа текст из HTML.",
-                    Parameters = ToolRegistry.Schema(("html", "string", "HTML-текст", true)), Handler = a => WordImportTable(a).GetAwaiter().GetResult() });
+                reg.Add(new ToolDef
+                {
+                    Name = "word_export",
+                    Description = "Экспортирует документ в HTML и открывает его.",
+                    Parameters = ToolRegistry.Schema(fileArg),
+                    Handler = a => WordExport(a).GetAwaiter().GetResult(),
+                });
+                reg.Add(new ToolDef
+                {
+                    Name = "word_import_table",
+                    Description = "Добавляет в конец документа текст из HTML.",
+                    Parameters = ToolRegistry.Schema(("html", "string", "HTML-текст", true)),
+                    Handler = a => WordImportTable(a).GetAwaiter().GetResult(),
+                });
             }
         }
 

@@ -232,7 +232,6 @@ namespace OfficeHost
             if (ZOrderCmd == 1) Owner.Insert(0, this); else Owner.Add(this);
         }
         public void Delete() { Owner?.Remove(this); }
-        public void Select() { }
 
         /// <summary>A picture's Copy puts its image on the clipboard.</summary>
         public void Copy()

@@ -18,7 +18,6 @@ namespace OfficeHost
         public readonly List<HostWindow> Windows = new List<HostWindow>();
         public HostWindow ActiveWindow { get; private set; }
         public object ActiveContent { get { return ActiveWindow?.Content; } }
-        public OfficeApp Application { get { return this; } }
         public bool Visible { get; set; }
         public int WindowState { get; set; }
         /// <summary>Set by the host program: the ribbon and the task panes of every new window.</summary>

@@ -41,8 +41,7 @@ namespace Microsoft.Web.WebView2.Core
         const string Bridge = @"<script>(function(){var after=0,handlers=[];
 window.chrome=window.chrome||{};window.chrome.webview={
 postMessage:function(m){fetch('/webview/post',{method:'POST',body:JSON.stringify(m)});},
-addEventListener:function(t,f){if(t==='message')handlers.push(f);},
-removeEventListener:function(t,f){handlers=handlers.filter(function(h){return h!==f;});}};
+addEventListener:function(t,f){if(t==='message')handlers.push(f);}};
 function poll(){fetch('/webview/messages?after='+after).then(function(r){return r.json();}).then(function(list){
 list.forEach(function(x){after=x.seq;handlers.forEach(function(h){h({data:x.message});});});poll();})
 .catch(function(){setTimeout(poll,1000);});}poll();})();</script>";

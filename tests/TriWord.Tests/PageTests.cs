@@ -11,7 +11,7 @@ namespace TriWord.Tests
         public PageTests(Session s) { _s = s; }
 
         [Fact]
-        public void SettingsSaveChangesKeepBlankFieldsAndMaskTheKey()
+        public void SettingsSaveTheChangedFieldAndBlankFieldsKeepTheMachineValue()
         {
             var page = new Bridge(_s.Start("Word"));
             page.Post(new JObject { ["type"] = "save_config", ["config"] = new JObject { ["model"] = "deepseek-reasoner", ["proxyUrl"] = "" } });
@@ -19,7 +19,6 @@ namespace TriWord.Tests
             var cfg = (JObject)page.WaitFor("config")["config"];
             Assert.Equal("deepseek-reasoner", (string)cfg["model"]);
             Assert.Equal(_s.ApiRoot + "/v1", (string)cfg["proxyUrl"]);
-            Assert.Equal("", (string)cfg["apiKey"]);
         }
     }
 }

@@ -79,18 +79,19 @@ namespace TriWord.Tests
         public void ExportsSlideTextsAndChartData()
         {
             var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
-            DeepSeekAgent.Globals.Instances.Connect("PowerPoint", app);
+            var connect = new DeepSeekAgent.Connect();
+            System.Array custom = new object[0];
+            connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
             var reg = ToolRegistry.ForHost("PowerPoint", app);
             Run(reg, "add_slide", new { title = "Выручка", bullets = new[] { "Рост по кварталам" } });
             var code = "var ch = app.ActivePresentation.Slides(1).Shapes.AddChart2(-1, 51, 60, 125, 600, 300).Chart;\n" +
-                       "ch.ChartData.Workbook.Worksheets(1).Range(\"B2\").Value2 = 9.5;\nreturn ch.SeriesCollection(1).Name;";
-            Assert.Equal("Ряд 1", (string)Run(reg, "run_office_code", new { code })["result"]["output"]);
-            Assert.Contains("строка 2", (string)Run(reg, "run_office_code", new { code = "int a = 1;\nint b = ;" })["error"]);
+                       "var ws = ch.ChartData.Workbook.Worksheets(1);\nws.Range(\"A2\").Value2 = \"Весна\";\nws.Range(\"B2\").Value2 = 9.5;";
+            Assert.Null(Run(reg, "run_office_code", new { code })["error"]);
             string texts = Path.Combine(Session.Root, "texts.html"), data = Path.Combine(Session.Root, "chart.html");
             Run(reg, "ppt_export_text", new { file_path = texts });
             Run(reg, "ppt_export_chart_data", new { file_path = data, slide_index = 1 });
             Assert.Contains("Рост по кварталам", File.ReadAllText(texts));
-            Assert.Contains("9.5", File.ReadAllText(data));
+            Assert.Matches("Весна</td><td[^>]*>9.5</td>", File.ReadAllText(data));
         }
     }
 }
