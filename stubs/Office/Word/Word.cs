@@ -42,13 +42,16 @@ namespace OfficeHost.Word
             if (Text.Length == 0 || !Text.EndsWith("\r")) { Text += "\r"; Formats.Add(fmt.Clone()); }
         }
 
-        /// <summary>Paragraph ranges: each ends after its mark (a cell's or row's with its "\a").</summary>
+        /// <summary>Where the paragraph after the mark at i starts: past a cell's or row's "\a" too.</summary>
+        public int AfterMark(int i) { return i + 1 < Text.Length && Text[i + 1] == '\a' ? i + 2 : i + 1; }
+
+        /// <summary>Paragraph ranges: each ends after its mark.</summary>
         public List<Range> Paragraphs()
         {
             var res = new List<Range>();
             int start = 0;
             for (int i = 0; i < Text.Length; i++)
-                if (Text[i] == '\r') { int end = i + 1 < Text.Length && Text[i + 1] == '\a' ? i + 2 : i + 1; res.Add(new Range(this, start, end)); start = end; }
+                if (Text[i] == '\r') { res.Add(new Range(this, start, AfterMark(i))); start = AfterMark(i); }
             return res;
         }
 
@@ -58,7 +61,7 @@ namespace OfficeHost.Word
             for (int i = Text.IndexOf('\r', Math.Min(start, Text.Length - 1)); i >= 0; i = Text.IndexOf('\r', i + 1))
             {
                 yield return Formats[i];
-                if (i + (i + 1 < Text.Length && Text[i + 1] == '\a' ? 2 : 1) >= Math.Max(end, start + 1)) yield break;
+                if (AfterMark(i) >= Math.Max(end, start + 1)) yield break;
             }
         }
     }
@@ -315,7 +318,7 @@ namespace OfficeHost.Word
         {
             if (n > 0) return Mark(n - 1) + 2;
             int m = Mark(0), before = m > 0 ? _story.Text.LastIndexOf('\r', m - 1) : -1;
-            return before < 0 ? 0 : before + (before + 1 < _story.Text.Length && _story.Text[before + 1] == '\a' ? 2 : 1);
+            return before < 0 ? 0 : _story.AfterMark(before);
         }
         /// <summary>The whole table; null once its text is gone.</summary>
         public Range Range { get { return Mark(0) < 0 ? null : new Range(_story, CellStart(0), Mark(_marks.Length - 1) + 2); } }
