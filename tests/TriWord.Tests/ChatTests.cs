@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using DeepSeekAgent;
 using Newtonsoft.Json.Linq;
-using OfficeHost;
 using Xunit;
 
 namespace TriWord.Tests
@@ -64,9 +61,7 @@ namespace TriWord.Tests
             page.WaitFor("assistant_delta");
             page.Post(Msg("stop"));
             page.WaitFor(m => (string)m["type"] == "state" && !(bool)m["busy"]);
-            var chat = (ChatController)typeof(TaskPaneControl).GetField("_chat", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(host.Factory.Panes.Last().ContentControl);
-            JArray history() => (JArray)typeof(ChatController).GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chat);
+            JArray history() => Session.History(host);
             var last = history().Last();
             Assert.Equal("assistant", (string)last["role"]);
             Assert.StartsWith("Вы", (string)last["content"]);

@@ -73,10 +73,7 @@ namespace TriWord.Tests
         [Fact]
         public void ExportsTheSheetAsHtml()
         {
-            var app = _s.NewApp<OfficeHost.Excel.Application>("Excel");
-            var connect = new DeepSeekAgent.Connect();
-            System.Array custom = new object[0];
-            connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            var app = _s.Connected<OfficeHost.Excel.Application>("Excel");
             var reg = ToolRegistry.ForHost("Excel", app);
             Run(reg, "write_range", new { start_cell = "A1", values = new[] { new object[] { "Месяц", "Выручка" }, new object[] { "Январь", 120 } } });
             string file = Path.Combine(Session.Root, "sheet.html");

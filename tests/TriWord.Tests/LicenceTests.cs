@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DeepSeekAgent;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -52,9 +51,7 @@ namespace TriWord.Tests
                 Assert.Contains(seen, m => (string)m["type"] == "subscription_state" && (string)m["state"] == "expired");
                 Assert.DoesNotContain(seen, m => (string)m["type"] == "error");
             }
-            var chat = typeof(TaskPaneControl).GetField("_chat", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Factory.Panes.Last().ContentControl);
-            var history = (JArray)typeof(ChatController).GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(chat);
-            Assert.Equal(new[] { "Привет 0", "Привет 1" }, history.Where(m => (string)m["role"] == "user").Select(m => (string)m["content"]));
+            Assert.Equal(new[] { "Привет 0", "Привет 1" }, Session.History(host).Where(m => (string)m["role"] == "user").Select(m => (string)m["content"]));
         }
     }
 }

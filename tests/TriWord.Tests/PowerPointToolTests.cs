@@ -78,10 +78,7 @@ namespace TriWord.Tests
         [Fact]
         public void ExportsSlideTextsAndChartData()
         {
-            var app = _s.NewApp<OfficeHost.PowerPoint.Application>("PowerPoint");
-            var connect = new DeepSeekAgent.Connect();
-            System.Array custom = new object[0];
-            connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            var app = _s.Connected<OfficeHost.PowerPoint.Application>("PowerPoint");
             var reg = ToolRegistry.ForHost("PowerPoint", app);
             Run(reg, "add_slide", new { title = "Выручка", bullets = new[] { "Рост по кварталам" } });
             var code = "var ch = app.ActivePresentation.Slides(1).Shapes.AddChart2(-1, 51, 60, 125, 600, 300).Chart;\n" +

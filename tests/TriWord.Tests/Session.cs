@@ -59,6 +59,23 @@ namespace TriWord.Tests
         /// <summary>A stand-in application with one document, without the add-in.</summary>
         public T NewApp<T>(string appName) where T : OfficeApp { return OnUi(() => { var a = Program.CreateApp(appName); a.NewContent(); return (T)a; }); }
 
+        /// <summary>A stand-in application with one document, the add-in connected to it through Connect.OnConnection.</summary>
+        public T Connected<T>(string appName) where T : OfficeApp
+        {
+            var app = NewApp<T>(appName);
+            System.Array custom = new object[0];
+            new DeepSeekAgent.Connect().OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            return app;
+        }
+
+        /// <summary>The chat history of the host's last pane, as its ChatController keeps it.</summary>
+        public static JArray History(AddInHost host)
+        {
+            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var chat = typeof(DeepSeekAgent.TaskPaneControl).GetField("_chat", flags).GetValue(host.Factory.Panes.Last().ContentControl);
+            return (JArray)typeof(DeepSeekAgent.ChatController).GetField("_messages", flags).GetValue(chat);
+        }
+
         /// <summary>A tool through the registry as the add-in joins it; the answer parsed.</summary>
         public static JObject Run(DeepSeekAgent.Tools.ToolRegistry reg, string tool, object args) { return JObject.Parse(reg.Execute(tool, JObject.FromObject(args).ToString())); }
         public void OnUi(Action a) { _ui.Invoke(a); }

@@ -70,10 +70,7 @@ namespace TriWord.Tests
         [Fact]
         public void HtmlExportAndImport()
         {
-            var app = _s.NewApp<OfficeHost.Word.Application>("Word");
-            var connect = new DeepSeekAgent.Connect();
-            System.Array custom = new object[0];
-            connect.OnConnection(app, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            var app = _s.Connected<OfficeHost.Word.Application>("Word");
             var reg = ToolRegistry.ForHost("Word", app);
             Run(reg, "word_import_table", new { html = "<table><tr><td>Выручка</td><td>100</td></tr></table>" });
             Assert.Contains("Выручка 100", app.ActiveDocument.Describe());
