@@ -249,7 +249,8 @@ namespace DeepSeekAgent
                         // A failure on any single file throws, and the outer catch catches it.
                         // Files written before that point stay on disk, _lastSync is not advanced,
                         // and the next call retries.
-                        var bytes = http.GetByteArrayAsync(url.TrimEnd('/') + "/" + rel).GetAwaiter().GetResult();
+                        // Each segment is escaped, so a "#" or "%" in a file name stays part of the path.
+                        var bytes = http.GetByteArrayAsync(url.TrimEnd('/') + "/" + string.Join("/", Array.ConvertAll(rel.Split('/'), Uri.EscapeDataString))).GetAwaiter().GetResult();
                         Directory.CreateDirectory(Path.GetDirectoryName(local));
                         // WriteAllBytes overwrites in place. Cached files not listed in the
                         // manifest are never deleted.
@@ -387,7 +388,8 @@ namespace DeepSeekAgent
             if (rules != null && rules.Count > 0)
             {
                 sb.Append("Правила оформления:\n");
-                foreach (var r in rules) sb.Append("  - ").Append((string)r).Append("\n");
+                // A rule that came as an object is written out as its JSON instead of failing the cast.
+                foreach (var r in rules) sb.Append("  - ").Append(r is JValue ? (string)r : r.ToString(Formatting.None)).Append("\n");
             }
             else
             {

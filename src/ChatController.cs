@@ -51,6 +51,9 @@ namespace DeepSeekAgent
             // UI thread fails after ToolTimeoutSeconds instead of hanging the tool.
             _tools.RunOnUi = RunOnUiWithTimeout;
             _client.Host = hostName;
+            // Runs synchronously before the background work below is started, so the pane receives
+            // chat_reset before any of the background messages.
+            Reset();
             // Брендинг загружается в фоновом потоке, чтобы не задерживать открытие панели.
             Task.Run(() => Brand.Sync(Config.Load(), false));
 
@@ -70,10 +73,6 @@ namespace DeepSeekAgent
                 // after the subscription screen.
                 await CheckUpdateAsync(false);
             });
-
-            // Runs synchronously in the constructor, so the pane receives chat_reset before any of
-            // the background messages above.
-            Reset();
         }
 
         // ---------------- Жизненный цикл разговора ----------------
@@ -310,6 +309,8 @@ namespace DeepSeekAgent
                 // and the deadline while the UI thread is busy.
                 var invoked = _pane.BeginInvoke((Action)(() =>
                 {
+                    // Stopped while the call still waited for the UI thread: the model was told it did not run.
+                    if (ct.IsCancellationRequested) return;
                     result = _tools.Execute(name, argsJson);
                 }));
 

@@ -258,9 +258,9 @@ namespace DeepSeekAgent
             _panes.Remove(key);
 
             _ensuringPane = true;
+            PaneEntry pe = new PaneEntry();
             try
             {
-                PaneEntry pe = new PaneEntry();
                 pe.Ctp = _ctpFactory.CreateCTP("TriWord.TaskPaneControl", "TriWord", win);
                 // Если за время CreateCTP для этого окна уже появилась живая панель — новую удаляем.
                 if (_panes.TryGetValue(key, out PaneEntry raced) && Alive(raced))
@@ -272,7 +272,7 @@ namespace DeepSeekAgent
                 pe.Ctp.GetType().InvokeMember("Width", System.Reflection.BindingFlags.SetProperty, null,
                                               pe.Ctp, new object[] { 440 });
                 // CreateCTP instantiates TaskPaneControl through its ProgID. The cast fails, and
-                // the pane is never stored, if the content object is of another type.
+                // the pane is deleted instead of stored, if the content object is of another type.
                 pe.Control = (TaskPaneControl)pe.Ctp.GetType().InvokeMember("ContentControl",
                                               System.Reflection.BindingFlags.GetProperty, null, pe.Ctp, null);
                 pe.Control.InitializeHost(_hostName, _app);
@@ -283,6 +283,14 @@ namespace DeepSeekAgent
                 _panes[key] = pe;
                 Log.Write("CTP создана для окна " + key + " (всего панелей: " + _panes.Count + ")");
                 return pe;
+            }
+            catch
+            {
+                // A pane that could not be set up is deleted, so each retry of the timer does not
+                // leave another orphaned pane in the host.
+                try { if (pe.Ctp != null) pe.Ctp.GetType().InvokeMember("Delete", System.Reflection.BindingFlags.InvokeMethod, null, pe.Ctp, null); }
+                catch { }
+                throw;
             }
             finally { _ensuringPane = false; }
         }

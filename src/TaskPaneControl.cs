@@ -75,8 +75,8 @@ namespace DeepSeekAgent
 
                 _webView = new WebView2 { Dock = DockStyle.Fill };
                 Controls.Add(_webView);
-                // The web view is added on top of the fallback label, which stays underneath until
-                // initialization succeeds.
+                // The web view is added on top of the fallback label, which comes back to the front
+                // only if initialization fails.
                 _webView.BringToFront();
 
                 // UDF пользователя — в LocalAppData, НЕ рядом с ui.
@@ -111,6 +111,8 @@ namespace DeepSeekAgent
             catch (Exception ex)
             {
                 Log.Error("InitWebViewAsync", ex);
+                // The web view was added on top of the label; the error must not stay hidden under it.
+                _fallbackLabel.BringToFront();
                 _fallbackLabel.Text = "Не удалось запустить WebView2.\r\nУстановите WebView2 Runtime.\r\n" + ex.Message;
             }
         }

@@ -18,7 +18,9 @@ namespace DeepSeekAgent.Tools
             string logoFile = SafeLogoName(saveAs);
 
         // 1-й приоритет: вытащить файл картинки прямо из пакета .docx (исходное качество,
-        // без перерисовки), если документ был сохранён на диск в формате Word.
+        // без перерисовки), если документ был сохранён на диск в формате Word. The package only
+        // knows its largest picture, so a caller's preference (header or body) skips this step.
+            if (prefer == null)
             try
             {
                 JToken fromPackage = ExtractFromPackage(app, hostName, logoFile);
@@ -118,58 +120,64 @@ namespace DeepSeekAgent.Tools
             string tmpRoot = Path.Combine(Path.GetTempPath(), "TriWord",
                 "logo_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tmpRoot);
-            string tmpCopy = Path.Combine(tmpRoot, "doc.zip");
-            // The package is read from a copy in a fresh temp folder, so the file Word holds open
-            // is never opened directly, and concurrent calls never share paths.
-            File.Copy(fullPath, tmpCopy, true);
-
-            string bestPath = null; long bestArea = 0; int bestW = 0, bestH = 0; int found = 0;
-            using (var zip = System.IO.Compression.ZipFile.OpenRead(tmpCopy))
+            try
             {
-                foreach (var entry in zip.Entries)
+                string tmpCopy = Path.Combine(tmpRoot, "doc.zip");
+                // The package is read from a copy in a fresh temp folder, so the file Word holds open
+                // is never opened directly, and concurrent calls never share paths.
+                File.Copy(fullPath, tmpCopy, true);
+
+                string bestPath = null; long bestArea = 0; int bestW = 0, bestH = 0; int found = 0;
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(tmpCopy))
                 {
-                    string fn = entry.FullName.ToLowerInvariant();
-                    if (!fn.StartsWith("word/media/")) continue;
-                    string ce = Path.GetExtension(fn);
-                    if (ce != ".png" && ce != ".jpg" && ce != ".jpeg" && ce != ".gif" && ce != ".bmp") continue;
-                    found++;
-                    // Output names come from a counter, not the entry name, so media entries whose
-                    // names differ only in letter case cannot overwrite each other.
-                    string outPath = Path.Combine(tmpRoot, "m" + found + ce);
-                    entry.ExtractToFile(outPath, true);
-                    try
+                    foreach (var entry in zip.Entries)
                     {
-                        // Entries that System.Drawing cannot decode are skipped silently and still
-                        // count in "found".
-                        using (var im = System.Drawing.Image.FromFile(outPath))
+                        string fn = entry.FullName.ToLowerInvariant();
+                        if (!fn.StartsWith("word/media/")) continue;
+                        string ce = Path.GetExtension(fn);
+                        if (ce != ".png" && ce != ".jpg" && ce != ".jpeg" && ce != ".gif" && ce != ".bmp") continue;
+                        found++;
+                        // Output names come from a counter, not the entry name, so media entries whose
+                        // names differ only in letter case cannot overwrite each other.
+                        string outPath = Path.Combine(tmpRoot, "m" + found + ce);
+                        entry.ExtractToFile(outPath, true);
+                        try
                         {
-                            // Width and height are multiplied as long so that large images cannot
-                            // overflow int. The largest area wins, and on a tie the entry met
-                            // first in the archive stays.
-                            long area = (long)im.Width * im.Height;
-                            if (area > bestArea) { bestArea = area; bestPath = outPath; bestW = im.Width; bestH = im.Height; }
+                            // Entries that System.Drawing cannot decode are skipped silently and still
+                            // count in "found".
+                            using (var im = System.Drawing.Image.FromFile(outPath))
+                            {
+                                // Width and height are multiplied as long so that large images cannot
+                                // overflow int. The largest area wins, and on a tie the entry met
+                                // first in the archive stays.
+                                long area = (long)im.Width * im.Height;
+                                if (area > bestArea) { bestArea = area; bestPath = outPath; bestW = im.Width; bestH = im.Height; }
+                            }
                         }
+                        catch { }
                     }
-                    catch { }
                 }
+
+                if (bestPath == null) return null; // картинок в пакете нет
+
+                Directory.CreateDirectory(Brand.CacheDir);
+                string path = Path.Combine(Brand.CacheDir, logoFile);
+                using (var im = System.Drawing.Image.FromFile(bestPath))
+                    im.Save(path, ImageFormat.Png);
+                Brand.MarkLocalChanges();
+
+                return new JObject {
+                    ["saved_to"] = path,
+                    ["width_px"] = bestW, ["height_px"] = bestH,
+                    ["images_in_file"] = found,
+                    ["source"] = "картинка взята из самого файла документа, исходное качество",
+                    ["note"] = "Пропиши \"logo\": \"" + logoFile + "\" в brand.json." +
+                        (found > 1 ? " В файле картинок несколько — взята самая большая; уточни у пользователя, что это именно логотип." : "")
+                };
             }
-
-            if (bestPath == null) return null; // картинок в пакете нет
-
-            Directory.CreateDirectory(Brand.CacheDir);
-            string path = Path.Combine(Brand.CacheDir, logoFile);
-            using (var im = System.Drawing.Image.FromFile(bestPath))
-                im.Save(path, ImageFormat.Png);
-            Brand.MarkLocalChanges();
-
-            return new JObject {
-                ["saved_to"] = path,
-                ["width_px"] = bestW, ["height_px"] = bestH,
-                ["images_in_file"] = found,
-                ["source"] = "картинка взята из самого файла документа, исходное качество",
-                ["note"] = "Пропиши \"logo\": \"" + logoFile + "\" в brand.json." +
-                    (found > 1 ? " В файле картинок несколько — взята самая большая; уточни у пользователя, что это именно логотип." : "")
-            };
+            // The temp copy and the media taken from it go whatever the outcome; the logo is
+            // already saved in the cache.
+            finally { try { Directory.Delete(tmpRoot, true); } catch { } }
         }
 
         /// <summary>Резервный способ получить картинку (только Word): вставка буфера в новый
@@ -201,11 +209,13 @@ namespace DeepSeekAgent.Tools
                 {
                     string[] files = Directory.GetFiles(tmpRoot, pat, SearchOption.AllDirectories);
                     // Patterns are tried in order, so a PNG is preferred over a JPEG or GIF.
-                    // Image.FromFile keeps the file locked until the caller disposes the image.
-                    if (files.Length > 0) return System.Drawing.Image.FromFile(files[0]);
+                    // The picture is copied into memory, so its file is not locked and the
+                    // temporary export can be removed.
+                    if (files.Length > 0) using (var file = System.Drawing.Image.FromFile(files[0])) return new Bitmap(file);
                 }
             }
             catch (Exception ex) { Log.Error("ExtractViaTempHtml", ex); }
+            finally { try { Directory.Delete(tmpRoot, true); } catch { } }
             return null;
         }
     }

@@ -44,8 +44,8 @@ namespace DeepSeekAgent.Tools
                 Handler = _ => Brand.Profile ?? new JObject(),
             });
 
-            // When prefer is missing it defaults to header. A missing save_as is passed on as
-            // null.
+            // A missing prefer or save_as is passed on as null; without prefer the picture comes
+            // from the saved file first, then the header.
             reg.Add(new ToolDef
             {
                 Name = "extract_logo",
@@ -57,7 +57,7 @@ namespace DeepSeekAgent.Tools
                 Parameters = ToolRegistry.Schema(
                     ("prefer", "string", "header | body — где искать в первую очередь (по умолчанию header)", false),
                     ("save_as", "string", "Имя файла логотипа, латиницей, по умолчанию logo.png (например logo-romashka.png)", false)),
-                Handler = a => (JToken)ExtractLogo((dynamic)app, hostName, (string)a["prefer"] ?? "header", (string)a["save_as"]),
+                Handler = a => (JToken)ExtractLogo((dynamic)app, hostName, (string)a["prefer"], (string)a["save_as"]),
             });
 
             reg.Add(new ToolDef

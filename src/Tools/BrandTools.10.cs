@@ -68,12 +68,12 @@ namespace DeepSeekAgent.Tools
                     {
                         foreach (dynamic shape in master.Shapes.Placeholders)
                         {
-                            // Placeholder types 1 and 13 are the title kinds and get the heading
-                            // font and primary colour; every other placeholder gets the body font
-                            // and text colour.
+                            // Placeholder types 1 and 3 (title, centred title) are the title kinds
+                            // and get the heading font and primary colour; every other placeholder
+                            // gets the body font and text colour.
                             int type = (int)shape.PlaceholderFormat.Type;
                             dynamic font = shape.TextFrame.TextRange.Font;
-                            if (type == 1 || type == 13)
+                            if (type == 1 || type == 3)
                             {
                                 font.Name = fontH;
                                 font.Color.RGB = b1;
@@ -105,7 +105,7 @@ namespace DeepSeekAgent.Tools
                                 {
                                     int type = (int)shape.PlaceholderFormat.Type;
                                     dynamic font = shape.TextFrame.TextRange.Font;
-                                    if (type == 1 || type == 13)
+                                    if (type == 1 || type == 3)
                                     {
                                         font.Name = fontH;
                                         font.Color.RGB = b1;
@@ -192,7 +192,7 @@ namespace DeepSeekAgent.Tools
                                     try
                                     {
                                         int type = (int)shape.PlaceholderFormat.Type;
-                                        isTitle = type == 1 || type == 13;
+                                        isTitle = type == 1 || type == 3;
                                     }
                                     catch { }
 

@@ -24,7 +24,8 @@ namespace DeepSeekAgent.Tools
         {
             try
             {
-                foreach (dynamic s in part.Shapes)
+                // The part's own shapes: HeaderFooter.Shapes holds those of every header and footer.
+                foreach (dynamic s in part.Range.ShapeRange)
                     if (((string)(s.Name ?? "")).StartsWith("TriWordLetterhead")) return true;
             } catch { }
             return false;
@@ -58,7 +59,7 @@ namespace DeepSeekAgent.Tools
                 dynamic r = part.Range;
                 if ((int)r.InlineShapes.Count > 0) return true;
                 // Shapes is read in its own try so a failure there still lets the text check run.
-                try { if ((int)part.Shapes.Count > 0) return true; } catch { }
+                try { if ((int)part.Range.ShapeRange.Count > 0) return true; } catch { }
                 // Up to 20 characters of text are tolerated, so short automatic text such as a
                 // page number does not count as content.
                 if (((string)(r.Text ?? "")).Trim().Length > 20) return true;

@@ -15,7 +15,7 @@ namespace DeepSeekAgent.Tools
                 if ((int)r.InlineShapes.Count > 0) return true;
                 // Shapes is read in its own try, so a part that fails on Shapes can still count as
                 // non-empty through its text or inline pictures.
-                try { if ((int)part.Shapes.Count > 0) return true; } catch { }
+                try { if ((int)part.Range.ShapeRange.Count > 0) return true; } catch { }
             }
             catch { }
             return false;

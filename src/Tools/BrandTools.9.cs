@@ -19,7 +19,7 @@ namespace DeepSeekAgent.Tools
                 {
                     dynamic shape = null;
                     double maxArea = 0;
-                    foreach (dynamic s in dst.Shapes)
+                    foreach (dynamic s in dst.Range.ShapeRange)
                     {
                         double area = 0;
                         // A shape whose size can't be read counts as zero area and is never

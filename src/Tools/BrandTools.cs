@@ -134,12 +134,13 @@ namespace DeepSeekAgent.Tools
                             dynamic rng = doc.Range(end, end);
                             dynamic pic = doc.InlineShapes.AddPicture(logo, false, true, rng);
                             // Word ignores left and top here because the picture is inline. The
-                            // ratio is taken before Width is changed, so Height scales by the same
-                            // factor. Example: a 240x80 picture at width 120 gives a factor of 0.5
-                            // and a height of 40.
+                            // ratio and the new height are taken before Width is changed, since a
+                            // locked aspect ratio rescales Height along with Width. Example: a
+                            // 240x80 picture at width 120 gives a factor of 0.5 and a height of 40.
                             double aspectW = width / (double)pic.Width;
+                            double height = (double)pic.Height * aspectW;
                             pic.Width = width;
-                            pic.Height = (double)pic.Height * aspectW;
+                            pic.Height = height;
                             break;
                         case "Excel":
                             dynamic sheet = app.ActiveSheet;

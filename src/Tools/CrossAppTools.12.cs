@@ -42,7 +42,10 @@ namespace DeepSeekAgent.Tools
             int cols = used.Columns.Count;
             if (rows == 0 || cols == 0) return "当前工作表没有数据。";
 
-            object[,] values = (object[,])used.Value2;
+            // One cell gives a bare value, not an array, and an empty sheet's one cell is null.
+            object cell = used.Value2;
+            if (cell == null) return "当前工作表没有数据。";
+            if (!(cell is object[,] values)) { values = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 }); values[1, 1] = cell; }
 
             var path = await ResolveOutputPath(args, filePath, ".html", "表格");
             if (path == null) return "已取消。";
@@ -67,9 +70,9 @@ namespace DeepSeekAgent.Tools
                     n++;
                     if (!double.TryParse(v.ToString(), out _)) ok = false;
                     var t = v.ToString().Trim();
-                    if (!t.EndsWith("%") && !double.TryParse(t, out _)) allP = false;
+                    if (!t.EndsWith("%")) allP = false;
                 }
-                isNum[c - 1] = ok && n > 0; isPct[c - 1] = ok && allP;
+                isNum[c - 1] = ok && n > 0; isPct[c - 1] = allP && n > 0;
             }
 
             // 表格
@@ -224,7 +227,7 @@ namespace DeepSeekAgent.Tools
                     var bg = (i % 2 == 0) ? $"background:#{style.Muted:X6}" : "";
                     sb.AppendLine($"<tr><td style='border:1px solid #ccc;padding:8px;{bg}'>{Esc(xValues[i]?.ToString())}</td><td style='border:1px solid #ccc;padding:8px;{bg};text-align:right;font-weight:bold;color:#{style.Dark:X6}'>{Esc(yValues[i]?.ToString())}</td></tr>");
                 }
-                sb.AppendLine($"<tr><td style='background:#{style.Dark:X6};color:#fff;border:1px solid #{Lighten(style.Dark,15):X6};padding:8px;font-weight:bold' colspan='2'>合计</td></tr>");
+                sb.AppendLine($"<tr><td style='background:#{style.Dark:X6};color:#fff;border:1px solid #{Lighten(style.Dark,15):X6};padding:8px;font-weight:bold'>合计</td><td style='background:#{style.Dark:X6};color:#fff;border:1px solid #{Lighten(style.Dark,15):X6};padding:8px;font-weight:bold;text-align:right'>{yValues.Sum(v => double.TryParse(v?.ToString(), out var d) ? d : 0):0.##}</td></tr>");
                 sb.AppendLine("</table>");
                 sb.AppendLine($"<p style='color:#aaa;font-size:10px;font-family:{style.BodyFont};margin:10px 0'>{xValues.Length} 个数据点 • 来源: PowerPoint 图表</p>");
 
@@ -358,7 +361,7 @@ td{{border:1px solid #ccc;padding:8px}}
             var dlg = new SaveFileDialog
             {
                 Title = $"保存{fileType}",
-                Filter = ext == ".md" ? "Markdown 文件|*.md" : "文本文件|*.txt|HTML 文件|*.html",
+                Filter = ext == ".md" ? "Markdown 文件|*.md" : "HTML 文件|*.html|文本文件|*.txt",
                 DefaultExt = ext.TrimStart('.'),
                 FileName = args["name"]?.ToString() ?? fileType
             };

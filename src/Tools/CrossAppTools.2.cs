@@ -70,14 +70,12 @@ namespace DeepSeekAgent.Tools
                         {
                             // A chart drawn as a table counts both as a table and in
                             // chartsAsTable, so the report notes the substitution.
-                            AddTableShape(slide, ChartAsTable(chart), st);
-                            tablesEmbedded++; chartsAsTable++;
+                            if (AddTableShape(slide, ChartAsTable(chart), st)) { tablesEmbedded++; chartsAsTable++; }
                         }
                     }
                     else if (table != null && table["rows"] is JArray)
                     {
-                        AddTableShape(slide, (JArray)table["rows"], st);
-                        tablesEmbedded++;
+                        if (AddTableShape(slide, (JArray)table["rows"], st)) tablesEmbedded++;
                     }
                     else if (bullets != null && bullets.Count > 0)
                     {

@@ -8,18 +8,18 @@ namespace DeepSeekAgent.Tools
     {
         /// <summary>
         /// Builds a table sized to the widest row; shorter rows leave their trailing cells empty.
-        /// Every row must be a JArray or the cast fails.
+        /// Every row must be a JArray or the cast fails. Returns whether the table was made.
         /// </summary>
-        private static void AddTableShape(object sl, JArray rows, Style st)
+        private static bool AddTableShape(object sl, JArray rows, Style st)
         {
-            // Any failure, including a bad cast or an interop error, is swallowed, so the slide
-            // may be left with no table or a partly filled one.
+            // Any failure, including a bad cast or an interop error, is swallowed and reported as
+            // false, so the slide may be left with no table or a partly filled one.
             try
             {
                 int ro = rows.Count;
                 int co = 0;
                 foreach (JToken r in rows) co = Math.Max(co, ((JArray)r).Count);
-                if (ro == 0 || co == 0) return;
+                if (ro == 0 || co == 0) return false;
 
                 // Height grows 30 per row from 34 and is capped at 370, e.g. 5 rows give 154 and
                 // 13 or more give 370.
@@ -42,8 +42,9 @@ namespace DeepSeekAgent.Tools
                         else { tr.Font.Color.RGB = st.Dark; }
                     }
                 }
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
     }
 }

@@ -15,7 +15,7 @@ namespace DeepSeekAgent.Tools
         // === диаграмма на слайде из графика Excel ===
         static bool AddChart(dynamic sl, JObject chart)
         {
-            dynamic wb = null;
+            dynamic wb = null, shp = null;
             try
             {
                 string svg = ((string)chart["type"] ?? "column").ToLowerInvariant();
@@ -30,7 +30,7 @@ namespace DeepSeekAgent.Tools
                     return false;
                 }
 
-                dynamic shp = sl.Shapes.AddChart2(-1, xlType, 60, 125, 840, 380);
+                shp = sl.Shapes.AddChart2(-1, xlType, 60, 125, 840, 380);
                 dynamic chObj = shp.Chart;
                 dynamic data = chObj.ChartData;
                 data.Activate();
@@ -74,6 +74,8 @@ namespace DeepSeekAgent.Tools
             catch (Exception ex)
             {
                 Log.Write("build_presentation: диаграмма не построилась (" + ex.Message + ") — заменяю таблицей");
+                // The half-made chart goes, so only the table takes its place on the slide.
+                try { if (shp != null) shp.Delete(); } catch { }
                 return false;
             }
             finally

@@ -95,48 +95,55 @@ namespace DeepSeekAgent.Tools
 
             // 3. Новый документ с тем же форматом страницы и подложкой-рендером.
             dynamic doc = app.Documents.Add();
-            dynamic nps = doc.PageSetup;
-            nps.Orientation = orient;
-            nps.PageWidth = pw;
-            nps.PageHeight = ph;
-            // The top margin is the largest of the source margin, Gost.Mm(20), and the detected
-            // header band plus a 14 pt gap. Example: A4 height 841.9 pt with hdr 0.15 gives 126.3
-            // + 14 = 140.3 pt, about 49.5 mm.
-            nps.TopMargin = Math.Max(Math.Max(srcTop, Gost.Mm(20)), hdr * ph + 14);
-            // This mirrors the top margin from the page bottom. Example: ftr 0.9 on 841.9 pt gives
-            // 84.2 + 14 = 98.2 pt.
-            nps.BottomMargin = Math.Max(Math.Max(srcBottom, Gost.Mm(20)), (1 - ftr) * ph + 14);
-            nps.LeftMargin = Math.Max(srcLeft, Gost.Mm(20));
-            nps.RightMargin = Math.Max(srcRight, Gost.Mm(10));
-            nps.DifferentFirstPageHeaderFooter = -1;
+            string path, compare;
+            double similarity;
+            try
+            {
+                dynamic nps = doc.PageSetup;
+                nps.Orientation = orient;
+                nps.PageWidth = pw;
+                nps.PageHeight = ph;
+                // The top margin is the largest of the source margin, Gost.Mm(20), and the detected
+                // header band plus a 14 pt gap. Example: A4 height 841.9 pt with hdr 0.15 gives 126.3
+                // + 14 = 140.3 pt, about 49.5 mm.
+                nps.TopMargin = Math.Max(Math.Max(srcTop, Gost.Mm(20)), hdr * ph + 14);
+                // This mirrors the top margin from the page bottom. Example: ftr 0.9 on 841.9 pt gives
+                // 84.2 + 14 = 98.2 pt.
+                nps.BottomMargin = Math.Max(Math.Max(srcBottom, Gost.Mm(20)), (1 - ftr) * ph + 14);
+                nps.LeftMargin = Math.Max(srcLeft, Gost.Mm(20));
+                nps.RightMargin = Math.Max(srcRight, Gost.Mm(10));
+                nps.DifferentFirstPageHeaderFooter = -1;
 
-            // The first-page header gets page 1's render. This relies on
-            // DifferentFirstPageHeaderFooter being switched on above. Header index 2 is the
-            // first-page header and 1 is the primary header, which every later page uses.
-            AddBackground(doc, 2, rendered[0], pw, ph);
-            // Page 2's render goes to the primary header, so continuation pages show the second
-            // page's design. With a one-page source, the primary header gets no background.
-            if (rendered.Length > 1) AddBackground(doc, 1, rendered[1], pw, ph);
+                // The first-page header gets page 1's render. This relies on
+                // DifferentFirstPageHeaderFooter being switched on above. Header index 2 is the
+                // first-page header and 1 is the primary header, which every later page uses.
+                AddBackground(doc, 2, rendered[0], pw, ph);
+                // Page 2's render goes to the primary header, so continuation pages show the second
+                // page's design. With a one-page source, the primary header gets no background.
+                if (rendered.Length > 1) AddBackground(doc, 1, rendered[1], pw, ph);
 
-            try { ApplyProfileFonts(doc); }
-            catch (Exception e) { Log.Write("rebuild_letterhead.fonts: " + e.Message); }
+                try { ApplyProfileFonts(doc); }
+                catch (Exception e) { Log.Write("rebuild_letterhead.fonts: " + e.Message); }
 
-            // 4. Сохранение шаблона.
-            var dir = Path.Combine(Brand.CacheDir, "templates");
-            Directory.CreateDirectory(dir);
-            var path = Path.Combine(dir, name + ".dotx");
-            // The variable is set before saving so it is stored inside the template.
-            BrandTools.SetLetterheadVariable(doc, path);
-            doc.SaveAs2(path, 14);                                     // wdFormatXMLTemplate
+                // 4. Сохранение шаблона.
+                var dir = Path.Combine(Brand.CacheDir, "templates");
+                Directory.CreateDirectory(dir);
+                path = Path.Combine(dir, name + ".dotx");
+                // The variable is set before saving so it is stored inside the template.
+                BrandTools.SetLetterheadVariable(doc, path);
+                doc.SaveAs2(path, 14);                                     // wdFormatXMLTemplate
 
-            // The saved template is rendered again so it can be compared with the original page 1.
-            string[] rendered2 = RenderPagesToPng(doc, 1, 1, Path.Combine(work, "out"));
-            double similarity = Similarity(rendered[0], rendered2[0]);
-            var compare = SideBySide(rendered[0], rendered2[0], work);
-
-            // 0 is wdDoNotSaveChanges. The template is already saved, and this document is only
-            // closed.
-            try { doc.Close(0); } catch { }
+                // The saved template is rendered again so it can be compared with the original page 1.
+                string[] rendered2 = RenderPagesToPng(doc, 1, 1, Path.Combine(work, "out"));
+                similarity = Similarity(rendered[0], rendered2[0]);
+                compare = SideBySide(rendered[0], rendered2[0], work);
+            }
+            finally
+            {
+                // 0 is wdDoNotSaveChanges. The template is already saved, or a step failed, and this
+                // document is only closed, so a failed call leaves no unsaved document behind.
+                try { doc.Close(0); } catch { }
+            }
 
             BrandLearnTools.RegisterTemplate("templates/" + name + ".dotx",
                 string.IsNullOrWhiteSpace(caption) ? name : caption, "Word", description, (string)args["organization"]);

@@ -67,7 +67,7 @@ namespace DeepSeekAgent.Tools
             var fonts = new Dictionary<string, int>();
             int bodyCount = 0, notJustified = 0, badIndent = 0, badSpacing = 0;
             int firstBodyIndex = 0;
-            double firstBodyIndent = -1;
+            double firstBodyIndent = double.NaN;
             try
             {
                 int index = 0;
@@ -144,7 +144,7 @@ namespace DeepSeekAgent.Tools
                             if (Math.Abs(firstLine - 35.43) > 6) // 1,25 см, допуск 2,1 мм
                             {
                                 badIndent++;
-                                if (firstBodyIndent < 0) firstBodyIndent = firstLine;
+                                if (double.IsNaN(firstBodyIndent)) firstBodyIndent = firstLine;
                             }
                         }
                     }
@@ -189,7 +189,7 @@ namespace DeepSeekAgent.Tools
                     add("align", "основной текст не выровнен по ширине (" + notJustified + " из " + bodyCount
                         + " абзацев, первый — абзац " + firstBodyIndex + "). По ГОСТ Р 7.0.97-2025 текст выравнивается по ширине.");
                 if (badIndent > bodyCount / 2)
-                    add("indent", "абзацный отступ " + (firstBodyIndent >= 0 ? Num(Gost.ToMm(firstBodyIndent) / 10.0) + " см" : "не задан")
+                    add("indent", "абзацный отступ " + (!double.IsNaN(firstBodyIndent) ? Num(Gost.ToMm(firstBodyIndent) / 10.0) + " см" : "не задан")
                         + " (" + badIndent + " из " + bodyCount + " абзацев), по ГОСТ Р 7.0.97-2025 нужен 1,25 см.");
                 // Unlike alignment and indent, a single paragraph with wide spacing is enough to
                 // raise this note.

@@ -20,7 +20,7 @@ namespace DeepSeekAgent.Tools
                 case "heading 2": case "h2": return -3;
                 case "heading 3": case "h3": return -4;
                 case "quote": return -181;
-                case "list bullet": case "bullet": return -12;
+                case "list bullet": case "bullet": return -49;
                 default: return -1; // обычный
             }
         }

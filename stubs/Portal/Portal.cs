@@ -69,7 +69,9 @@ namespace Portal
         void Handle(HttpListenerContext ctx)
         {
             var req = ctx.Request; var resp = ctx.Response;
-            string path = Uri.UnescapeDataString(req.Url.AbsolutePath);
+            // The raw path up to the query (a bare "#" ends it too): Mono's Request.Url has unescaped
+            // it already, so an escaped "#" would end it there.
+            string path = Uri.UnescapeDataString(req.RawUrl.Split('?', '#')[0]);
             try
             {
                 if (path == "/check") Json(resp, 402, new JObject { ["reason"] = "expired" });

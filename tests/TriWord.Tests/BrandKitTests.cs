@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using DeepSeekAgent;
 using DeepSeekAgent.Tools;
 using Newtonsoft.Json.Linq;
@@ -57,6 +58,14 @@ namespace TriWord.Tests
 
         void NewDocument() { _s.OnUi(() => _app.Documents.Add()); }
 
+        static int TempExports()
+        {
+            int n = 0;
+            foreach (string dir in new[] { "TriWord", "DeepSeekAgent" })
+                if (Directory.Exists(Path.Combine(Path.GetTempPath(), dir))) n += Directory.GetDirectories(Path.Combine(Path.GetTempPath(), dir), "logo_*").Length;
+            return n;
+        }
+
         [Fact]
         public void LetterheadComesBackAndCanBeRemoved()
         {
@@ -73,7 +82,12 @@ namespace TriWord.Tests
             // Margins within one point of the letterhead's are left alone.
             Assert.Null(Run("run_office_code", new { code = "app.ActiveDocument.PageSetup.TopMargin = 89.5;" })["letterhead_restored"]);
 
-            Assert.Equal(1, (int)Run("remove_letterhead", new { })["result"]["removed_shapes"]);
+            // Only the parts that hold a letterhead are cleared: both headers, not the footer checked between them.
+            var footer = _app.ActiveDocument.Sections.Item(1).Footers.Item(1);
+            _s.OnUi(() => footer.Range.Text = "Страница 1");
+            Run("run_office_code", new { code = "var r = app.ActiveDocument.Sections(1).Headers(2).Range;\nvar s = r.InlineShapes.AddPicture(\"" + Brand.LogoPath.Replace("\\", "/") + "\", false, true, r).ConvertToShape();\ns.Name = \"TriWordLetterhead 2\";" });
+            Assert.Equal(2, (int)Run("remove_letterhead", new { })["result"]["removed_shapes"]);
+            Assert.Equal("Страница 1\r", footer.Range.Text);
             Assert.Null(Run("insert_text", new { text = "Без бланка\n" })["letterhead_restored"]);
             Assert.Equal(0, Header.Shapes.Count);
         }
@@ -104,15 +118,21 @@ namespace TriWord.Tests
             Assert.NotSame(doc, _app.ActiveDocument);
             Assert.Equal(1, Header.Shapes.Count);
             Run("insert_logo", new { width = 60 });
+            Assert.Equal(30, _app.ActiveDocument.InlineShapes.Item(1).Height);
             Run("insert_text", new { text = "Текст письма" });
             Assert.Contains("стили заголовков и текста", Run("apply_brand", new { })["result"]["applied"].ToString());
             var style = Run("analyze_document_style", new { })["result"];
             Assert.Equal(1, (int)style["images_in_body"]);
             Assert.Equal("Verdana", (string)style["styles"]["normal"]["font"]);
             Assert.Equal("Verdana", _app.ActiveDocument.Paragraphs.List.Find(p => p.Range.Text.StartsWith("Текст")).Range.Font.Name);
+            int leftovers = TempExports();
             var logo = Run("extract_logo", new { prefer = "body", save_as = "logo-copy.png" })["result"];
             Assert.Equal(200, (int)logo["width_px"]);
             Assert.True(File.Exists((string)logo["saved_to"]));
+            // From a document saved to disk the saved file is tried first; neither route leaves its temporary copy behind.
+            _s.OnUi(() => _app.ActiveDocument.SaveAs2(Path.Combine(Session.Root, "letter.docx")));
+            Assert.True(File.Exists((string)Run("extract_logo", new { save_as = "logo-file.png" })["result"]["saved_to"]));
+            Assert.Equal(leftovers, TempExports());
         }
 
         [Fact]
@@ -148,6 +168,7 @@ namespace TriWord.Tests
             Assert.Equal(0x332211, master.Theme.ThemeColorScheme.Colors(5).RGB);
             Assert.Single(master.Shapes.List, s => s.Name == "DeepSeekBrandLogo");
             Assert.Equal("Georgia", app.ActivePresentation.Slides.Item(1).Shapes.Title.TextFrame.TextRange.Font.Name);
+            Assert.Equal("Georgia", master.CustomLayouts.List.Single(l => l.Id == 1).Shapes.Title.TextFrame.TextRange.Font.Name);
             Assert.Equal("Verdana", (string)Run("analyze_document_style", new { })["result"]["theme_fonts"]["minor"]);
             Assert.EndsWith(".potx", (string)Run("save_as_template", new { file_name = "deck", template_name = "Доклад" })["result"]["saved_to"]);
             Run("new_from_template", new { template_name = "Доклад" });

@@ -41,9 +41,10 @@ namespace TriWord.Tests
                 new { title = "Главное", bullets = new[] { "Рост", "Новые клиенты" } },
                 new { title = "Таблица", table = new { rows = new[] { new[] { "Квартал", "Сумма" }, new[] { "I", "10" } } } },
                 new { title = "Диаграмма", chart = new { type = "line", categories = new[] { "I", "II" }, series = new[] { new { name = "Выручка", values = new[] { 10, 12 } } } } },
-                new { title = "Без данных", chart = new { type = "pie", categories = new string[0], series = new[] { new { name = "Доля", values = new[] { 1 } } } } }
+                new { title = "Без данных", chart = new { type = "pie", categories = new string[0], series = new[] { new { name = "Доля", values = new[] { 1 } } } } },
+                new { title = "Текст в ряду", chart = new { type = "column", categories = new[] { "I" }, series = new[] { new { name = "Доля", values = new[] { "много" } } } } }
             });
-            Assert.Equal(5, pres.Slides.Count);
+            Assert.Equal(6, pres.Slides.Count);
             Assert.Equal("Итоги года", pres.Slides.Item(1).Shapes.Title.TextFrame.TextRange.Text);
             Assert.Contains("Новые клиенты", pres.Describe());
             Assert.Contains("| I | 10 |", pres.Describe());
@@ -52,6 +53,9 @@ namespace TriWord.Tests
             Assert.Equal("Выручка", ((Series)chart.SeriesCollection(1)).Name);
             Assert.Contains(pres.Slides.Item(5).Shapes.List, s => s.Table != null);
             Assert.DoesNotContain(pres.Slides.Item(5).Shapes.List, s => s.Chart != null);
+            // A chart that fails once inserted leaves only its table.
+            Assert.Contains(pres.Slides.Item(6).Shapes.List, s => s.Table != null);
+            Assert.DoesNotContain(pres.Slides.Item(6).Shapes.List, s => s.Chart != null);
         }
 
         [Fact]

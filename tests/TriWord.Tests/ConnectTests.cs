@@ -52,6 +52,25 @@ namespace TriWord.Tests
         }
 
         [Fact]
+        public void WebViewThatFailsToStartLeavesItsErrorInView()
+        {
+            // The page's port is taken, so the web view's start fails after it was added to the pane.
+            var busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            busy.Start();
+            typeof(Microsoft.Web.WebView2.Core.CoreWebView2).GetField("_firstPane", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
+            System.Environment.SetEnvironmentVariable("TRIWORD_WEBVIEW_PORT", ((System.Net.IPEndPoint)busy.LocalEndpoint).Port.ToString());
+            try
+            {
+                var pane = (DeepSeekAgent.TaskPaneControl)_s.Start("Word").Factory.Panes.Single().ContentControl;
+                System.Windows.Forms.Label label = null;
+                for (int i = 0; i < 50 && !(label = _s.OnUi(() => pane.Controls.OfType<System.Windows.Forms.Label>().Single())).Text.Contains("WebView2"); i++) Thread.Sleep(100);
+                Assert.Contains("WebView2", label.Text);
+                Assert.Equal(0, _s.OnUi(() => pane.Controls.GetChildIndex(label)));
+            }
+            finally { System.Environment.SetEnvironmentVariable("TRIWORD_WEBVIEW_PORT", null); busy.Stop(); }
+        }
+
+        [Fact]
         public void AfterStartupOpensThePaneInCtpFactoryAvailable()
         {
             var host = _s.Start("Word", afterStartup: true);

@@ -75,8 +75,13 @@ namespace TriWord.Tests
         {
             var app = _s.Connected<OfficeHost.Excel.Application>("Excel");
             var reg = ToolRegistry.ForHost("Excel", app);
-            Run(reg, "write_range", new { start_cell = "A1", values = new[] { new object[] { "Месяц", "Выручка" }, new object[] { "Январь", 120 } } });
             string file = Path.Combine(Session.Root, "sheet.html");
+            // An empty sheet has nothing to export; a single filled cell is a table of one cell.
+            Assert.Equal("当前工作表没有数据。", (string)Run(reg, "xls_export", new { file_path = file })["result"]);
+            Run(reg, "write_range", new { start_cell = "A1", values = new[] { new object[] { "Один" } } });
+            Run(reg, "xls_export", new { file_path = file });
+            Assert.Contains("Один", File.ReadAllText(file));
+            Run(reg, "write_range", new { start_cell = "A1", values = new[] { new object[] { "Месяц", "Выручка" }, new object[] { "Январь", 120 } } });
             Run(reg, "xls_export", new { file_path = file });
             string html = File.ReadAllText(file);
             Assert.Contains("Январь", html);

@@ -68,20 +68,22 @@ namespace TriWord.Tests
         {
             string kit = Path.Combine(_s.PortalData, "brand");
             Directory.CreateDirectory(kit);
-            File.WriteAllText(Path.Combine(kit, "brand.json"), new JObject { ["organization"] = "ООО Ромашка" }.ToString());
+            File.WriteAllText(Path.Combine(kit, "brand.json"), new JObject { ["organization"] = "ООО Ромашка", ["rules"] = new JArray(new JObject { ["text"] = "Кегль 12" }) }.ToString());
+            File.WriteAllText(Path.Combine(kit, "note #1.txt"), "заметка");
             Brand.ClearLocalChanges();
             Brand.Sync(Config.Load(), true);
             Assert.Equal("ООО Ромашка", (string)Brand.Profile["organization"]);
-            Assert.Contains("ООО Ромашка", Prompt.Build("Word", Config.Load()));
+            Assert.Equal("заметка", File.ReadAllText(Path.Combine(Brand.CacheDir, "note #1.txt")));
+            Assert.Contains("Кегль 12", Prompt.Build("Word", Config.Load()));
 
             var reg = ToolRegistry.ForHost("Word", null);
             Assert.Contains("админский токен", (string)JObject.Parse(reg.Execute("publish_brand", "{}"))["error"]);
             Config.PatchUser("adminToken", "wrong");
             Assert.Contains("403", (string)JObject.Parse(reg.Execute("publish_brand", "{}"))["error"]);
             Config.PatchUser("adminToken", Session.AdminToken);
-            File.WriteAllText(Path.Combine(Brand.CacheDir, "rules.txt"), "правило");
-            Assert.Contains("rules.txt", JObject.Parse(reg.Execute("publish_brand", "{}"))["result"]["published"].ToString());
-            Assert.Equal("правило", File.ReadAllText(Path.Combine(kit, "rules.txt")));
+            File.WriteAllText(Path.Combine(Brand.CacheDir, "rules #2.txt"), "правило");
+            Assert.Contains("rules #2.txt", JObject.Parse(reg.Execute("publish_brand", "{}"))["result"]["published"].ToString());
+            Assert.Equal("правило", File.ReadAllText(Path.Combine(kit, "rules #2.txt")));
 
             // Another organisation name on the server: local unpublished changes keep theirs.
             File.WriteAllText(Path.Combine(kit, "brand.json"), new JObject { ["organization"] = "ООО Лютик" }.ToString());

@@ -26,13 +26,14 @@ namespace TriWord.Tests
             Run(reg, "insert_text", new { text = "Начало", location = "start", style = "title" });
             Run(reg, "insert_text", new { text = "После заголовка", location = "after_paragraph", paragraph_index = 2 });
             Run(reg, "insert_text", new { text = "Итоги", style = "h2" });
+            Run(reg, "insert_text", new { text = "Пункт", style = "bullet" });
             Assert.True((bool)Run(reg, "replace_text", new { find = "отчёта", replace = "доклада" })["result"]["found"]);
             Assert.False((bool)Run(reg, "replace_text", new { find = "нет такого", replace = "x" })["result"]["found"]);
             Run(reg, "insert_table", new { data = new[] { new[] { "А", "Б" }, new[] { "1", "2" } }, location = "after_paragraph", paragraph_index = 1 });
             Assert.NotNull(Run(reg, "apply_style", new { paragraph_index = 99, style = "h2" })["error"]);
             var outline = ((JArray)Run(reg, "get_document_outline", new { })["result"]["paragraphs"]).ToObject<JObject[]>();
-            Assert.Equal(new[] { "Начало", "А", "Б", "", "1", "2", "", "Отчёт", "После заголовка", "Текст доклада", "Итоги" }, outline.Select(p => (string)p["text"]));
-            Assert.Equal(new[] { "Название", "Заголовок 1", "Обычный", "Обычный", "Заголовок 2" }, outline.Where((p, i) => i == 0 || i > 6).Select(p => (string)p["style"]));
+            Assert.Equal(new[] { "Начало", "А", "Б", "", "1", "2", "", "Отчёт", "После заголовка", "Текст доклада", "Итоги", "Пункт" }, outline.Select(p => (string)p["text"]));
+            Assert.Equal(new[] { "Название", "Заголовок 1", "Обычный", "Обычный", "Заголовок 2", "Маркированный список" }, outline.Where((p, i) => i == 0 || i > 6).Select(p => (string)p["style"]));
             Assert.Contains("| А | Б |", app.ActiveDocument.Describe());
         }
 

@@ -87,7 +87,7 @@ namespace OfficeHost.Word
                 case -63: return "Название";
                 case -75: return "Подзаголовок";
                 case -181: return "Цитата";
-                case -12: return "Маркированный список";
+                case -49: return "Маркированный список";
                 default: return "Обычный";
             }
         }
@@ -225,6 +225,8 @@ namespace OfficeHost.Word
             set { string name = Word.Style.BuiltInName(value is Style s ? s.NameLocal : value); foreach (var f in Story.MarksIn(Start, End)) f.Style = name; }
         }
 
+        /// <summary>The floating shapes anchored in the range's story (the stand-in keeps no anchor offsets).</summary>
+        public ShapeList ShapeRange { get { var l = new ShapeList(); l.List.AddRange(Story.Shapes.List); return l; } }
         public Font Font { get { return new Font(Story, Start, End); } }
         public ParagraphFormat ParagraphFormat { get { return new ParagraphFormat(Story, Start, End); } }
         public Find Find { get { return new Find(this); } }
@@ -241,7 +243,9 @@ namespace OfficeHost.Word
         public Story Story;
         public int Pos;
         public string ImagePath;
-        public double Width { get; set; }
+        double _width;
+        /// <summary>An inserted picture keeps its proportions: a new width rescales the height too.</summary>
+        public double Width { get { return _width; } set { if (_width > 0) Height *= value / _width; _width = value; } }
         public double Height { get; set; }
         public int Type { get { return 3; } }
         public Range Range { get { return new Range(Story, Pos, Pos) { Picture = this }; } }
@@ -386,8 +390,10 @@ namespace OfficeHost.Word
     public class HeaderFooter : ComObject
     {
         public readonly Story Story = new Story();
+        internal Section Section;
         public Range Range { get { return new Range(Story, 0, Story.Text.Length); } }
-        public ShapeList Shapes { get { return Story.Shapes; } }
+        /// <summary>As in Word, the shapes of every header and footer, not only this one's; its own are Range.ShapeRange.</summary>
+        public ShapeList Shapes { get { var l = new ShapeList(); l.List.AddRange(Section.Headers.List.Concat(Section.Footers.List).SelectMany(p => p.Story.Shapes.List)); return l; } }
         public PageNumbers PageNumbers { get; } = new PageNumbers();
         public bool Exists { get; set; } = true;
     }
@@ -412,7 +418,7 @@ namespace OfficeHost.Word
         public ComList<HeaderFooter> Footers { get; } = Three();
         static ComList<HeaderFooter> Three() { var l = new ComList<HeaderFooter>(); for (int i = 0; i < 3; i++) l.List.Add(new HeaderFooter()); return l; }
         public PageSetup PageSetup { get; }
-        public Section(PageSetup ps) { PageSetup = ps; }
+        public Section(PageSetup ps) { PageSetup = ps; foreach (var p in Headers.List.Concat(Footers.List)) p.Section = this; }
     }
 
     public class Document : ComObject
