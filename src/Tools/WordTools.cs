@@ -81,6 +81,8 @@ namespace DeepSeekAgent.Tools
 
                     dynamic range;
                     int markBefore = 0;   // end: a leading break is the previous paragraph's mark
+                    // After the last paragraph is the end: that position lies past the final mark.
+                    if (loc == "after_paragraph" && (int)(dynamic)doc.Paragraphs((int)a["paragraph_index"]).Range.End >= (int)(dynamic)doc.Content.End) loc = "end";
                     if (loc == "start") range = doc.Range(0, 0);
                     else if (loc == "after_paragraph")
                     {
