@@ -55,10 +55,14 @@ namespace TriWord.Tests
         public void WebViewThatFailsToStartLeavesItsErrorInView()
         {
             // The page's port is taken, so the web view's start fails after it was added to the pane.
+            // Set on the UI thread, after the web views of earlier panes have started.
             var busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             busy.Start();
-            typeof(Microsoft.Web.WebView2.Core.CoreWebView2).GetField("_firstPane", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
-            System.Environment.SetEnvironmentVariable("TRIWORD_WEBVIEW_PORT", ((System.Net.IPEndPoint)busy.LocalEndpoint).Port.ToString());
+            _s.OnUi(() =>
+            {
+                typeof(Microsoft.Web.WebView2.Core.CoreWebView2).GetField("_firstPane", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
+                System.Environment.SetEnvironmentVariable("TRIWORD_WEBVIEW_PORT", ((System.Net.IPEndPoint)busy.LocalEndpoint).Port.ToString());
+            });
             try
             {
                 var pane = (DeepSeekAgent.TaskPaneControl)_s.Start("Word").Factory.Panes.Single().ContentControl;
