@@ -170,6 +170,10 @@ namespace DeepSeekAgent
 
         static bool File_Exists(string p) { try { return File.Exists(p); } catch { return false; } }
 
+        /// <summary>A kit file's relative path as a URL path: each segment is escaped, so a "#" or "%"
+        /// in a file name stays part of the path.</summary>
+        internal static string UrlPath(string rel) { return string.Join("/", Array.ConvertAll(rel.Split('/'), Uri.EscapeDataString)); }
+
         // полный путь файла внутри кэша; null, если относительный путь выводит за пределы кэша
         static string CachePath(string rel)
         {
@@ -249,8 +253,7 @@ namespace DeepSeekAgent
                         // A failure on any single file throws, and the outer catch catches it.
                         // Files written before that point stay on disk, _lastSync is not advanced,
                         // and the next call retries.
-                        // Each segment is escaped, so a "#" or "%" in a file name stays part of the path.
-                        var bytes = http.GetByteArrayAsync(url.TrimEnd('/') + "/" + string.Join("/", Array.ConvertAll(rel.Split('/'), Uri.EscapeDataString))).GetAwaiter().GetResult();
+                        var bytes = http.GetByteArrayAsync(url.TrimEnd('/') + "/" + UrlPath(rel)).GetAwaiter().GetResult();
                         Directory.CreateDirectory(Path.GetDirectoryName(local));
                         // WriteAllBytes overwrites in place. Cached files not listed in the
                         // manifest are never deleted.

@@ -118,8 +118,7 @@ namespace DeepSeekAgent.Tools
                     var content = new ByteArrayContent(File.ReadAllBytes(file));
                     // Files are sent one by one and synchronously; a failure midway leaves the
                     // earlier files already on the server.
-                    // Each segment is escaped, so a "#" or "%" in a file name stays part of the path.
-                    var resp = http.PutAsync(baseUrl + "/" + string.Join("/", Array.ConvertAll(rel.Split('/'), Uri.EscapeDataString)), content).GetAwaiter().GetResult();
+                    var resp = http.PutAsync(baseUrl + "/" + Brand.UrlPath(rel), content).GetAwaiter().GetResult();
                     if (!resp.IsSuccessStatusCode)
                         throw new Exception("Не удалось загрузить " + rel + ": HTTP " + (int)resp.StatusCode +
                             (resp.StatusCode == HttpStatusCode.Forbidden ? " (неверный админский токен)" : ""));
