@@ -45,7 +45,7 @@ namespace DeepSeekAgent.Tools
                     OffUiThread = true,
                 });
 
-            // HTML-экспорт и импорт (CrossAppTools.12) — для своего приложения.
+            // HTML-экспорт и импорт (CrossAppTools.HtmlExport) — для своего приложения.
             var fileArg = ("file_path", "string", "Куда сохранить .html; без него откроется диалог сохранения", false);
             var nameArg = ("name", "string", "Заголовок", false);
             if (hostName == "Excel")
