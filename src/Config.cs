@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Newtonsoft.Json;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace DeepSeekAgent
@@ -202,8 +203,7 @@ namespace DeepSeekAgent
             cfg.ApiBase = "";
             if (cfg.Mode != "own-key" && string.IsNullOrEmpty(cfg.ProxyUrl))
                 Log.Write("Config: НЕТ proxyUrl. machine=" + File.Exists(MachineConfigPath) + " ('" + MachineConfigPath + "') user=" + File.Exists(UserConfigPath) + " ('" + UserConfigPath + "') " +
-                          "mode='" + cfg.Mode + "' keys=[" + string.Join(",", System.Linq.Enumerable.ToArray(
-                              System.Linq.Enumerable.Select(merged.Properties(), p => p.Name))) + ']');
+                          "mode='" + cfg.Mode + "' keys=[" + string.Join(",", merged.Properties().Select(p => p.Name).ToArray()) + ']');
             return cfg;
         }
 

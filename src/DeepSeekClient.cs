@@ -147,11 +147,6 @@ namespace DeepSeekAgent
         // Один HttpClient на весь процесс: независимо от числа вкладок чат-сервиса
         // держит один пул соединений (объект легковесный и потокобезопасный).
         internal static readonly HttpClient Http = CreateHttp();
-        /// <summary>
-        /// Alias for the shared instance; every request in this class goes through the one
-        /// process-wide client.
-        /// </summary>
-        static HttpClient _http { get { return Http; } }
 
         // Настройка: TLS 1.2 и прокси.
         static HttpClient CreateHttp()
@@ -245,7 +240,7 @@ namespace DeepSeekAgent
             }
 
             // ResponseHeadersRead: не дать HttpClient ждать всё тело (стриминг)
-            var resp = await _http.SendAsync(httpReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            var resp = await Http.SendAsync(httpReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
             {
                 // The error body is read whole here because a non-success response is not a

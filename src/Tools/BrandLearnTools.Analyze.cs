@@ -165,7 +165,7 @@ namespace DeepSeekAgent.Tools
                 try
                 {
                     var sz = new JObject();
-                    dynamic ps = (dynamic)pres.PageSetup;
+                    dynamic ps = pres.PageSetup;
                     // Slide dimensions are in points and rounded to whole numbers.
                     sz["width"]  = Math.Round((double)ps.SlideWidth, 0);
                     sz["height"] = Math.Round((double)ps.SlideHeight, 0);

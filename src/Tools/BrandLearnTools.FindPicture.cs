@@ -37,8 +37,8 @@ namespace DeepSeekAgent.Tools
                         // Body lookup order: inline pictures first, then floating Shapes of Type
                         // 13 or 11; only the first match in each collection is returned.
                         if ((int)doc.InlineShapes.Count > 0) return doc.InlineShapes(1);
-                        foreach (object sh in doc.Shapes)
-                            if ((int)((dynamic)sh).Type == 13 || (int)((dynamic)sh).Type == 11) return sh;
+                        foreach (var sh in doc.Shapes)
+                            if ((int)sh.Type == 13 || (int)sh.Type == 11) return sh;
                         // With prefer set to "body", the header is still tried here as a last
                         // resort after the body finds nothing.
                         var fallbackRange = doc.Sections(1).Headers(1).Range;
@@ -49,13 +49,13 @@ namespace DeepSeekAgent.Tools
                         var pres = app.ActivePresentation;
                         foreach (dynamic slide in pres.Slides)
                             foreach (var sp in slide.Shapes)
-                                if ((int)((dynamic)sp).Type == 13) return sp;
+                                if ((int)sp.Type == 13) return sp;
                         // Master lookup is wrapped separately so a failure there still falls
                         // through to return null instead of reaching the outer catch.
                         try
                         {
-                            foreach (var layout in pres.SlideMaster.Shapes)
-                                if ((int)((dynamic)layout).Type == 13) return layout;
+                            foreach (var shape in pres.SlideMaster.Shapes)
+                                if ((int)shape.Type == 13) return shape;
                         }
                         catch { }
                         break;
@@ -63,7 +63,7 @@ namespace DeepSeekAgent.Tools
                     case "Excel":
                         var ws = app.ActiveSheet;
                         foreach (var sh in ws.Shapes)
-                            if ((int)((dynamic)sh).Type == 13) return sh;
+                            if ((int)sh.Type == 13) return sh;
                         break;
                 }
             }

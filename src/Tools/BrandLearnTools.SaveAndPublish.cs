@@ -139,7 +139,7 @@ namespace DeepSeekAgent.Tools
         /// Any exception from the counter yields 0 instead of propagating.
         /// </summary>
         private static int SafeCount(Func<int> f) { try { return f(); } catch { return 0; } }
-        private static string Clean(string? s) => string.IsNullOrEmpty(s) ? "" : s!.Replace("\r", " ").Replace("\x07", "").Replace("\x07", "").Trim();
+        private static string Clean(string? s) => string.IsNullOrEmpty(s) ? "" : s!.Replace("\r", " ").Replace("\x07", "").Trim();
 
         /// <summary>BGR-число (как у цветов Office) → "#RRGGBB".</summary>
         public static string BgrToHex(int bgr)

@@ -11,12 +11,9 @@ namespace DeepSeekAgent.Tools
 {
     public static partial class BrandLearnTools
     {
-        // app — приложение хоста либо null; нужная перегрузка выбирается
-        // динамически по его типу.
+        // app — приложение хоста либо null.
         public static void Register(ToolRegistry reg, object app, string hostName)
         {
-            // The cast to dynamic makes the Analyze overload be chosen at run time by the actual
-            // type of app; the result is cast back to JToken for the handler.
             reg.Add(new ToolDef
             {
                 Name = "analyze_document_style",
@@ -28,7 +25,7 @@ namespace DeepSeekAgent.Tools
                     "(шапка, колонтитулы, подвал) — НИКОГДА из имени файла: файлы часто называют по чужому " +
                     "образцу. Если в тексте организации нет — спроси пользователя, не выдумывай.",
                 Parameters = ToolRegistry.Schema(),
-                Handler = _ => (JToken)Analyze((dynamic)app, hostName),
+                Handler = _ => Analyze(app, hostName),
             });
 
             // With no profile yet, an empty object is returned, so the model can always extend
@@ -57,7 +54,7 @@ namespace DeepSeekAgent.Tools
                 Parameters = ToolRegistry.Schema(
                     ("prefer", "string", "header | body — где искать в первую очередь (по умолчанию header)", false),
                     ("save_as", "string", "Имя файла логотипа, латиницей, по умолчанию logo.png (например logo-romashka.png)", false)),
-                Handler = a => (JToken)ExtractLogo((dynamic)app, hostName, (string)a["prefer"], (string)a["save_as"]),
+                Handler = a => ExtractLogo(app, hostName, (string)a["prefer"], (string)a["save_as"]),
             });
 
             reg.Add(new ToolDef
@@ -135,7 +132,7 @@ namespace DeepSeekAgent.Tools
                             // Runs only in Word and only while the kit has no Word template, so
                             // after the first successful rebuild later saves no longer touch the
                             // letterhead.
-                            result["letterhead"] = (JToken)LetterheadTools.Rebuild((dynamic)app, a2);
+                            result["letterhead"] = LetterheadTools.Rebuild(app, a2);
                             result["letterhead_note"] =
                                 "Фирменный бланк пересобран АВТОМАТИЧЕСКИ из открытого документа: " +
                                 "пользователю уже открыты сравнение «до/после» и новый документ из " +
@@ -171,8 +168,8 @@ namespace DeepSeekAgent.Tools
                     ("template_name", "string", "Название бланка для пользователя, например «Письмо»", true),
                     ("description", "string", "Краткое описание бланка", false),
                     ("organization", "string", "От имени какой организации бланк (если юрлиц несколько)", false)),
-                Handler = a => (JToken)SaveAsTemplate(
-                    (dynamic)app, hostName, (string)a["file_name"], (string)a["template_name"],
+                Handler = a => SaveAsTemplate(
+                    app, hostName, (string)a["file_name"], (string)a["template_name"],
                     (string)a["description"], (string)a["organization"]),
             });
 
@@ -190,7 +187,7 @@ namespace DeepSeekAgent.Tools
 
             // Инструменты пересборки фирменного бланка — только для Word.
             if (hostName == "Word")
-                LetterheadTools.Register(reg, (dynamic)app);
+                LetterheadTools.Register(reg, app);
         }
     }
 }

@@ -219,7 +219,7 @@ namespace DeepSeekAgent.Tools
                         }
                         catch { }
                     }
-                    report.Add("слайдов приведено: " + count.ToString());
+                    report.Add("слайдов приведено: " + count);
                     break;
                 }
                 case "Word":

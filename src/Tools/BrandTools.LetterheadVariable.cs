@@ -9,24 +9,23 @@ namespace DeepSeekAgent.Tools
         // Store the letterhead template path and the page margins as document variables
         internal static void SetLetterheadVariable(dynamic doc, string templatePath)
         {
-            dynamic docX = doc;
             // The template path is written outside the try, so it is stored even when reading the
             // margins fails.
-            SetVariable(docX, "TriWordLetterhead", templatePath);
+            SetVariable(doc, "TriWordLetterhead", templatePath);
             // Record the page margins (top;bottom;left;right) as a document variable
             try
             {
-                dynamic ps = ((dynamic)docX).PageSetup;
+                dynamic ps = doc.PageSetup;
                 // Invariant culture keeps the decimal point fixed regardless of locale, so a
                 // margin of 72.5 points is stored as "72.5" in "72.5;72;90;90" rather than "72,5",
                 // keeping the semicolon split unambiguous.
                 string m = string.Join(";", new[] {
-                    ((double)((dynamic)ps).TopMargin).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    ((double)((dynamic)ps).BottomMargin).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    ((double)((dynamic)ps).LeftMargin).ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    ((double)((dynamic)ps).RightMargin).ToString(System.Globalization.CultureInfo.InvariantCulture)
+                    ((double)ps.TopMargin).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    ((double)ps.BottomMargin).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    ((double)ps.LeftMargin).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    ((double)ps.RightMargin).ToString(System.Globalization.CultureInfo.InvariantCulture)
                 });
-                SetVariable(docX, "TriWordMargins", m);
+                SetVariable(doc, "TriWordMargins", m);
             }
             catch (Exception ex) { Log.Write("SetLetterheadVariable.margins: " + ex.Message); }
         }

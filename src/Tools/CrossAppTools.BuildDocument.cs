@@ -49,9 +49,9 @@ namespace DeepSeekAgent.Tools
                         sel.TypeParagraph();
                         // The heading font stays on the selection until reset, so later typed text
                         // would inherit it.
-                        CrossAppTools.ResetBodyFont(sel, st);
+                        ResetBodyFont(sel, st);
                     } else if (table != null && table.Count > 0) {
-                        CrossAppTools.AddWordTable(app, doc, sel, table, st);
+                        AddWordTable(app, doc, sel, table, st);
                         tables += 1;
                         continue;
                     } else if (bullets != null && bullets.Count > 0) {
@@ -65,8 +65,8 @@ namespace DeepSeekAgent.Tools
                 // Activation failure is ignored; the document is already built and visible.
                 try { app.Activate(); } catch { }
                 // The count covers every block, including ones that typed nothing.
-                return "Создан документ Word: блоков " + blocks.Count.ToString() +
-                       (tables > 0 ? ", таблиц: " + tables.ToString() : "") +
+                return "Создан документ Word: блоков " + blocks.Count +
+                       (tables > 0 ? ", таблиц: " + tables : "") +
                        ". Открыт на экране; доработать текст и оформление можно панелью TriWord прямо в Word.";
             });
         }

@@ -28,7 +28,7 @@ namespace DeepSeekAgent.Tools
         /// 导出当前工作表为 Office 风格 HTML → 打开到 WPS/Word
         /// 带样式: 标题栏配色、表头色带、斑马纹边框、数字右对齐、底部来源备注
         /// </summary>
-        public static async Task<string> XlsExport(Newtonsoft.Json.Linq.JObject args)
+        public static async Task<string> XlsExport(JObject args)
         {
             var excel = Globals.Instances.Excel.Application;
             var sheet = (Microsoft.Office.Interop.Excel.Worksheet)excel.ActiveSheet;

@@ -34,7 +34,7 @@ namespace DeepSeekAgent.Tools
                         // Office table cells are 1-based.
                         dynamic cell = tbl.Cell(i + 1, j + 1);
                         dynamic tr = cell.Shape.TextFrame.TextRange;
-                        tr.Text = ((object)(row[j])).ToString();
+                        tr.Text = row[j].ToString();
                         tr.Font.Name = st.BodyFont;
                         tr.Font.Size = ro > 8 ? 12 : 14;
                         // 16777215 is white; -1 is the interop true value for Bold.

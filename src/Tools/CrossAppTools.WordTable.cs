@@ -42,7 +42,7 @@ namespace DeepSeekAgent.Tools
                 dynamic header = tbl.Rows(1).Range;
                 header.Font.Bold = -1;
                 // 0xFFFFFF is white, giving white header text on the accent shading.
-                header.Font.Color = (int)0xFFFFFF;
+                header.Font.Color = 0xFFFFFF;
                 header.Shading.BackgroundPatternColor = st.Accent;
             }
             catch { }

@@ -128,7 +128,6 @@ namespace DeepSeekAgent.Tools
         static Style LoadStyle()
         {
             var s = new Style { Accent = Bgr("#DE9737", 0x37A0DE), Dark = 0x242529, Muted = 0x6C7178, HeadFont = "Segoe UI Semibold", BodyFont = "Segoe UI" };
-            s.Accent = Bgr("#DE9737", s.Accent);
             // Any failure reading the brand profile is swallowed, and the defaults stay in place.
             // Values read before the failure are kept.
             try

@@ -87,7 +87,7 @@ namespace DeepSeekAgent.Tools
                     {
                         // ColumnWidth is measured in characters of the standard font, so it can be
                         // compared with string length; 8.43 is Excel's default width.
-                        try { width[c] = (double)((dynamic)((dynamic)ws.Columns)[col0 + c - 1]).ColumnWidth; }
+                        try { width[c] = (double)ws.Columns[col0 + c - 1].ColumnWidth; }
                         catch { width[c] = 8.43; }
                     }
 
@@ -139,8 +139,7 @@ namespace DeepSeekAgent.Tools
                     try
                     {
                         // Columns is indexed absolutely, so c counts from 0 and is offset by col0.
-                        dynamic colRange = ((dynamic)ws.Columns)[col0 + c];
-                        tableW += (double)((dynamic)((dynamic)colRange).Width);
+                        tableW += (double)ws.Columns[col0 + c].Width;
                     }
                     catch { }
                 }
@@ -163,7 +162,7 @@ namespace DeepSeekAgent.Tools
                     string titles = "";
                     // PrintTitleRows may come back null, so it is read as empty to keep the Length
                     // check valid.
-                    try { titles = (string)((dynamic)ps).PrintTitleRows ?? ""; } catch { }
+                    try { titles = (string)ps.PrintTitleRows ?? ""; } catch { }
                     if (titles.Length == 0)
                         add("print_titles", "строк " + rows + ", а шапка при печати не повторяется. Задай " +
                             "PageSetup.PrintTitleRows = \"$" + row0 + ":$" + row0 + "\".");

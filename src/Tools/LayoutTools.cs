@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
@@ -133,7 +132,7 @@ namespace DeepSeekAgent.Tools
             // HasTitle is a COM tristate where -1 means true. Shapes are matched to the title by
             // name, so a shape sharing the title's name would also count as the title.
             try { if ((int)slide.Shapes.HasTitle == -1) title = (string)slide.Shapes.Title.Name; } catch { }
-            foreach (dynamic shape in (IEnumerable)slide.Shapes)
+            foreach (dynamic shape in slide.Shapes)
             {
                 try
                 {

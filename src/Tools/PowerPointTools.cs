@@ -164,7 +164,7 @@ namespace DeepSeekAgent.Tools
                         {
                             // A JSON null becomes an empty cell; other values, including numbers,
                             // are written as their string form.
-                            string v = row[c].Type == JTokenType.Null ? "" : ((object)row[c]).ToString();
+                            string v = row[c].Type == JTokenType.Null ? "" : row[c].ToString();
                             // PowerPoint table cells are 1-based, hence the +1 on both JSON
                             // indices.
                             tbl.Cell(r + 1, c + 1).Shape.TextFrame.TextRange.Text = v;
@@ -247,7 +247,7 @@ namespace DeepSeekAgent.Tools
         private static string[] ToStrings(JArray arr)
         {
             var res = new string[arr.Count];
-            for (int i = 0; i < arr.Count; i++) res[i] = ((object)arr[i]).ToString();
+            for (int i = 0; i < arr.Count; i++) res[i] = arr[i].ToString();
             return res;
         }
     }

@@ -38,7 +38,7 @@ namespace DeepSeekAgent.Tools
                     int limit = a["max_paragraphs"] != null ? (int)a["max_paragraphs"] : 200;
                     var arr = new JArray();
                     int i = 0;
-                    foreach (dynamic para in (System.Collections.IEnumerable)doc.Paragraphs)
+                    foreach (dynamic para in doc.Paragraphs)
                     {
                         i++;
                         // The counter is 1-based to match Paragraphs(n), so the reported index can
@@ -47,18 +47,18 @@ namespace DeepSeekAgent.Tools
                         // Range.Text ends with the paragraph mark, and table cell paragraphs also
                         // end with the cell marker (char 7); both are stripped before the text is
                         // returned.
-                        string txt = ((string)(dynamic)para.Range.Text).TrimEnd('\r', '\x07');
+                        string txt = ((string)para.Range.Text).TrimEnd('\r', '\x07');
                         string style = "";
                         // Some ranges have no readable style name; the paragraph is still listed,
                         // with an empty style.
-                        try { style = (string)(dynamic)para.Range.Style.NameLocal; } catch (Exception) { }
+                        try { style = (string)para.Range.Style.NameLocal; } catch (Exception) { }
                         if (txt.Length > 300) txt = txt.Substring(0, 300) + "…";
                         arr.Add(new JObject { ["index"] = i, ["style"] = style, ["text"] = txt });
                     }
                     return new JObject
                     {
-                        ["document"] = (string)(dynamic)doc.Name,
-                        ["paragraph_count"] = (int)(dynamic)((dynamic)doc.Paragraphs).Count,
+                        ["document"] = (string)doc.Name,
+                        ["paragraph_count"] = (int)doc.Paragraphs.Count,
                         ["paragraphs"] = arr,
                     };
                 },
@@ -82,31 +82,29 @@ namespace DeepSeekAgent.Tools
                     dynamic range;
                     int markBefore = 0;   // end: a leading break is the previous paragraph's mark
                     // After the last paragraph is the end: that position lies past the final mark.
-                    if (loc == "after_paragraph" && (int)(dynamic)doc.Paragraphs((int)a["paragraph_index"]).Range.End >= (int)(dynamic)doc.Content.End) loc = "end";
+                    if (loc == "after_paragraph" && (int)doc.Paragraphs((int)a["paragraph_index"]).Range.End >= (int)doc.Content.End) loc = "end";
                     if (loc == "start") range = doc.Range(0, 0);
                     else if (loc == "after_paragraph")
                     {
                         int pi = (int)a["paragraph_index"];
                         dynamic para = doc.Paragraphs(pi);
-                        int end = (int)(dynamic)para.Range.End;
-                        dynamic r = doc.Range(end, end);
-                        range = r;
+                        int end = (int)para.Range.End;
+                        range = doc.Range(end, end);
                     }
                     else // end
                     {
                         // Content.End counts the final paragraph mark, so End - 1 places the
                         // insertion just before that mark; inserting at End itself would fall
                         // outside the document.
-                        int end = (int)(dynamic)doc.Content.End - 1;
-                        dynamic r = doc.Range(end, end);
+                        int end = (int)doc.Content.End - 1;
+                        range = doc.Range(end, end);
                         // A document whose content is longer than its final mark and that does not
                         // already end in an empty paragraph gets a leading break, so the new text
                         // starts its own paragraph instead of joining the last line. Leading
                         // newlines from the caller are trimmed first so only one break is added.
-                        if (((int)(dynamic)doc.Content.End) > 1 && !((string)(dynamic)doc.Content.Text).EndsWith("\r\r"))
+                        if ((int)doc.Content.End > 1 && !((string)doc.Content.Text).EndsWith("\r\r"))
                             text = "\n" + text.TrimStart('\n');
                         if (text.StartsWith("\n")) markBefore = 1;
-                        range = r;
                     }
                     // start and after_paragraph: the text ends in its own paragraph mark, so it never
                     // joins the paragraph that follows.
@@ -172,13 +170,12 @@ namespace DeepSeekAgent.Tools
                     {
                         int pi = (int)a["paragraph_index"];
                         dynamic para = doc.Paragraphs(pi);
-                        int pos = (int)(dynamic)para.Range.End;
-                        dynamic r = doc.Range(pos, pos);
-                        range = r;
+                        int pos = (int)para.Range.End;
+                        range = doc.Range(pos, pos);
                     }
                     else
                     {
-                        int end = (int)(dynamic)doc.Content.End - 1;
+                        int end = (int)doc.Content.End - 1;
                         range = doc.Range(end, end);
                     }
                     // Row and column indices in the Word object model are 1-based, hence the +1 in
