@@ -65,7 +65,7 @@ namespace DeepSeekAgent.Tools
                 {
                     double size = Convert.ToDouble(font, CultureInfo.InvariantCulture);
                     if (size < MinFontSize)
-                        add("font_size", "шрифт " + Num(size) + " пт — мельче читаемого минимума " + MinFontSize + " пт.");
+                        add(FormatRules.FontSize, "шрифт " + Num(size) + " пт — мельче читаемого минимума " + MinFontSize + " пт.");
                 }
             }
             catch { }
@@ -110,7 +110,7 @@ namespace DeepSeekAgent.Tools
                         }
                     }
                     if (truncated > 0)
-                        add("truncated", "в " + truncated + " ячейках текст визуально обрезан соседней, например " +
+                        add(FormatRules.Truncated, "в " + truncated + " ячейках текст визуально обрезан соседней, например " +
                             example + ". Подбери ширину столбцов (Columns.AutoFit) или включи перенос по словам.");
                 }
             }
@@ -152,7 +152,7 @@ namespace DeepSeekAgent.Tools
                 catch { }
                 // The 2 pt tolerance absorbs rounding between column widths and margins.
                 if (tableW > area + 2 && !fits)
-                    add("print_width", "таблица шире страницы (" + Num(Gost.ToMm(tableW)) + " мм против " +
+                    add(FormatRules.PrintWidth, "таблица шире страницы (" + Num(Gost.ToMm(tableW)) + " мм против " +
                         Num(Gost.ToMm(area)) + " мм) и не вписана в печать. Поставь PageSetup.Zoom = false и " +
                         "FitToPagesWide = 1 либо разверни лист альбомно.");
 
@@ -164,7 +164,7 @@ namespace DeepSeekAgent.Tools
                     // check valid.
                     try { titles = (string)ps.PrintTitleRows ?? ""; } catch { }
                     if (titles.Length == 0)
-                        add("print_titles", "строк " + rows + ", а шапка при печати не повторяется. Задай " +
+                        add(FormatRules.PrintTitles, "строк " + rows + ", а шапка при печати не повторяется. Задай " +
                             "PageSetup.PrintTitleRows = \"$" + row0 + ":$" + row0 + "\".");
                 }
 
@@ -173,7 +173,7 @@ namespace DeepSeekAgent.Tools
                 {
                     double lMm = Gost.ToMm((double)ps.LeftMargin);
                     if (lMm < 9)
-                        add("margins", "поля печати меньше 10 мм (" + Num(lMm) + " мм слева).");
+                        add(FormatRules.Margins, "поля печати меньше 10 мм (" + Num(lMm) + " мм слева).");
                 }
                 catch { }
             }

@@ -200,25 +200,25 @@ namespace DeepSeekAgent.Tools
                 // reported for the margins, so the same fault is not repeated. Each edge allows a
                 // 1 pt tolerance.
                 if (b.L < -1 || b.T < -1 || b.R > sw + 1 || b.B > sh + 1)
-                    add("out_of_slide", "«" + b.Name + "» выходит за границы слайда (" + Rect(b) + ", слайд " + Num(sw) + "×" + Num(sh) + "). " +
+                    add(FormatRules.OutOfSlide, "«" + b.Name + "» выходит за границы слайда (" + Rect(b) + ", слайд " + Num(sw) + "×" + Num(sh) + "). " +
                         "Верни фигуру внутрь полей.");
                 else if (b.HasText)
                 {
                     // Поля слайда с допуском в 1 pt.
-                    if (b.L < 29 || b.T < 23 || b.R > sw - MarginX + 1 || b.B > sh - MarginY + 1)
-                        add("margins", "«" + b.Name + "» с текстом залезает в поля слайда (" + Rect(b) + "). " +
+                    if (b.L < MarginX - 1 || b.T < MarginY - 1 || b.R > sw - MarginX + 1 || b.B > sh - MarginY + 1)
+                        add(FormatRules.Margins, "«" + b.Name + "» с текстом залезает в поля слайда (" + Rect(b) + "). " +
                             "Держи содержимое в зоне x " + Num(MarginX) + "…" + Num(sw - MarginX) + ", y " + Num(MarginY) + "…" + Num(sh - MarginY) + ".");
                 }
                 if (b.IsTitle && b.T > sh * 0.35)
-                    add("slide_title", "заголовок «" + b.Name + "» стоит на y=" + Num(b.T) + " — это середина слайда. " +
+                    add(FormatRules.SlideTitle, "заголовок «" + b.Name + "» стоит на y=" + Num(b.T) + " — это середина слайда. " +
                         "Подними его в полосу y " + Num(MarginY) + "…" + Num(sh * 0.28) + ".");
                 // Text may run up to 4 pt below the frame before it is reported. This check needs
                 // the text bounds; without them it is skipped.
                 if (b.HasText && !double.IsNaN(b.TextBottom) && b.TextBottom > b.B + 4)
-                    add("text_fit", "текст в «" + b.Name + "» не помещается: он кончается на y=" + Num(b.TextBottom) +
+                    add(FormatRules.TextFit, "текст в «" + b.Name + "» не помещается: он кончается на y=" + Num(b.TextBottom) +
                         ", а фигура — на y=" + Num(b.B) + ". Уменьши текст, увеличь фигуру или разнеси на два слайда.");
                 if (b.HasText && b.FontSize > 0 && b.FontSize < 12)
-                    add("font_size", "шрифт в «" + b.Name + "» — " + Num(b.FontSize) + " пт. На слайде минимум 14 пт (заголовок 28–40).");
+                    add(FormatRules.FontSize, "шрифт в «" + b.Name + "» — " + Num(b.FontSize) + " пт. На слайде минимум 14 пт (заголовок 28–40).");
             }
 
             // Перекрытие заливкой судим по рамкам фигур, наложение текста — по габариту
@@ -238,7 +238,7 @@ namespace DeepSeekAgent.Tools
                     // text-overlap test, so one pair never yields both remarks.
                     if (share > 0.85 && top.OpaqueFill && (under.HasText || under.OpaqueFill))
                     {
-                        add("cover", "«" + top.Name + "» непрозрачной заливкой накрывает «" + under.Name + "» (" + Pct(share) + " площади). " +
+                        add(FormatRules.Cover, "«" + top.Name + "» непрозрачной заливкой накрывает «" + under.Name + "» (" + Pct(share) + " площади). " +
                             "Убери фигуру, сделай её прозрачной или отправь назад: Shapes(\"" + top.Name + "\").ZOrder(1).");
                         continue;
                     }
@@ -248,7 +248,7 @@ namespace DeepSeekAgent.Tools
                         double ti = Overlap(ta[0], ta[1], ta[2], ta[3], tb[0], tb[1], tb[2], tb[3]);
                         double ts = Share(ti, (ta[2] - ta[0]) * (ta[3] - ta[1]), (tb[2] - tb[0]) * (tb[3] - tb[1]));
                         if (ts > 0.15)
-                            add("overlap", "текст «" + a.Name + "» и текст «" + b.Name + "» накладываются друг на друга (" + Pct(ts) + "): " +
+                            add(FormatRules.Overlap, "текст «" + a.Name + "» и текст «" + b.Name + "» накладываются друг на друга (" + Pct(ts) + "): " +
                                 Rect(ta) + " и " + Rect(tb) + ". Разведи их по вертикали.");
                     }
                 }

@@ -103,15 +103,15 @@ namespace DeepSeekAgent.Tools
                 nps.Orientation = orient;
                 nps.PageWidth = pw;
                 nps.PageHeight = ph;
-                // The top margin is the largest of the source margin, Gost.Mm(20), and the detected
-                // header band plus a 14 pt gap. Example: A4 height 841.9 pt with hdr 0.15 gives 126.3
-                // + 14 = 140.3 pt, about 49.5 mm.
-                nps.TopMargin = Math.Max(Math.Max(srcTop, Gost.Mm(20)), hdr * ph + 14);
+                // The top margin is the largest of the source margin, the GOST top margin, and the
+                // detected header band plus a 14 pt gap. Example: A4 height 841.9 pt with hdr 0.15
+                // gives 126.3 + 14 = 140.3 pt, about 49.5 mm.
+                nps.TopMargin = Math.Max(Math.Max(srcTop, Gost.Mm(Gost.MarginTopMm)), hdr * ph + 14);
                 // This mirrors the top margin from the page bottom. Example: ftr 0.9 on 841.9 pt gives
                 // 84.2 + 14 = 98.2 pt.
-                nps.BottomMargin = Math.Max(Math.Max(srcBottom, Gost.Mm(20)), (1 - ftr) * ph + 14);
-                nps.LeftMargin = Math.Max(srcLeft, Gost.Mm(20));
-                nps.RightMargin = Math.Max(srcRight, Gost.Mm(10));
+                nps.BottomMargin = Math.Max(Math.Max(srcBottom, Gost.Mm(Gost.MarginBottomMm)), (1 - ftr) * ph + 14);
+                nps.LeftMargin = Math.Max(srcLeft, Gost.Mm(Gost.MarginLeftMm));
+                nps.RightMargin = Math.Max(srcRight, Gost.Mm(Gost.MarginRightMm));
                 nps.DifferentFirstPageHeaderFooter = -1;
 
                 // The first-page header gets page 1's render. This relies on
@@ -194,7 +194,7 @@ namespace DeepSeekAgent.Tools
             try
             {
                 // 35.43 pt equals 12.5 mm at 72 pt per inch.
-                normal.ParagraphFormat.FirstLineIndent = 35.43;  // спокойный отступ абзаца, 12.5 мм
+                normal.ParagraphFormat.FirstLineIndent = Gost.IndentPt;  // спокойный отступ абзаца, 12.5 мм
                 normal.ParagraphFormat.Alignment = 3;            // wdAlignParagraphJustify
             }
             catch (Exception e) { Log.Write("ApplyProfileFonts.paragraph: " + e.Message); }

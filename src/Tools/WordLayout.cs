@@ -55,10 +55,10 @@ namespace DeepSeekAgent.Tools
                 bodyWidth = (double)setup.PageWidth - left - right;
                 // Word reports margins in points; CheckMargin converts to millimetres and allows 1
                 // mm of slack, so a 19.5 mm left margin still passes the 20 mm minimum.
-                CheckMargin(add, "левое", left, 20);
-                CheckMargin(add, "правое", right, 10);
-                CheckMargin(add, "верхнее", top, 20);
-                CheckMargin(add, "нижнее", bottom, 20);
+                CheckMargin(add, "левое", left, Gost.MarginLeftMm);
+                CheckMargin(add, "правое", right, Gost.MarginRightMm);
+                CheckMargin(add, "верхнее", top, Gost.MarginTopMm);
+                CheckMargin(add, "нижнее", bottom, Gost.MarginBottomMm);
             }
             catch (Exception ex) { Log.Write("WordLayout.PageSetup: " + ex.Message); }
 
@@ -141,7 +141,7 @@ namespace DeepSeekAgent.Tools
                         {
                             double firstLine = (double)paragraph.FirstLineIndent;
                             // 35.43 pt is 1.25 cm; a 6 pt tolerance accepts roughly 33 to 41 pt.
-                            if (Math.Abs(firstLine - 35.43) > 6) // 1,25 см, допуск 2,1 мм
+                            if (Math.Abs(firstLine - Gost.IndentPt) > 6) // 1,25 см, допуск 2,1 мм
                             {
                                 badIndent++;
                                 if (double.IsNaN(firstBodyIndent)) firstBodyIndent = firstLine;
@@ -170,15 +170,15 @@ namespace DeepSeekAgent.Tools
             if (mainSize > 0)
             {
                 // Допустимий основний розмір — від 12 до 14 пт.
-                if (mainSize < 12 || mainSize > 14)
-                    add("font_size",
+                if (mainSize < Gost.FontMin || mainSize > Gost.FontMax)
+                    add(FormatRules.FontSize,
                         "основной размер шрифта — " + Num(mainSize) + " пт, по ГОСТ Р 7.0.97-2025 нужен "
-                        + 12 + ", 13 или " + 14 + " пт.");
+                        + Gost.FontMin + ", 13 или " + Gost.FontMax + " пт.");
             }
             // Three or more distinct font names trigger the note; the message lists at most three,
             // in dictionary order.
             if (fonts.Count > 2)
-                add("font_mix",
+                add(FormatRules.FontMix,
                     "в документе " + fonts.Count + " гарнитур (" + string.Join(", ", Names(fonts, 3)) + "…). Оставь одну на весь документ.");
 
             if (bodyCount > 0)
@@ -186,15 +186,15 @@ namespace DeepSeekAgent.Tools
                 // Alignment and indent notes need a strict majority: with 7 body paragraphs, 4 are
                 // needed, since 7 / 2 is 3 in integer division.
                 if (notJustified > bodyCount / 2)
-                    add("align", "основной текст не выровнен по ширине (" + notJustified + " из " + bodyCount
+                    add(FormatRules.Align, "основной текст не выровнен по ширине (" + notJustified + " из " + bodyCount
                         + " абзацев, первый — абзац " + firstBodyIndex + "). По ГОСТ Р 7.0.97-2025 текст выравнивается по ширине.");
                 if (badIndent > bodyCount / 2)
-                    add("indent", "абзацный отступ " + (!double.IsNaN(firstBodyIndent) ? Num(Gost.ToMm(firstBodyIndent) / 10.0) + " см" : "не задан")
+                    add(FormatRules.Indent, "абзацный отступ " + (!double.IsNaN(firstBodyIndent) ? Num(Gost.ToMm(firstBodyIndent) / 10.0) + " см" : "не задан")
                         + " (" + badIndent + " из " + bodyCount + " абзацев), по ГОСТ Р 7.0.97-2025 нужен 1,25 см.");
                 // Unlike alignment and indent, a single paragraph with wide spacing is enough to
                 // raise this note.
                 if (badSpacing > 0)
-                    add("line_spacing", "у " + badSpacing + " абзацев межстрочный интервал больше 1,5. По ГОСТ Р 7.0.97-2025 допустим интервал 1–1,5.");
+                    add(FormatRules.LineSpacing, "у " + badSpacing + " абзацев межстрочный интервал больше 1,5. По ГОСТ Р 7.0.97-2025 допустим интервал 1–1,5.");
             }
 
             // 6. Ширина таблиць
@@ -218,7 +218,7 @@ namespace DeepSeekAgent.Tools
                         // A 2 pt allowance keeps rounding in column widths from flagging tables
                         // that fit the text area.
                         if (width > bodyWidth + 2)
-                            add("overflow", "таблица " + count + " шире полосы набора (" + Num(Gost.ToMm(width)) + " мм против "
+                            add(FormatRules.Overflow, "таблица " + count + " шире полосы набора (" + Num(Gost.ToMm(width)) + " мм против "
                                 + Num(Gost.ToMm(bodyWidth)) + " мм). Сузь столбцы или разверни лист альбомно.");
                     }
                 }
@@ -234,7 +234,7 @@ namespace DeepSeekAgent.Tools
                         count++;
                         if (count > 20) break;
                         if ((double)shape.Width <= bodyWidth + 2) continue;
-                        add("overflow", "картинка " + count + " шире полосы набора (" + Num(Gost.ToMm((double)shape.Width))
+                        add(FormatRules.Overflow, "картинка " + count + " шире полосы набора (" + Num(Gost.ToMm((double)shape.Width))
                             + " мм против " + Num(Gost.ToMm(bodyWidth)) + " мм). Уменьши её по ширине полей.");
                     }
                 }
@@ -252,7 +252,7 @@ namespace DeepSeekAgent.Tools
                     // A one-page document needs no numbering, so only longer documents are
                     // checked.
                     if (pages > 1 && !(HasPageNumber(doc)))
-                        add("page_numbers", "в документе " + pages + " страницы, а нумерации нет. По ГОСТ Р 7.0.97-2025 номера ставятся посередине верхнего поля, начиная со второй страницы.");
+                        add(FormatRules.PageNumbers, "в документе " + pages + " страницы, а нумерации нет. По ГОСТ Р 7.0.97-2025 номера ставятся посередине верхнего поля, начиная со второй страницы.");
                 }
                 catch (Exception ex) { Log.Write("WordLayout.pages: " + ex.Message); }
             }
@@ -305,7 +305,7 @@ namespace DeepSeekAgent.Tools
         {
             double mm = Gost.ToMm(points);
             if (mm < requiredMm - 1)
-                add("margins", which + " поле — " + Num(mm) + " мм, по ГОСТ Р 7.0.97-2025 нужно не меньше " + Num(requiredMm) + " мм.");
+                add(FormatRules.Margins, which + " поле — " + Num(mm) + " мм, по ГОСТ Р 7.0.97-2025 нужно не меньше " + Num(requiredMm) + " мм.");
         }
 
         private static void Bump<T>(Dictionary<T, int> counter, T key)
