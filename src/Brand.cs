@@ -146,7 +146,7 @@ namespace DeepSeekAgent
                         App = (string)t["app"],
                         Description = (string)t["description"],
                         Organization = (string)t["organization"],
-                        LocalPath = File_Exists(local) ? local : null
+                        LocalPath = FileExists(local) ? local : null
                     });
                 }
                 return res;
@@ -168,7 +168,7 @@ namespace DeepSeekAgent
             return null;
         }
 
-        static bool File_Exists(string p) { try { return File.Exists(p); } catch { return false; } }
+        static bool FileExists(string p) { try { return File.Exists(p); } catch { return false; } }
 
         /// <summary>A kit file's relative path as a URL path: each segment is escaped, so a "#" or "%"
         /// in a file name stays part of the path.</summary>
@@ -323,7 +323,7 @@ namespace DeepSeekAgent
                     if (!string.IsNullOrWhiteSpace(lg))
                     {
                         var lp = Path.Combine(CacheDir, lg.Replace('/', Path.DirectorySeparatorChar));
-                        if (File_Exists(lp)) sb.Append(" логотип: ").Append(lp);
+                        if (FileExists(lp)) sb.Append(" логотип: ").Append(lp);
                     }
                     sb.Append("\n");
                 }

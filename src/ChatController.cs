@@ -212,13 +212,13 @@ namespace DeepSeekAgent
         {
             JObject u = _client.LastUsage;
             if (u == null) return;
-            long by = (long?)u["prompt_tokens"] ?? 0;
-            long bh = (long?)u["prompt_cache_hit_tokens"] ?? 0;
+            long promptTokens = (long?)u["prompt_tokens"] ?? 0;
+            long cacheHits = (long?)u["prompt_cache_hit_tokens"] ?? 0;
             long outTok = (long?)u["completion_tokens"] ?? 0;
             // Share of the prompt served from cache, e.g. 1500 hits out of 2000 prompt tokens
             // gives 75; zero prompt tokens give 0 instead of a division by zero.
-            int pct = by > 0 ? (int)(bh * 100 / by) : 0;
-            Log.Write("Раунд " + (round + 1) + ": input=" + by + " (из кэша " + bh + ", " + pct + "%), output=" + outTok
+            int pct = promptTokens > 0 ? (int)(cacheHits * 100 / promptTokens) : 0;
+            Log.Write("Раунд " + (round + 1) + ": input=" + promptTokens + " (из кэша " + cacheHits + ", " + pct + "%), output=" + outTok
                 + ", сообщений в истории=" + _messages.Count);
         }
 

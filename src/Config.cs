@@ -60,11 +60,11 @@ namespace DeepSeekAgent
 
         /// <summary>Куда ходит панель за брендингом: переопределение brandUrl, иначе — рядом с proxyUrl.</summary>
         [JsonProperty("brandUrl")]
-        public string BrandUrl_ = "";
+        public string BrandUrlOverride = "";
 
         /// <summary>Адрес публикации брендинга (/ds-brand): переопределение brandUploadUrl, иначе — рядом с proxyUrl.</summary>
         [JsonProperty("brandUploadUrl")]
-        public string BrandUploadUrl_ = "";
+        public string BrandUploadUrlOverride = "";
 
         /// <summary>Токен администратора, нужный для публикации брендинга.</summary>
         [JsonProperty("adminToken")]
@@ -77,8 +77,8 @@ namespace DeepSeekAgent
         {
             get
             {
-                if (!string.IsNullOrWhiteSpace(BrandUrl_))
-                    return BrandUrl_.TrimEnd('/');
+                if (!string.IsNullOrWhiteSpace(BrandUrlOverride))
+                    return BrandUrlOverride.TrimEnd('/');
                 // Empty when neither an override nor a proxy is set, which also makes
                 // CanPublishBrand false.
                 if (string.IsNullOrWhiteSpace(ProxyUrl)) return "";
@@ -96,8 +96,8 @@ namespace DeepSeekAgent
         {
             get
             {
-                if (!string.IsNullOrWhiteSpace(BrandUploadUrl_))
-                    return BrandUploadUrl_.TrimEnd('/');
+                if (!string.IsNullOrWhiteSpace(BrandUploadUrlOverride))
+                    return BrandUploadUrlOverride.TrimEnd('/');
                 if (string.IsNullOrWhiteSpace(ProxyUrl)) return "";
                 string root = ProxyUrl.TrimEnd('/');
                 if (root.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))

@@ -155,23 +155,23 @@ namespace DeepSeekAgent
             // since ServicePointManager is global.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var cfg = Config.Load();
-            var hh = new HttpClientHandler();
+            var handler = new HttpClientHandler();
             try
             {
-                string px = (cfg.HttpProxy ?? "").Trim();
+                string proxy = (cfg.HttpProxy ?? "").Trim();
                 // The value "none" (any case) turns off all proxying, an empty value uses the
                 // system proxy, and anything else is taken as the proxy address with local
                 // addresses bypassed.
-                if (string.Equals(px, "none", StringComparison.OrdinalIgnoreCase))
-                    hh.UseProxy = false;
-                else if (px.Length > 0)
+                if (string.Equals(proxy, "none", StringComparison.OrdinalIgnoreCase))
+                    handler.UseProxy = false;
+                else if (proxy.Length > 0)
                 {
-                    var wp = new WebProxy(px, true)
+                    var wp = new WebProxy(proxy, true)
                     {
                         Credentials = CredentialCache.DefaultNetworkCredentials
                     };
-                    hh.Proxy = wp;
-                    hh.UseProxy = true;
+                    handler.Proxy = wp;
+                    handler.UseProxy = true;
                 }
                 else
                 {
@@ -180,16 +180,16 @@ namespace DeepSeekAgent
                     // перестаёт быть достижимым.
                     var wp = WebRequest.GetSystemWebProxy();
                     wp.Credentials = CredentialCache.DefaultCredentials;
-                    hh.Proxy = wp;
-                    hh.UseProxy = true;
+                    handler.Proxy = wp;
+                    handler.UseProxy = true;
                 }
-                if (hh.SupportsAutomaticDecompression)
-                    hh.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                if (handler.SupportsAutomaticDecompression)
+                    handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             }
             catch (Exception ex) { Log.Error("CreateHttp.proxy", ex); }
             // This whole-request limit also covers reading the stream body; the shorter idle
             // timeout below is what catches a silent stream.
-            return new HttpClient(hh) { Timeout = TimeSpan.FromMinutes(10) };
+            return new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
         }
 
         public string Host { get; set; }

@@ -15,13 +15,13 @@ namespace DeepSeekAgent
 
         public readonly App Excel = new App();
         public readonly App Word = new App();
-        public dynamic PPTObj;
+        public readonly App PowerPoint = new App();
 
         public void Connect(string hostName, object app)
         {
             if (hostName == "Excel") Excel.Application = app;
             else if (hostName == "Word") Word.Application = app;
-            else if (hostName == "PowerPoint") PPTObj = app;
+            else if (hostName == "PowerPoint") PowerPoint.Application = app;
         }
     }
 }

@@ -124,15 +124,15 @@ namespace DeepSeekAgent.Tools
                         {
                             // Fixed names, so the automatic rebuild always produces the same
                             // letter template.
-                            var a2 = new JObject { ["file_name"] = "letter", ["template_name"] = "Фирменный бланк" };
-                            string made = (string)profile["organization"];
+                            var rebuildArgs = new JObject { ["file_name"] = "letter", ["template_name"] = "Фирменный бланк" };
+                            string organization = (string)profile["organization"];
                             // The organization is passed only when it has visible text, so an
                             // empty or blank value in the profile is never handed to the rebuild.
-                            if (!string.IsNullOrWhiteSpace(made)) a2["organization"] = made;
+                            if (!string.IsNullOrWhiteSpace(organization)) rebuildArgs["organization"] = organization;
                             // Runs only in Word and only while the kit has no Word template, so
                             // after the first successful rebuild later saves no longer touch the
                             // letterhead.
-                            result["letterhead"] = LetterheadTools.Rebuild(app, a2);
+                            result["letterhead"] = LetterheadTools.Rebuild(app, rebuildArgs);
                             result["letterhead_note"] =
                                 "Фирменный бланк пересобран АВТОМАТИЧЕСКИ из открытого документа: " +
                                 "пользователю уже открыты сравнение «до/после» и новый документ из " +

@@ -20,20 +20,20 @@ namespace DeepSeekAgent.Tools
             dynamic tmpl = app.Documents.Add(templatePath, false, 0, false);
             try
             {
-                dynamic tps = tmpl.PageSetup;
-                dynamic tps2 = target.PageSetup;
+                dynamic templateSetup = tmpl.PageSetup;
+                dynamic targetSetup = target.PageSetup;
                 // A failure while copying page setup is logged and the remaining steps still run.
                 try
                 {
-                    tps2.Orientation = (int)tps.Orientation;
-                    tps2.PageWidth = (double)tps.PageWidth;
-                    tps2.PageHeight = (double)tps.PageHeight;
-                    tps2.TopMargin = (double)tps.TopMargin;
-                    tps2.BottomMargin = (double)tps.BottomMargin;
-                    tps2.LeftMargin = (double)tps.LeftMargin;
-                    tps2.RightMargin = (double)tps.RightMargin;
-                    tps2.DifferentFirstPageHeaderFooter = (int)tps.DifferentFirstPageHeaderFooter;
-                    tps2.OddAndEvenPagesHeaderFooter = (int)tps.OddAndEvenPagesHeaderFooter;
+                    targetSetup.Orientation = (int)templateSetup.Orientation;
+                    targetSetup.PageWidth = (double)templateSetup.PageWidth;
+                    targetSetup.PageHeight = (double)templateSetup.PageHeight;
+                    targetSetup.TopMargin = (double)templateSetup.TopMargin;
+                    targetSetup.BottomMargin = (double)templateSetup.BottomMargin;
+                    targetSetup.LeftMargin = (double)templateSetup.LeftMargin;
+                    targetSetup.RightMargin = (double)templateSetup.RightMargin;
+                    targetSetup.DifferentFirstPageHeaderFooter = (int)templateSetup.DifferentFirstPageHeaderFooter;
+                    targetSetup.OddAndEvenPagesHeaderFooter = (int)templateSetup.OddAndEvenPagesHeaderFooter;
                 }
                 catch (Exception ex) { Log.Write("ApplyTemplateTo.PageSetup: " + ex.Message); }
                 // Index 1 to 3 covers the primary, first-page and even-page headers and footers.

@@ -30,11 +30,11 @@ namespace DeepSeekAgent.Tools
             try { doc = app.ActiveDocument; } catch { }
             if (doc == null) return null;
 
-            string stamp = null;
-            try { stamp = (string)doc.Variables("TriWordLetterhead").Value; } catch { }
+            string templatePath = null;
+            try { templatePath = (string)doc.Variables("TriWordLetterhead").Value; } catch { }
             // A missing or blank variable, or a template file no longer on disk, means there is
             // nothing to restore from.
-            if (string.IsNullOrWhiteSpace(stamp) || !File.Exists(stamp)) return null;
+            if (string.IsNullOrWhiteSpace(templatePath) || !File.Exists(templatePath)) return null;
 
             dynamic section;
             try { section = doc.Sections(1); }
@@ -53,7 +53,7 @@ namespace DeepSeekAgent.Tools
                     if (PartHasLetterhead(hdr)) continue;
                     // The template is opened only once, the first time a header lacks the
                     // letterhead, and it is shared by the later header slots.
-                    if (newDoc == null) newDoc = app.Documents.Add(stamp, false, 0, false);
+                    if (newDoc == null) newDoc = app.Documents.Add(templatePath, false, 0, false);
                     dynamic src = newDoc.Sections(1).Headers(si);
                     // A header is restored only when the template's matching header has the
                     // letterhead, so slots without artwork in the template stay as they are.

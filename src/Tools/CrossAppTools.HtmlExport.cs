@@ -87,8 +87,8 @@ namespace DeepSeekAgent.Tools
             for (int c = 1; c <= cols; c++)
             {
                 var v = values[1, c]?.ToString() ?? "";
-                bool r2 = isNum[c - 1];
-                sb.AppendLine($"<td style='background:#{style.Dark:X6};color:#fff;border:1px solid #{Lighten(style.Dark,15):X6};padding:8px;font-weight:bold;text-align:{(r2?"right":"left")};font-family:{style.HeadFont}'>{Esc(v)}</td>");
+                bool right = isNum[c - 1];
+                sb.AppendLine($"<td style='background:#{style.Dark:X6};color:#fff;border:1px solid #{Lighten(style.Dark,15):X6};padding:8px;font-weight:bold;text-align:{(right?"right":"left")};font-family:{style.HeadFont}'>{Esc(v)}</td>");
             }
             sb.AppendLine("</tr>");
             // 数据行
@@ -99,10 +99,10 @@ namespace DeepSeekAgent.Tools
                 for (int c = 1; c <= cols; c++)
                 {
                     var raw = values[r, c]; var v = FmtVal(raw);
-                    if (raw != null && double.TryParse(raw.ToString(), out var num) && !isNaN(num))
+                    if (raw != null && double.TryParse(raw.ToString(), out var num) && !IsNaNOrInfinity(num))
                         v = num.ToString("0.##");
-                    bool r2 = isNum[c - 1] || isPct[c - 1];
-                    var textAlign = r2 ? "right" : "left";
+                    bool right = isNum[c - 1] || isPct[c - 1];
+                    var textAlign = right ? "right" : "left";
                     var fontWeight = isPct[c-1] ? "bold" : "normal";
                     sb.AppendLine($"<td style='border:1px solid #ccc;padding:8px;{bg};text-align:{textAlign};font-family:{style.BodyFont};font-weight:{fontWeight}'>{Esc(v)}</td>");
                 }
@@ -125,7 +125,7 @@ namespace DeepSeekAgent.Tools
         /// </summary>
         public static async Task<string> PptExportText(JObject args)
         {
-            var ppt = Globals.Instances.PPTObj;
+            var ppt = Globals.Instances.PowerPoint.Application;
             var pres = ppt.ActivePresentation;
             var name = args["name"]?.ToString() ?? "演示文稿";
 
@@ -189,7 +189,7 @@ namespace DeepSeekAgent.Tools
         /// </summary>
         public static async Task<string> PptExportChartData(JObject args)
         {
-            var ppt = Globals.Instances.PPTObj;
+            var ppt = Globals.Instances.PowerPoint.Application;
             var pres = ppt.ActivePresentation;
             var name = args["name"]?.ToString() ?? "图表数据";
             var slideIndex = args["slide_index"]?.ToObject<int>() ?? 1;
@@ -346,7 +346,7 @@ td{{border:1px solid #ccc;padding:8px}}
         }
 
         static string Esc(string s) => s?.Replace("&","&amp;").Replace("<","&lt;").Replace(">","&gt;").Replace("\"","&quot;") ?? "";
-        static bool isNaN(double d) => double.IsNaN(d) || double.IsInfinity(d);
+        static bool IsNaNOrInfinity(double d) => double.IsNaN(d) || double.IsInfinity(d);
         static string FmtVal(object o)
         {
             if (o == null) return "";

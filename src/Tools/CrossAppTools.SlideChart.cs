@@ -18,9 +18,9 @@ namespace DeepSeekAgent.Tools
             dynamic wb = null, shp = null;
             try
             {
-                string svg = ((string)chart["type"] ?? "column").ToLowerInvariant();
+                string chartType = ((string)chart["type"] ?? "column").ToLowerInvariant();
                 // Unknown types fall back to the column chart code.
-                int xlType = svg == "line" ? 4 : svg == "pie" ? 5 : svg == "bar" ? 57 : 51;
+                int xlType = chartType == "line" ? 4 : chartType == "pie" ? 5 : chartType == "bar" ? 57 : 51;
                 string[] cats = (chart["categories"] as JArray)?.ToObject<string[]>() ?? new string[0];
                 JArray series = chart["series"] as JArray ?? new JArray();
                 // Without categories or series there is nothing to plot, so the caller builds a

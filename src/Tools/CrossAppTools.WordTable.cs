@@ -5,7 +5,7 @@ namespace DeepSeekAgent.Tools
 {
     public static partial class CrossAppTools
     {
-        private static void AddWordTable(dynamic w, dynamic doc, dynamic sel,
+        private static void AddWordTable(dynamic app, dynamic doc, dynamic sel,
                                          JArray rows, Style st)
         {
             int rowsCount = rows.Count;

@@ -212,8 +212,8 @@ namespace DeepSeekAgent.Tools
                     // AddChart2 with style -1 uses the default style for the type. The chart's
                     // top-left corner sits at the position cell, with a fixed size of 420 x 280
                     // points.
-                    dynamic co = sheet.Shapes.AddChart2(-1, xlType, (double)posCell.Left, (double)posCell.Top, 420d, 280d);
-                    dynamic chart = co.Chart;
+                    dynamic chartShape = sheet.Shapes.AddChart2(-1, xlType, (double)posCell.Left, (double)posCell.Top, 420d, 280d);
+                    dynamic chart = chartShape.Chart;
                     // The source is set after the chart is created, so Excel decides the series
                     // layout from the range's shape.
                     chart.SetSourceData(data);
