@@ -22,7 +22,7 @@ namespace DeepSeekAgent.Tools
     /// </summary>
     public static partial class CrossAppTools
     {
-        // ==================== 1. Excel → 导出 ====================
+        // ==================== Excel → 导出 ====================
 
         /// <summary>
         /// 导出当前工作表为 Office 风格 HTML → 打开到 WPS/Word
@@ -117,7 +117,7 @@ namespace DeepSeekAgent.Tools
             return $"✅ 已导出为 Office 风格 HTML → {path}（{rows-1}行×{cols}列）";
         }
 
-        // ==================== 3. PPT → 导出文案 ====================
+        // ==================== PPT → 导出文案 ====================
 
         /// <summary>
         /// 提取 PPT 全部文字 → 导出为 Office 风格 HTML
@@ -182,7 +182,7 @@ namespace DeepSeekAgent.Tools
             return $"✅ 已导出为 Office 风格 HTML → {path}（{slides.Count}页）";
         }
 
-        // ==================== 2. PPT → 导出图表数据 ====================
+        // ==================== PPT → 导出图表数据 ====================
 
         /// <summary>
         /// 从 PPT 图表中提取数据 → 导出为 Office 风格 HTML 表格
@@ -239,7 +239,7 @@ namespace DeepSeekAgent.Tools
             return "未找到图表数据。";
         }
 
-        // ==================== 4. Word → 导出 ====================
+        // ==================== Word → 导出 ====================
 
         /// <summary>
         /// Word 文档导出为 Office 风格 HTML
@@ -281,7 +281,7 @@ namespace DeepSeekAgent.Tools
             return $"✅ 已导出为 Office 风格 HTML → {path}（{paragraphs.Length}段）";
         }
 
-        // ==================== 5. Word → 导入 ====================
+        // ==================== Word → 导入 ====================
 
         /// <summary>
         /// HTML 表格 → Word 表格
