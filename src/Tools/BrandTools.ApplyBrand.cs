@@ -17,14 +17,14 @@ namespace DeepSeekAgent.Tools
             JObject fonts = profile["fonts"] as JObject ?? new JObject();
             // Missing colour or font keys fall back to built-in defaults, and the accent colour
             // falls back to the primary one, so an empty profile still gives a full set of values.
-            string c1 = Str(colors, "primary") ?? "#1F3864";
-            string c2 = Str(colors, "accent") ?? c1;
-            string c3 = Str(colors, "text") ?? "#222222";
+            string primaryHex = Str(colors, "primary") ?? "#1F3864";
+            string accentHex = Str(colors, "accent") ?? primaryHex;
+            string textHex = Str(colors, "text") ?? "#222222";
             string fontH = Str(fonts, "heading", "headings", "major", "title") ?? "Calibri Light";
             string fontB = Str(fonts, "body", "text", "minor", "normal") ?? "Calibri";
             // Office COM colour properties take BGR integers rather than RGB hex, so every colour
             // is converted once here and reused below.
-            int b1 = Common.HexToBgr(c1), b2 = Common.HexToBgr(c2), b3 = Common.HexToBgr(c3);
+            int primary = Common.HexToBgr(primaryHex), accent = Common.HexToBgr(accentHex), textColor = Common.HexToBgr(textHex);
             string logo = Brand.LogoPath;
             JArray report = new JArray();
 
@@ -42,9 +42,9 @@ namespace DeepSeekAgent.Tools
                         dynamic scheme = master.Theme.ThemeColorScheme;
                         // Theme colour slots 3, 5 and 6 are set by index: the primary colour goes
                         // into two slots and the accent into one.
-                        scheme.Colors(3).RGB = b1;
-                        scheme.Colors(5).RGB = b1;
-                        scheme.Colors(6).RGB = b2;
+                        scheme.Colors(3).RGB = primary;
+                        scheme.Colors(5).RGB = primary;
+                        scheme.Colors(6).RGB = accent;
                         report.Add("цвета темы");
                     }
                     catch (Exception ex)
@@ -76,14 +76,14 @@ namespace DeepSeekAgent.Tools
                             if (type == 1 || type == 3)
                             {
                                 font.Name = fontH;
-                                font.Color.RGB = b1;
+                                font.Color.RGB = primary;
                                 // COM booleans use -1 for true.
                                 font.Bold = -1;
                             }
                             else
                             {
                                 font.Name = fontB;
-                                font.Color.RGB = b3;
+                                font.Color.RGB = textColor;
                             }
                         }
                         report.Add("плейсхолдеры мастера");
@@ -108,12 +108,12 @@ namespace DeepSeekAgent.Tools
                                     if (type == 1 || type == 3)
                                     {
                                         font.Name = fontH;
-                                        font.Color.RGB = b1;
+                                        font.Color.RGB = primary;
                                     }
                                     else
                                     {
                                         font.Name = fontB;
-                                        font.Color.RGB = b3;
+                                        font.Color.RGB = textColor;
                                     }
                                 }
                                 catch { }
@@ -209,7 +209,7 @@ namespace DeepSeekAgent.Tools
 
                                     dynamic font = shape.TextFrame.TextRange.Font;
                                     font.Name = isTitle ? fontH : fontB;
-                                    font.Color.RGB = isTitle ? b1 : b3;
+                                    font.Color.RGB = isTitle ? primary : textColor;
                                 }
                                 catch { }
                             }
@@ -236,7 +236,7 @@ namespace DeepSeekAgent.Tools
                         heading1.Font.Name = fontH;
                         heading1.Font.Size = headingSize;
                         heading1.Font.Bold = -1;
-                        heading1.Font.Color = b1;
+                        heading1.Font.Color = primary;
 
                         dynamic heading2 = doc.Styles(-3);
                         heading2.Font.Name = fontH;
@@ -244,7 +244,7 @@ namespace DeepSeekAgent.Tools
                         // heading size of 16 gives 12, and 14 also gives 12.
                         heading2.Font.Size = Math.Max(12d, headingSize - 4d);
                         heading2.Font.Bold = -1;
-                        heading2.Font.Color = b1;
+                        heading2.Font.Color = primary;
 
                         dynamic normal = doc.Styles(-1);
                         normal.Font.Name = fontB;
